@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using System.Linq;
+public class MCHTreeNode : IDisposable
+{
+	private object ViewLock;
+	public MCHTreeNode Parent;
+	public string Name;
+	public MachineConfiguration Cfg;
+	public string CompleteName;
+	public int Level;
+	public unsafe void* Assembly;
+	public NodeMaterial Material;
+	public MCHAxis MchAxis;
+	public BoxExtents BoundingBox;
+	public List<MCHTreeNode> Nodes;
+	/// <summary>
+	/// Level is -1 for the root, so its children are level 0 and take their own Name as
+	/// CompleteName. Deeper nodes are named parent_child, e.g. "Z" under "Head" becomes "Head_Z".
+	/// </summary>
+	public unsafe MCHTreeNode(object view_lock, MCHTreeNode owner, string line)
+	{
+		this.Nodes = new List<MCHTreeNode>();
+		this.ViewLock = view_lock;
+		MachineConfiguration machineConfiguration = new MachineConfiguration();
+		this.Cfg = machineConfiguration;
+		this.Parent = owner;
+		machineConfiguration.Create(line);
+		this.Name = this.Cfg.FirstParameter;
+		this.CompleteName = "";
+		this.Assembly = null;
+		this.Material = null;
+		this.MchAxis = null;
+		this.BoundingBox.Clear();
+		if (owner == null)
+		{
+			this.Level = -1;
+		}
+		else
+		{
+			int num = owner.Level + 1;
+			this.Level = num;
+			if (num == 0)
+			{
+				this.CompleteName = this.Name;
+			}
+			else
+			{
+				this.CompleteName = owner.CompleteName + "_" + this.Name;
+			}
+		}
+	}
+	private void DisposeMembers()
+	{
+		if (this.Cfg != null)
+		{
+			this.Cfg.Dispose();
+		}
+		this.DeleteAllNodes();
+		if (this.Nodes is IDisposable)
+		{
+			((IDisposable)this.Nodes).Dispose();
+		}
+	}
+	public unsafe void DeleteAllNodes()
+	{
+		if (this.Nodes.Count > 0)
+		{
+			do
+			{
+				// Removes from the end so that the indices of the remaining nodes stay valid.
+				MCHTreeNode mCHTreeNode = this.Nodes[this.Nodes.Count - 1];
+				this.Nodes.Remove(mCHTreeNode);
+				void* assembly = mCHTreeNode.Assembly;
+				if (assembly != null)
+				{
+					_LtSessionPrim* solid = Module1.LiViAssemblyGetFirstSolid(assembly);
+					// Always asks for the first solid again after a release, because releasing
+					// removes that solid from the assembly.
+					while (solid != null)
+					{
+						SessionPrimData* data = Module1.gv(solid);
+						if (data != null)
+						{
+							Module1.gr(data);
+						}
+						CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref solid, assembly);
+						solid = Module1.LiViAssemblyGetFirstSolid(assembly);
+					}
+					Module1.LiViAssemblyDestroy(mCHTreeNode.Assembly);
+					mCHTreeNode.Assembly = null;
+				}
+				if (mCHTreeNode != null)
+				{
+					// Dispose recurses through DeleteAllNodes, so the whole subtree is released.
+					mCHTreeNode.Dispose();
+				}
+			}
+			while (this.Nodes.Count > 0);
+		}
+	}
+	/// <summary>
+	/// Exact match on CompleteName, depth-first. The receiver itself is never compared.
+	/// </summary>
+	public MCHTreeNode GetNodeWithName(string name)
+	{
+		MCHTreeNode result;
+		if (name != "")
+		{
+			int num = 0;
+			if (0 < this.Nodes.Count)
+			{
+				do
+				{
+					if (this.Nodes[num].CompleteName == name)
+					{
+						return this.Nodes[num];
+					}
+					MCHTreeNode nodeWithName = this.Nodes[num].GetNodeWithName(name);
+					if (nodeWithName != null)
+					{
+						return nodeWithName;
+					}
+					num++;
+				}
+				while (num < this.Nodes.Count);
+			}
+		}
+		result = null;
+		return result;
+	}
+	/// <summary>
+	/// A name that starts with '*' also matches any node whose CompleteName ends with the rest of
+	/// the name, e.g. "*_Z" matches "Head_Z". The exact comparison still uses the full name
+	/// including '*'.
+	/// </summary>
+	public MCHTreeNode FindNodeWithName(string name)
+	{
+		int num = name.IndexOf("*");
+		string value;
+		if (num == 0)
+		{
+			value = name.Remove(0, 1);
+		}
+		else
+		{
+			value = name;
+		}
+		int num2 = 0;
+		MCHTreeNode result;
+		if (0 < this.Nodes.Count)
+		{
+			do
+			{
+				if (this.Nodes[num2].CompleteName == name)
+				{
+					result = this.Nodes[num2];
+					return result;
+				}
+				if (num >= 0)
+				{
+					int num3 = this.Nodes[num2].CompleteName.IndexOf(value);
+					// The check uses the first occurrence of the suffix, so a suffix that also
+					// appears earlier in the name does not match.
+					if (num3 >= 0 && value.Length + num3 == this.Nodes[num2].CompleteName.Length)
+					{
+						result = this.Nodes[num2];
+						return result;
+					}
+				}
+				MCHTreeNode mCHTreeNode = this.Nodes[num2].FindNodeWithName(name);
+				if (mCHTreeNode != null)
+				{
+					result = mCHTreeNode;
+					return result;
+				}
+				num2++;
+			}
+			while (num2 < this.Nodes.Count);
+		}
+		result = null;
+		return result;
+	}
+	public unsafe void DeleteAssemblySolids(void* assembly)
+	{
+		_LtSessionPrim* ptr = Module1.LiViAssemblyGetFirstSolid(assembly);
+		while (ptr != null)
+		{
+			SessionPrimData* ptr2 = Module1.gv(ptr);
+			if (ptr2 != null)
+			{
+				Module1.gr(ptr2);
+			}
+			CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref ptr, assembly);
+			ptr = Module1.LiViAssemblyGetFirstSolid(assembly);
+		}
+	}
+	public bool IsStock
+	{
+		[return: MarshalAs(UnmanagedType.U1)]
+		get
+		{
+			return this.Cfg.ContainsKey("STOCK");
+		}
+	}
+	public bool IsTool
+	{
+		[return: MarshalAs(UnmanagedType.U1)]
+		get
+		{
+			return this.Cfg.ContainsKey("TOOL");
+		}
+	}
+	public bool IsRuntimeObject
+	{
+		[return: MarshalAs(UnmanagedType.U1)]
+		get
+		{
+			// A node counts as a runtime object only if it has a size or a cylinder and is neither
+			// stock nor a tool.
+			return (this.Cfg.ContainsKey("PLC_SX") || this.Cfg.ContainsKey("PLC_SY") || this.Cfg.ContainsKey("PLC_SZ") || this.Cfg.ContainsKey("CYL")) && !this.Cfg.ContainsKey("STOCK") && !this.Cfg.ContainsKey("TOOL");
+		}
+	}
+	public bool IsIdObject
+	{
+		[return: MarshalAs(UnmanagedType.U1)]
+		get
+		{
+			return this.Cfg.ContainsKey("PLC_ID") || this.Cfg.ContainsKey("HOLDER_ID");
+		}
+	}
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{
+		if (disposing)
+		{
+			this.DisposeMembers();
+		}
+	}
+	public void Dispose()
+	{
+		this.Dispose(true);
+		GC.SuppressFinalize(this);
+	}
+}

@@ -1,0 +1,662 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using System.Linq;
+/// <summary>
+/// Ordered list of command/value pairs parsed from one "name,KEY=VALUE,KEY,..." line. Commands and
+/// Values are parallel lists and must always change together at the same index; duplicate keys are
+/// allowed and lookups return the first match.
+/// </summary>
+public class MachineConfiguration : IDisposable
+{
+	/// <summary>
+	/// Cursor for the first/next lookups and the variable-value scan. -1 until a lookup runs;
+	/// SetActualVariableValue writes at this index.
+	/// </summary>
+	private int LastIndex;
+	public string FirstParameter;
+	public List<string> Commands;
+	public List<string> Values;
+	[return: MarshalAs(UnmanagedType.U1)]
+	private bool GetValueWithLastIndex(string command, ref string value)
+	{
+		// Searches from LastIndex onward, so repeated calls walk through duplicate keys in order.
+		// Callers that want the first match reset LastIndex to 0 first.
+		int num = this.Commands.IndexOf(command, this.LastIndex);
+		bool flag;
+		if (num >= 0)
+		{
+			this.LastIndex = num + 1;
+			value = this.Values[num];
+			flag = true;
+		}
+		else
+		{
+			// On a miss the cursor moves to the end, so further "next" calls keep failing until it
+			// is reset.
+			this.LastIndex = this.Commands.Count;
+			value = "";
+			flag = false;
+		}
+		return flag;
+	}
+	public MachineConfiguration()
+	{
+		this.Commands = new List<string>();
+		this.Values = new List<string>();
+		this.FirstParameter = "";
+		this.LastIndex = -1;
+	}
+	private void DisposeMembers()
+	{
+		if (this.Values is IDisposable)
+		{
+			(this.Values as IDisposable).Dispose();
+		}
+		if (this.Commands is IDisposable)
+		{
+			(this.Commands as IDisposable).Dispose();
+		}
+	}
+	/// <summary>
+	/// Appends to the existing lists rather than replacing them, so calling it twice merges both
+	/// lines. The first field becomes FirstParameter and every later field becomes one entry.
+	/// </summary>
+	public void Create(string line)
+	{
+		string[] array = line.Split(new char[]
+		{
+			','
+		});
+		if (array.Length > 0)
+		{
+			char[] separator = new char[]
+			{
+				'='
+			};
+			this.FirstParameter = array[0].Trim();
+			int num = 1;
+			if (1 < array.Length)
+			{
+				do
+				{
+					// Example: " OFSX+ = 1.5 " gives key "OFSX+" and value "1.5"; "STOCK" alone
+					// gives key "STOCK" with an empty value.
+					string[] array2 = array[num].Trim().Split(separator);
+					int num2 = array2.Length;
+					if (num2 == 1)
+					{
+						string text = array2[0].Trim();
+						string item = "";
+						this.Commands.Add(text);
+						this.Values.Add(item);
+					}
+					else
+					{
+						if (num2 == 2)
+						{
+							string text2 = array2[1].Trim();
+							string item = array2[0].Trim();
+							this.Commands.Add(item);
+							this.Values.Add(text2);
+						}
+						else
+						{
+							if (num2 > 2)
+							{
+								// With more than one '=', the parts after the first are trimmed
+								// and joined with no separator, so "A=b=c" stores key "A" with
+								// value "bc".
+								string item = array2[1].Trim();
+								int num3 = 2;
+								if (2 < array2.Length)
+								{
+									do
+									{
+										item = item + array2[num3].Trim();
+										num3++;
+									}
+									while (num3 < array2.Length);
+								}
+								string text2 = array2[0].Trim();
+								this.Commands.Add(text2);
+								this.Values.Add(item);
+							}
+						}
+					}
+					num++;
+				}
+				while (num < array.Length);
+			}
+		}
+	}
+	public void Add(string command, string value)
+	{
+		this.Commands.Add(command);
+		this.Values.Add(value);
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool TryGetValue(string command, ref string value, string default_val)
+	{
+		this.LastIndex = 0;
+		bool result = this.GetValueWithLastIndex(command, ref value);
+		// Only a key that is present with an empty value gets the default. A missing key still
+		// returns false with value set to "".
+		if (value == "" && result)
+		{
+			value = default_val;
+		}
+		return result;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool TryGetValue(string command, ref string value)
+	{
+		this.LastIndex = 0;
+		return this.GetValueWithLastIndex(command, ref value);
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool ContainsKey(string command)
+	{
+		// Ternary is redundant; equivalent to IndexOf(command) >= 0.
+		return (this.Commands.IndexOf(command) >= 0) ? true : false;
+	}
+	/// <summary>
+	/// Removes only the first entry with this key; any duplicates after it stay.
+	/// </summary>
+	public void Remove(string command)
+	{
+		int num = this.Commands.IndexOf(command);
+		if (num >= 0)
+		{
+			this.Commands.RemoveAt(num);
+			this.Values.RemoveAt(num);
+		}
+	}
+	public void RemoveIfNotVariable(string command)
+	{
+		int num = this.Commands.IndexOf(command);
+		if (num >= 0)
+		{
+			// A value containing a double quote is treated as a variable reference and kept.
+			if (this.Values[num].IndexOf("\"") == -1)
+			{
+				this.Commands.RemoveAt(num);
+				this.Values.RemoveAt(num);
+			}
+		}
+	}
+	/// <summary>
+	/// Does nothing when the key is absent. Use AddOrSetValue to insert.
+	/// </summary>
+	public void SetValue(string command, string value)
+	{
+		int num = this.Commands.IndexOf(command);
+		if (num >= 0)
+		{
+			this.Values[num] = value;
+		}
+	}
+	public string GetValue(string command)
+	{
+		int num = this.Commands.IndexOf(command);
+		string result;
+		if (num >= 0)
+		{
+			result = this.Values[num];
+		}
+		else
+		{
+			result = "";
+		}
+		return result;
+	}
+	public void AddOrSetValue(string command)
+	{
+		this.AddOrSetValue(command, "");
+	}
+	public void AddOrSetValue(string command, string value)
+	{
+		if (this.Commands.IndexOf(command) >= 0)
+		{
+			int num = this.Commands.IndexOf(command);
+			if (num >= 0)
+			{
+				this.Values[num] = value;
+			}
+		}
+		else
+		{
+			this.Commands.Add(command);
+			this.Values.Add(value);
+		}
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool TryGetDoubleValue(string command, ref double value)
+	{
+		string str = "";
+		this.LastIndex = 0;
+		bool result;
+		if (this.GetValueWithLastIndex(command, ref str))
+		{
+			value = Convert.ToDouble(str, NumberFormatInfo.InvariantInfo);
+			result = true;
+		}
+		else
+		{
+			result = false;
+		}
+		return result;
+	}
+	public double TryGetDoubleValue(string command)
+	{
+		string str = "";
+		this.LastIndex = 0;
+		double result;
+		if (this.GetValueWithLastIndex(command, ref str))
+		{
+			// Quoted variable values read as 0 instead of being parsed, so this overload does not
+			// throw on them. Other text that is not a number still throws.
+			if (str.IndexOf("\"") == -1)
+			{
+				result = Convert.ToDouble(str, NumberFormatInfo.InvariantInfo);
+			}
+			else
+			{
+				result = 0.0;
+			}
+		}
+		else
+		{
+			result = 0.0;
+		}
+		return result;
+	}
+	public int TryGetIntValue(string command)
+	{
+		string str = "";
+		this.LastIndex = 0;
+		int result;
+		if (this.GetValueWithLastIndex(command, ref str))
+		{
+			// Parsed as a 16-bit integer, so values outside -32768..32767 throw OverflowException
+			// even though the result is an int.
+			result = (int)Convert.ToInt16(str, NumberFormatInfo.InvariantInfo);
+		}
+		else
+		{
+			result = 0;
+		}
+		return result;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool TryGetFirstValue(string command, ref string value)
+	{
+		this.LastIndex = 0;
+		return this.GetValueWithLastIndex(command, ref value);
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool TryGetNextValue(string command, ref string value)
+	{
+		// Continues from the cursor left by TryGetFirstValue or a previous call, without resetting
+		// it.
+		return this.GetValueWithLastIndex(command, ref value);
+	}
+	/// <summary>
+	/// Returns the first key rather than FirstParameter; "" when there are no entries.
+	/// </summary>
+	public string SecondParameter()
+	{
+		string result;
+		if (this.Commands.Count > 0)
+		{
+			result = this.Commands[0];
+		}
+		else
+		{
+			result = "";
+		}
+		return result;
+	}
+	/// <summary>
+	/// Each out value is assigned only when its key exists, so missing axes keep the caller's
+	/// values. The result is true if any found value is nonzero.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool GetAdditionalRotations(ref double rotx, ref double roty, ref double rotz)
+	{
+		bool flag = false;
+		string value = null;
+		this.LastIndex = 0;
+		bool result;
+		if (this.GetValueWithLastIndex("ADD_ROT_X", ref value))
+		{
+			rotx = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag = (rotx != 0.0);
+		}
+		this.LastIndex = 0;
+		if (this.GetValueWithLastIndex("ADD_ROT_Y", ref value))
+		{
+			roty = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag |= (roty != 0.0);
+		}
+		this.LastIndex = 0;
+		if (this.GetValueWithLastIndex("ADD_ROT_Z", ref value))
+		{
+			rotz = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag |= (rotz != 0.0);
+		}
+		result = flag;
+		return result;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool GetNoRotOffsets(ref double ofsx, ref double ofsy, ref double ofsz)
+	{
+		bool flag = false;
+		string value = null;
+		this.LastIndex = 0;
+		bool result;
+		if (this.GetValueWithLastIndex("NO_ROT_OFSX", ref value))
+		{
+			ofsx = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag = (ofsx != 0.0);
+		}
+		this.LastIndex = 0;
+		if (this.GetValueWithLastIndex("NO_ROT_OFSY", ref value))
+		{
+			ofsy = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag |= (ofsy != 0.0);
+		}
+		this.LastIndex = 0;
+		if (this.GetValueWithLastIndex("NO_ROT_OFSZ", ref value))
+		{
+			ofsz = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag |= (ofsz != 0.0);
+		}
+		result = flag;
+		return result;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool GetFixedRotations(ref double rotx, ref double roty, ref double rotz)
+	{
+		bool flag = false;
+		string value = null;
+		this.LastIndex = 0;
+		bool result;
+		if (this.GetValueWithLastIndex("FIX_ROTX", ref value))
+		{
+			rotx = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag = (rotx != 0.0);
+		}
+		this.LastIndex = 0;
+		if (this.GetValueWithLastIndex("FIX_ROTY", ref value))
+		{
+			roty = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag |= (roty != 0.0);
+		}
+		this.LastIndex = 0;
+		if (this.GetValueWithLastIndex("FIX_ROTZ", ref value))
+		{
+			rotz = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			flag |= (rotz != 0.0);
+		}
+		result = flag;
+		return result;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool SplitVectorValues(string data, ref double x, ref double y, ref double z)
+	{
+		char[] separator = new char[]
+		{
+			'/'
+		};
+		// Example: "1/2.5/-3" gives x=1, y=2.5, z=-3. Any other part count returns false and
+		// leaves x, y and z unchanged.
+		string[] array = data.Split(separator);
+		bool result;
+		if (array.Length == 3)
+		{
+			x = Convert.ToDouble(array[0], NumberFormatInfo.InvariantInfo);
+			y = Convert.ToDouble(array[1], NumberFormatInfo.InvariantInfo);
+			z = Convert.ToDouble(array[2], NumberFormatInfo.InvariantInfo);
+			result = true;
+		}
+		else
+		{
+			result = false;
+		}
+		return result;
+	}
+	/// <summary>
+	/// BOX and CYL are kept mutually exclusive; having neither means the part is a model.
+	/// </summary>
+	public void SetAsModel()
+	{
+		this.Remove("BOX");
+		this.Remove("CYL");
+	}
+	public void SetAsCylinder(string data)
+	{
+		this.Remove("BOX");
+		this.AddOrSetValue("CYL", data);
+	}
+	public void SetAsBox(string data)
+	{
+		this.Remove("CYL");
+		this.AddOrSetValue("BOX", data);
+	}
+	public void SetModelOffsetAndRotation(string offset, string rotation)
+	{
+		if (offset != "")
+		{
+			// Each call consumes the next item from offset through the ref argument, so the X, Y,
+			// Z order here decides which item goes to which axis.
+			this.AddOrSetValue("MODEL_OFSX", CommonFunctions.ExtractStringFromOptions(ref offset));
+			this.AddOrSetValue("MODEL_OFSY", CommonFunctions.ExtractStringFromOptions(ref offset));
+			this.AddOrSetValue("MODEL_OFSZ", CommonFunctions.ExtractStringFromOptions(ref offset));
+		}
+		if (rotation != "")
+		{
+			this.AddOrSetValue("MODEL_ROTX", CommonFunctions.ExtractStringFromOptions(ref rotation));
+			this.AddOrSetValue("MODEL_ROTY", CommonFunctions.ExtractStringFromOptions(ref rotation));
+			this.AddOrSetValue("MODEL_ROTZ", CommonFunctions.ExtractStringFromOptions(ref rotation));
+		}
+	}
+	public void SetOffset(double px, double py, double pz)
+	{
+		// Invariant culture keeps '.' as the decimal separator, so the values parse back the same
+		// way under any locale.
+		this.AddOrSetValue("OFSX+", Convert.ToString(px, NumberFormatInfo.InvariantInfo));
+		this.AddOrSetValue("OFSY+", Convert.ToString(py, NumberFormatInfo.InvariantInfo));
+		this.AddOrSetValue("OFSZ+", Convert.ToString(pz, NumberFormatInfo.InvariantInfo));
+	}
+	public void SetOffset(string px, string py, string pz)
+	{
+		this.AddOrSetValue("OFSX+", px);
+		this.AddOrSetValue("OFSY+", py);
+		this.AddOrSetValue("OFSZ+", pz);
+	}
+	public void SetOffset(string data)
+	{
+		this.AddOrSetValue("OFSX+", CommonFunctions.ExtractStringFromOptions(ref data));
+		this.AddOrSetValue("OFSY+", CommonFunctions.ExtractStringFromOptions(ref data));
+		this.AddOrSetValue("OFSZ+", CommonFunctions.ExtractStringFromOptions(ref data));
+	}
+	public void SetNoRotOffset(double px, double py, double pz)
+	{
+		this.AddOrSetValue("NO_ROT_OFSX", Convert.ToString(px, NumberFormatInfo.InvariantInfo));
+		this.AddOrSetValue("NO_ROT_OFSY", Convert.ToString(py, NumberFormatInfo.InvariantInfo));
+		this.AddOrSetValue("NO_ROT_OFSZ", Convert.ToString(pz, NumberFormatInfo.InvariantInfo));
+	}
+	public void SetNoRotOffset(string data)
+	{
+		this.AddOrSetValue("NO_ROT_OFSX", CommonFunctions.ExtractStringFromOptions(ref data));
+		this.AddOrSetValue("NO_ROT_OFSY", CommonFunctions.ExtractStringFromOptions(ref data));
+		this.AddOrSetValue("NO_ROT_OFSZ", CommonFunctions.ExtractStringFromOptions(ref data));
+	}
+	public void SetAdditionalRotation(string rx, string ry, string rz)
+	{
+		this.AddOrSetValue("ADD_ROT_X", rx);
+		this.AddOrSetValue("ADD_ROT_Y", ry);
+		this.AddOrSetValue("ADD_ROT_Z", rz);
+	}
+	public void SetAdditionalRotation(string data)
+	{
+		this.AddOrSetValue("ADD_ROT_X", CommonFunctions.ExtractStringFromOptions(ref data));
+		this.AddOrSetValue("ADD_ROT_Y", CommonFunctions.ExtractStringFromOptions(ref data));
+		this.AddOrSetValue("ADD_ROT_Z", CommonFunctions.ExtractStringFromOptions(ref data));
+	}
+	public void SetSizes(string dx, string dy, string dz)
+	{
+		this.AddOrSetValue("PLC_SX", dx);
+		this.AddOrSetValue("PLC_SY", dy);
+		this.AddOrSetValue("PLC_SZ", dz);
+	}
+	public void ClearOffset()
+	{
+		this.Remove("OFSX+");
+		this.Remove("OFSY+");
+		this.Remove("OFSZ+");
+	}
+	public void ClearNoRotOffset()
+	{
+		this.Remove("NO_ROT_OFSX");
+		this.Remove("NO_ROT_OFSY");
+		this.Remove("NO_ROT_OFSZ");
+	}
+	public void ClearAdditionalRotation()
+	{
+		this.Remove("ADD_ROT_X");
+		this.Remove("ADD_ROT_Y");
+		this.Remove("ADD_ROT_Z");
+	}
+	/// <summary>
+	/// Adds cfg's offsets to this one's, one axis at a time. A missing axis in cfg leaves this axis
+	/// untouched; a missing axis here counts as 0. Example: 1.5 + 2 stores "3.5".
+	/// </summary>
+	public void AddOffsets(MachineConfiguration cfg)
+	{
+		string value = "";
+		// Sets the other instance's cursor directly, which is allowed because it is a private
+		// member of the same class.
+		cfg.LastIndex = 0;
+		if (cfg.GetValueWithLastIndex("OFSX+", ref value))
+		{
+			double value2 = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			this.AddOrSetValue("OFSX+", Convert.ToString(this.TryGetDoubleValue("OFSX+") + value2, NumberFormatInfo.InvariantInfo));
+		}
+		value = "";
+		cfg.LastIndex = 0;
+		if (cfg.GetValueWithLastIndex("OFSY+", ref value))
+		{
+			double value2 = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			this.AddOrSetValue("OFSY+", Convert.ToString(this.TryGetDoubleValue("OFSY+") + value2, NumberFormatInfo.InvariantInfo));
+		}
+		value = "";
+		cfg.LastIndex = 0;
+		if (cfg.GetValueWithLastIndex("OFSZ+", ref value))
+		{
+			double value2 = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			this.AddOrSetValue("OFSZ+", Convert.ToString(this.TryGetDoubleValue("OFSZ+") + value2, NumberFormatInfo.InvariantInfo));
+		}
+	}
+	public bool IsEmpty
+	{
+		[return: MarshalAs(UnmanagedType.U1)]
+		get
+		{
+			return (this.Commands.Count == 0) ? true : false;
+		}
+	}
+	public int Count
+	{
+		get
+		{
+			return this.Commands.Count;
+		}
+	}
+	public string GetAsString()
+	{
+		string text = this.FirstParameter;
+		int num = 0;
+		if (0 < this.Commands.Count)
+		{
+			do
+			{
+				// Entries with empty keys are skipped, and a key with an empty value is written
+				// without '=', so Create reproduces the same pairs.
+				if (this.Commands[num] != "")
+				{
+					text = string.Concat(text, "," + this.Commands[num]);
+					if (this.Values[num] != "")
+					{
+						text = string.Concat(text, "=" + this.Values[num]);
+					}
+				}
+				num++;
+			}
+			while (num < this.Commands.Count);
+		}
+		return text;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool FindFirstVariableValue(ref string var_name)
+	{
+		// Leaves LastIndex on the match, so SetActualVariableValue replaces that value.
+		// FindNextVariableValue must then step past it itself.
+		this.LastIndex = 0;
+		while (this.LastIndex < this.Values.Count)
+		{
+			if (this.Values[this.LastIndex].IndexOf("\"") >= 0)
+			{
+				var_name = this.Values[this.LastIndex];
+				return true;
+			}
+			this.LastIndex++;
+		}
+		var_name = "";
+		return false;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool FindNextVariableValue(ref string var_name)
+	{
+		// No increment before scanning. Called straight after a hit, it returns the same entry
+		// again.
+		while (this.LastIndex < this.Values.Count)
+		{
+			if (this.Values[this.LastIndex].IndexOf("\"") >= 0)
+			{
+				var_name = this.Values[this.LastIndex];
+				return true;
+			}
+			this.LastIndex++;
+		}
+		var_name = "";
+		return false;
+	}
+	public void SetActualVariableValue(string new_value)
+	{
+		// Guards the initial -1 and the end position left by a failed scan.
+		if (this.LastIndex >= 0)
+		{
+			int lastIndex = this.LastIndex;
+			if (lastIndex < this.Values.Count)
+			{
+				this.Values[lastIndex] = new_value;
+			}
+		}
+	}
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{
+		if (disposing)
+		{
+			this.DisposeMembers();
+		}
+	}
+	public void Dispose()
+	{
+		this.Dispose(true);
+		GC.SuppressFinalize(this);
+	}
+}
