@@ -615,6 +615,20 @@ public class ClickObject : IDisposable
     }
 }
 
+public enum CommandButtonType
+{
+    Button,
+    LightButton,
+    Light,
+    KeySelector,
+    Selector,
+    ThreePosLightSelector,
+    Emergency,
+    AxisSelector,
+    LedButton,
+    Potentiometer
+}
+
 public class CommandButton
 {
     public CommandButtonType Type;

@@ -17,18 +17,18 @@ public unsafe class RuntimeBaseObject : IDisposable
     protected SessionPrimData* SetInteractType()
     {
         SessionPrimData* r = null;
-        var creat = Native.new_SessionPrimData();
+        var creat = Module1.new_SessionPrimData();
         try
         {
             if (creat != null)
-                r = Native._SessionPrimData(creat, SessionSolid);
+                r = Module1._SessionPrimData(creat, SessionSolid);
         }
         catch
         {
-            Native.delete(creat);
+            Module1.delete(creat);
             throw;
         }
-        Native.litTypeSet(r, Material.Material);
+        Module1.SetMaterial(r, Material.Material);
         r->group1 = CollisionGroup1;
         r->group2 = CollisionGroup2;
         r->hidden = HiddenNoCollision;
@@ -129,7 +129,7 @@ public unsafe class RuntimeBaseObject : IDisposable
     {
         Assembly = assembly;
         if (assembly != null)
-            ParentAssembly = Native.LiViAssemblyGetParent(assembly);
+            ParentAssembly = Module1.LiViAssemblyGetParent(assembly);
         else
             ParentAssembly = null;
     }
@@ -141,7 +141,7 @@ public unsafe class RuntimeBaseObject : IDisposable
     {
         var its = Assembly;
         if (its != null)
-            return Native.LiViAssemblyGetParent(its) != ParentAssembly;
+            return Module1.LiViAssemblyGetParent(its) != ParentAssembly;
         return false;
     }
     /// <summary>
@@ -159,6 +159,18 @@ public unsafe class RuntimeBaseObject : IDisposable
         System.GC.SuppressFinalize(this);
     }
 }
+/// <summary>
+/// BallendTool and BullnoseTool (the BALLEND_TOOL and BULLNOSE_TOOL nodes) are Ball and Bull.
+/// </summary>
+public enum ToolType
+{
+    Flat,
+    Ball,
+    Bull,
+    RevolutionBody,
+    BallendTool = Ball,
+    BullnoseTool = Bull
+}
 public unsafe partial class Tool : RuntimeBaseObject
 {
     public NodeMaterial CutMaterial;
@@ -174,13 +186,13 @@ public unsafe partial class Tool : RuntimeBaseObject
         // group is assigned, so the groups must be set before this runs.
         if (CollisionGroup1 == 0 && CollisionGroup2 == 0)
         {
-            Native.LiSessionPrimSetInteractType(SessionSolid, 2, 5);
-            Native.LiSessionPrimSetInteractType(SessionSolid, 4, 5);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 2, 5);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 4, 5);
         }
         else
         {
-            Native.LiSessionPrimSetInteractType(SessionSolid, 2, 3);
-            Native.LiSessionPrimSetInteractType(SessionSolid, 4, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 2, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 4, 3);
         }
     }
     private void UpdateNewToolProperties(bool setTollerance)
@@ -200,7 +212,7 @@ public unsafe partial class Tool : RuntimeBaseObject
                 tol = Radius * 0.1;
             else
                 tol = Radius * 0.01;
-            Native.LiViSolidSetFacetTolerance(SessionSolid, tol);
+            Module1.LiViSolidSetFacetTolerance(SessionSolid, tol);
         }
         SetInteractType();
     }
@@ -238,15 +250,15 @@ public unsafe partial class Tool : RuntimeBaseObject
         if (Profile != null)
         {
             Type = ToolType.RevolutionBody;
-            Solid = Native.LiPrimitiveCreateTool(Profile, 0, 0, 0);
-            Native.LiProfileDestroy(Profile);
+            Solid = Module1.LiPrimitiveCreateTool(Profile, 0, 0, 0);
+            Module1.LiProfileDestroy(Profile);
             Profile = null;
             if (Solid != null)
             {
                 var m = Material;
                 if (m != null)
                     m.SetSolidMaterial(Solid);
-                var r = Native.LiSessionAddPrim(session, Solid);
+                var r = Module1.LiSessionAddPrim(session, Solid);
                 SessionSolid = r;
                 m = CutMaterial;
                 if (m != null)
@@ -270,23 +282,23 @@ public unsafe partial class Tool : RuntimeBaseObject
             switch (Type)
             {
                 case ToolType.Flat:
-                    Solid = Native.LiPrimitiveCreateFlatEndTool(Length, Radius);
+                    Solid = Module1.LiPrimitiveCreateFlatEndTool(Length, Radius);
                     break;
                 case ToolType.Ball:
-                    Solid = Native.LiPrimitiveCreateBallEndTool(Length, Radius);
+                    Solid = Module1.LiPrimitiveCreateBallEndTool(Length, Radius);
                     break;
                 case ToolType.Bull:
                     // The bull-nose corner radius is fixed at a quarter of the tool radius, so
                     // radius 8 gives a corner of 2.
-                    Solid = Native.LiPrimitiveCreateBullNoseTool(Length, Radius, Radius * 0.25);
+                    Solid = Module1.LiPrimitiveCreateBullNoseTool(Length, Radius, Radius * 0.25);
                     break;
             }
             var m = Material;
             if (m != null)
                 m.SetSolidMaterial(Solid);
-            SessionSolid = Native.LiSessionAddPrim(session, Solid);
+            SessionSolid = Module1.LiSessionAddPrim(session, Solid);
             UpdateNewToolProperties(true);
-            Native.LiViToolSelect(SessionSolid, 1);
+            Module1.LiViToolSelect(SessionSolid, 1);
             // When ParentDirAndPos is set, position and direction come from the dummy. Otherwise
             // the solid is placed from Px..Pz and attached to the assembly explicitly.
             if (ParentDirAndPos == true)
@@ -296,7 +308,7 @@ public unsafe partial class Tool : RuntimeBaseObject
                 SetPosition();
                 var its = Assembly;
                 if (its != null)
-                    Native.LiViAssemblyAddSolid(its, SessionSolid);
+                    Module1.LiViAssemblyAddSolid(its, SessionSolid);
             }
         }
     }
@@ -305,7 +317,7 @@ public unsafe partial class Tool : RuntimeBaseObject
         void* pm;
         var ss = SessionSolid;
         if (ss != null)
-            Native.DeleteSessionPrimData(Native.GetSessionPrimData(ss));
+            Module1.gr(Module1.gv(ss));
         // A hidden tool has already been detached from its assembly in SetVisible, so no assembly
         // is passed when it is released.
         if (Visible)
@@ -352,7 +364,7 @@ public unsafe partial class Tool : RuntimeBaseObject
             Visible = false;
             var s = SessionSolid;
             if (s != null)
-                Native.DeleteSessionPrimData(Native.GetSessionPrimData(s));
+                Module1.gr(Module1.gv(s));
             // Tools sized from live data are destroyed when hidden and rebuilt from the current
             // sizes when shown again. Fixed tools keep their solid and are only detached and
             // deselected.
@@ -365,9 +377,9 @@ public unsafe partial class Tool : RuntimeBaseObject
                 {
                     if (Assembly != null)
                     {
-                        Native.LiViAssemblyRemoveSolid(t);
+                        Module1.LiViAssemblyRemoveSolid(t);
                     }
-                    Native.LiViToolSelect(SessionSolid, 0);
+                    Module1.LiViToolSelect(SessionSolid, 0);
                 }
             }
         }
@@ -402,13 +414,13 @@ public unsafe partial class Stock : RuntimeBaseObject
         base.SetInteractType()->itype = (sbyte)1;
         if (CollisionGroup1 == 0 && CollisionGroup2 == 0)
         {
-            Native.LiSessionPrimSetInteractType(SessionSolid, 2, 5);
-            Native.LiSessionPrimSetInteractType(SessionSolid, 1, 5);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 2, 5);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 1, 5);
         }
         else 
         {
-            Native.LiSessionPrimSetInteractType(SessionSolid, 2, 3);
-            Native.LiSessionPrimSetInteractType(SessionSolid, 1, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 2, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 1, 3);
         }
     }
     /// <summary>
@@ -494,9 +506,9 @@ public unsafe partial class Stock : RuntimeBaseObject
             var m = Material;
             if (m != null)
                 m.SetSolidMaterial(prim);
-            SessionSolid = Native.LiSessionAddPrim(session, Solid);
+            SessionSolid = Module1.LiSessionAddPrim(session, Solid);
             UpdateNewSolidProperties();
-            Native.LiViAssemblyAddSolid(Assembly, SessionSolid);
+            Module1.LiViAssemblyAddSolid(Assembly, SessionSolid);
             return true;
         }
         return false;
@@ -505,7 +517,7 @@ public unsafe partial class Stock : RuntimeBaseObject
     {
         var s = SessionSolid;
         if (s != null)
-            Native.DeleteSessionPrimData(Native.GetSessionPrimData(s));
+            Module1.gr(Module1.gv(s));
         CommonFunctions.ReleaseGraphicSolid(ViewLock, ref SessionSolid, ref Solid, Assembly);
     }
     public override void Destroy()
@@ -529,9 +541,9 @@ public unsafe partial class Stock : RuntimeBaseObject
     {
         if (RepositionOnUpdate == true)
         {
-            var s = Native.GetSessionPrimData(DummySolid);
+            var s = Module1.gv(DummySolid);
             if (s != null)
-                Native.ResetSessionPrimDataPosition(s);
+                Module1.ResetMove(s);
         }
         DestroyStock();
     }
@@ -544,9 +556,9 @@ public unsafe partial class Stock : RuntimeBaseObject
         GetVisibility(viewport);
         if (RepositionOnUpdate == true)
         {
-            var s = Native.GetSessionPrimData(DummySolid);
+            var s = Module1.gv(DummySolid);
             if (s != null)
-                Native.ResetSessionPrimDataPosition(s);
+                Module1.ResetMove(s);
         }
         DestroyStock();
         RuntimeSizes.GetValues(ref Dx, ref Dy, ref Dz);
@@ -566,11 +578,11 @@ public unsafe partial class Stock : RuntimeBaseObject
             IntPtr file = Marshal.StringToHGlobalAnsi(filename);
             _iobuf* mw;
             // Mode 2 is used for saving here and mode 1 for loading in LoadFromMWFile.
-            mw = Native.MwFileOpen((sbyte*)file, 2);
+            mw = Module1.MwFileOpen((sbyte*)file, 2);
             if (mw != null)
             {
-                Native.LiSessionPrimSave(SessionSolid, mw);
-                Native.MwFileClose(mw);
+                Module1.LiSessionPrimSave(SessionSolid, mw);
+                Module1.MwFileClose(mw);
             }
             Marshal.FreeHGlobal(file);
             Locked = false;
@@ -606,11 +618,11 @@ public unsafe partial class Stock : RuntimeBaseObject
             {
                 IntPtr file = Marshal.StringToHGlobalAnsi(filename);
                 _iobuf* mw;
-                mw = Native.MwFileOpen((sbyte*)file, 1);
+                mw = Module1.MwFileOpen((sbyte*)file, 1);
                 if (mw != null)
                 {
                     _prim* slid;
-                    slid = Native.LiPrimitiveSolidRestore(mw);
+                    slid = Module1.LiPrimitiveSolidRestore(mw);
                     if (slid != null)
                     {
                         System.Threading.Monitor.Enter(view_lock);
@@ -624,7 +636,7 @@ public unsafe partial class Stock : RuntimeBaseObject
                             System.Threading.Monitor.Exit(view_lock);
                         }
                     }
-                    Native.MwFileClose(mw);
+                    Module1.MwFileClose(mw);
                 }
                 Marshal.FreeHGlobal(file);
                 Locked = false;
@@ -666,9 +678,9 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
         }
         else
         {
-            Native.LiSessionPrimSetInteractType(SessionSolid, 1, 3);
-            Native.LiSessionPrimSetInteractType(SessionSolid, 4, 3);
-            Native.LiSessionPrimSetInteractType(SessionSolid, 2, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 1, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 4, 3);
+            Module1.LiSessionPrimSetInteractType(SessionSolid, 2, 3);
         }
     }
     private void UpdateNewSolidProperties()
@@ -741,7 +753,7 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
     {
         var s = SessionSolid;
         if (s != null)
-            Native.DeleteSessionPrimData(Native.GetSessionPrimData(s));
+            Module1.gr(Module1.gv(s));
         CommonFunctions.ReleaseGraphicSolid(ViewLock, ref SessionSolid, ref Solid, Assembly);
     }
     public override void Destroy()
@@ -765,9 +777,9 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
     {
         if (RepositionOnUpdate == true)
         {
-            var s = Native.GetSessionPrimData(DummySolid);
+            var s = Module1.gv(DummySolid);
             if (s != null)
-                Native.ResetSessionPrimDataPosition(s);
+                Module1.ResetMove(s);
         }
         DestroyObject();
     }
@@ -776,9 +788,9 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
         GetVisibility(viewport);
         if (RepositionOnUpdate == true)
         {
-            var s = Native.GetSessionPrimData(DummySolid);
+            var s = Module1.gv(DummySolid);
             if (s != null)
-                Native.ResetSessionPrimDataPosition(s);
+                Module1.ResetMove(s);
         }
         DestroyObject();
         RuntimeSizes.GetValues(ref Dx, ref Dy, ref Dz, IsCylinder);

@@ -1185,11 +1185,11 @@ namespace XSimGph
                     // In orthographic mode the wheel zooms the view. In perspective it moves the
                     // camera instead. delta / 120 is integer division, so wheel steps smaller than
                     // 120 give an exponent of 0.
-                    Module1.MwViewZoom(View, Module1.hm(1.1, delta / -120));
+                    Module1.MwViewZoom(View, Module1.Pow(1.1, delta / -120));
                 }
                 else
                 {
-                    d = Module1.hm(1.1, delta / 120);
+                    d = Module1.Pow(1.1, delta / 120);
                     Module1.MwViewMove(View, d);
                 }
             }
@@ -1732,7 +1732,7 @@ namespace XSimGph
                             {
                                 // Each solid of the source assembly is copied separately and
                                 // finished on the target node.
-                                CreateModel = Module1.MwPrimitiveCopy(CommonFunctions.GetPrimFromSessionSolid(p), 0);
+                                CreateModel = Module1.MwPrimitiveCopy(CommonFunctions.GetPrimFromSessionSolid(p), null);
                                 FinishMachineModel(node);
                                 p = Module1.LiViSolidGetNextInAssembly((p));
                             } while (p != null);
@@ -4130,7 +4130,7 @@ namespace XSimGph
                 name = node.CompleteName.Remove(0, root_name_len + 1);
                 source = libTree.GetNodeWithName(name);
                 node.Material = source.Material;
-                p = Module1.MwPrimitiveCopy(stlLibBuffer.Get(name), 0);
+                p = Module1.MwPrimitiveCopy(stlLibBuffer.Get(name), null);
                 CreateModel = p;
                 if (p != null)
                 {
