@@ -468,6 +468,229 @@ public class CommonFunctions
 
         return (tetha * 180.0 / Math.PI);
     }
+
+    /// <summary>
+    /// The text is one hexadecimal number 0xRRGGBB, so "FF8000" gives 255, 128, 0 and "FF" gives
+    /// 0, 0, 255. Text that is not hexadecimal throws a FormatException.
+    /// </summary>
+    public static void HexStringToRGB(string s, ref int rr, ref int gg, ref int bb)
+    {
+        int v = Convert.ToInt32(s.Trim(), 16);
+        rr = (v >> 16) & 0xFF;
+        gg = (v >> 8) & 0xFF;
+        bb = v & 0xFF;
+    }
+
+    /// <summary>
+    /// Takes the solid out of the assembly and the session under the view lock; the kernel frees
+    /// its primitive with it. A primitive never added to the session is destroyed alone.
+    /// </summary>
+    unsafe public static void ReleaseGraphicSolid(object view_lock, ref _LtSessionPrim* solid, ref _prim* prim, void* assembly)
+    {
+        System.Threading.Monitor.Enter(view_lock);
+        try
+        {
+            if (solid != null)
+                ReleaseGraphicSolid(view_lock, ref solid, assembly);
+            else if (prim != null)
+                Module1.MwPrimitiveDestroy(prim);
+            prim = null;
+        }
+        finally
+        {
+            System.Threading.Monitor.Exit(view_lock);
+        }
+    }
+
+    unsafe public static void ReleaseGraphicSolid(object view_lock, ref _LtSessionPrim* solid, void* assembly)
+    {
+        System.Threading.Monitor.Enter(view_lock);
+        try
+        {
+            if (solid != null)
+            {
+                if (assembly != null)
+                    Module1.LiViAssemblyRemoveSolid(solid);
+                Module1.LiSessionRemovePrim(solid);
+                solid = null;
+            }
+        }
+        finally
+        {
+            System.Threading.Monitor.Exit(view_lock);
+        }
+    }
+
+    /// <summary>
+    /// Moves p by distance d along the direction of v, whatever v's length; a zero v leaves p.
+    /// </summary>
+    unsafe public static void MoveDoublePointOnDoubleVector(double* p, double* v, double d)
+    {
+        double l = Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
+        if (l > 0.0)
+        {
+            p[0] += v[0] / l * d;
+            p[1] += v[1] / l * d;
+            p[2] += v[2] / l * d;
+        }
+    }
+
+    /// <summary>
+    /// Session prim property 4 is the clash tolerance (a double).
+    /// </summary>
+    unsafe public static void SetSoftClashTollerance(_LtSessionPrim* solid, double tollerance)
+    {
+        _data d = default(_data);
+        d.type = 2;
+        d.d = tollerance;
+        Module1.LiSessionPrimSetProperty(solid, 4, &d);
+    }
+
+    /// <summary>
+    /// Session prim property 3 is the passive flag: passive solids take no part in clashes.
+    /// </summary>
+    unsafe public static void SetSessionPrimePassiveMode(_LtSessionPrim* solid, [MarshalAs(UnmanagedType.U1)] bool passive)
+    {
+        _data d = default(_data);
+        d.type = 1;
+        d.i = passive ? 1 : 0;
+        Module1.LiSessionPrimSetProperty(solid, 3, &d);
+    }
+
+    /// <summary>
+    /// Moves the solid so that the centre of its bounds is the origin. A null solid is left alone.
+    /// </summary>
+    unsafe public static void TranslateSolidCenterToZero(_prim* solid)
+    {
+        double* b = stackalloc double[6];
+        if (solid != null && GetSolidBounds(solid, b))
+            MoveSolid(solid, -(b[0] + b[3]) * 0.5, -(b[1] + b[4]) * 0.5, -(b[2] + b[5]) * 0.5);
+    }
+
+    /// <summary>
+    /// Session prim property 5 is the primitive it holds.
+    /// </summary>
+    unsafe public static _prim* GetPrimFromSessionSolid(_LtSessionPrim* solid)
+    {
+        _data d = default(_data);
+        if (solid == null || Module1.LiSessionPrimGetProperty(solid, 5, &d) != 0)
+            return null;
+        return (_prim*)d.p;
+    }
+
+    /// <summary>
+    /// Property 1 of a primitive: its bounds (minx, miny, minz, maxx, maxy, maxz) in its own
+    /// coordinates.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    unsafe public static bool GetSolidBounds(_prim* solid, double* b)
+    {
+        _data d = default(_data);
+        d.type = 3;
+        d.p = b;
+        return solid != null && Module1.LiPrimitiveGetSolidProperty(solid, 1, &d) == 0;
+    }
+
+    /// <summary>
+    /// The volume of the solid's bounds, 0 without a solid.
+    /// </summary>
+    unsafe public static double GetSessionSolidBoundsVolume(_LtSessionPrim* solid)
+    {
+        double* b = stackalloc double[6];
+        if (!GetSolidBounds(GetPrimFromSessionSolid(solid), b))
+            return 0.0;
+        return (b[3] - b[0]) * (b[4] - b[1]) * (b[5] - b[2]);
+    }
+
+    /// <summary>
+    /// The world position of the centre of the solid's bounds.
+    /// </summary>
+    unsafe public static void GetSessionSolidCenter(_LtSessionPrim* solid, double* c)
+    {
+        double* b = stackalloc double[6];
+        double* v = stackalloc double[9];
+        if (GetSolidBounds(GetPrimFromSessionSolid(solid), b) && GetSessionSolidAxesAndPosition(solid, v, v + 3, v + 6, c))
+        {
+            for (int i = 0; i < 3; i++)
+                MoveDoublePointOnDoubleVector(c, v + i * 3, (b[i] + b[i + 3]) * 0.5);
+        }
+    }
+
+    /// <summary>
+    /// The world frame of an assembly, read through a solid set at its origin in it. The solid's
+    /// own placement is lost, and it is left in the assembly only if it already was there.
+    /// </summary>
+    unsafe public static void GetAssemblyAxesAndPosition(_LtSessionPrim* solid, void* assembly, double* vx, double* vy, double* vz, double* pos)
+    {
+        bool added = false;
+        if (assembly != null && Module1.LiViSolidGetAssembly(solid) == null)
+        {
+            Module1.LiViAssemblyAddSolid(assembly, solid);
+            added = true;
+        }
+        pos[0] = pos[1] = pos[2] = 0.0;
+        GetSessionSolidAxes(null, vx, vy, vz);
+        Module1.LiViSolidSetPosition(solid, pos);
+        Module1.LiViSolidSetAxes(solid, vx, vz);
+        GetSessionSolidAxesAndPosition(solid, vx, vy, vz, pos);
+        if (added)
+            Module1.LiViAssemblyRemoveSolid(solid);
+    }
+
+    /// <summary>
+    /// Places the solid, which is or will be in the assembly, at a world position with world axes
+    /// vx and vz: the kernel takes placements relative to the assembly.
+    /// </summary>
+    unsafe public static void SetSessionSolidWorldAxesAndPosition(_LtSessionPrim* solid, void* assembly, double* vx, double* vz, double* pos)
+    {
+        double* c = stackalloc double[12];
+        double* l = stackalloc double[9];
+        GetAssemblyAxesAndPosition(solid, assembly, c + 3, c + 6, c + 9, c);
+        for (int i = 0; i < 3; i++)
+        {
+            double* a = c + 3 + i * 3;
+            l[i] = a[0] * (pos[0] - c[0]) + a[1] * (pos[1] - c[1]) + a[2] * (pos[2] - c[2]);
+            l[3 + i] = a[0] * vx[0] + a[1] * vx[1] + a[2] * vx[2];
+            l[6 + i] = a[0] * vz[0] + a[1] * vz[1] + a[2] * vz[2];
+        }
+        Module1.LiViSolidSetPosition(solid, l);
+        Module1.LiViSolidSetAxes(solid, l + 3, l + 6);
+    }
+
+    unsafe public static void MoveSolid(_prim* solid, double x, double y, double z)
+    {
+        double* d = stackalloc double[3];
+        d[0] = x;
+        d[1] = y;
+        d[2] = z;
+        void* t = Module1.MwTransformCreate();
+        Module1.MwTransformTranslate(t, d);
+        Module1.LiPrimitiveSetSolidTransform(solid, t);
+        Module1.MwTransformDestroy(t);
+    }
+
+    /// <summary>
+    /// Turns the solid by rx, ry and rz degrees about the X, Y and Z axes through the origin, in
+    /// that order.
+    /// </summary>
+    unsafe public static void RotateSolid(_prim* solid, double rx, double ry, double rz)
+    {
+        if (rx == 0.0 && ry == 0.0 && rz == 0.0)
+            return;
+        double* o = stackalloc double[3];
+        double* a = stackalloc double[3];
+        void* t = Module1.MwTransformCreate();
+        for (int i = 0; i < 3; i++)
+        {
+            double r = (i == 0) ? rx : (i == 1) ? ry : rz;
+            o[0] = o[1] = o[2] = a[0] = a[1] = a[2] = 0.0;
+            a[i] = 1.0;
+            if (r != 0.0)
+                Module1.MwTransformRotateAxisByDegrees(t, o, a, r);
+        }
+        Module1.LiPrimitiveSetSolidTransform(solid, t);
+        Module1.MwTransformDestroy(t);
+    }
 }
 
 /// <summary>
@@ -521,6 +744,45 @@ public class NodeMaterial : IDisposable
         }
         Material = material;
         Transparency = transparency;
+    }
+
+    unsafe public void SetSolidMaterial(_prim* prim)
+    {
+        if (prim != null && Material != null)
+            Module1.MwPrimitiveSetMaterial(prim, Material);
+    }
+
+    /// <summary>
+    /// Session prim property 6 is the material a tool gives the faces it cuts.
+    /// </summary>
+    unsafe public void SetToolCutMaterial(_LtSessionPrim* session_prim)
+    {
+        _data d = default(_data);
+        d.type = 11;
+        d.p = Material;
+        if (session_prim != null && Material != null)
+            Module1.LiSessionPrimSetProperty(session_prim, 6, &d);
+    }
+
+    /// <summary>
+    /// Visual property 6 is the edge colour (0..1), 7 whether edges are drawn; only when ShowEdges.
+    /// </summary>
+    unsafe public void SetSessionSolidEdgesColour(_LtSessionPrim* session_prim)
+    {
+        if (session_prim != null && ShowEdges)
+        {
+            float* col = stackalloc float[3];
+            col[0] = (float)(rrEdge / 255.0);
+            col[1] = (float)(ggEdge / 255.0);
+            col[2] = (float)(bbEdge / 255.0);
+            _data d = default(_data);
+            d.type = 4;
+            d.p = col;
+            Module1.LiSessionPrimSetVisualProperty(session_prim, 6, &d);
+            d.type = 1;
+            d.i = 1;
+            Module1.LiSessionPrimSetVisualProperty(session_prim, 7, &d);
+        }
     }
 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

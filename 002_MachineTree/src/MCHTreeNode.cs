@@ -197,6 +197,33 @@ public class MCHTreeNode : IDisposable
 			ptr = Module1.LiViAssemblyGetFirstSolid(assembly);
 		}
 	}
+	/// <summary>
+	/// The kernel's linear or rotary axis for MchAxis, moving the assembly of solid, created at the
+	/// axis's current position and stored in MchAxis.Axis. The axis has no travel limits.
+	/// </summary>
+	public unsafe void CreateAxis(void* session, _LtSessionPrim* solid)
+	{
+		MCHAxis ax = this.MchAxis;
+		if (ax == null || solid == null)
+		{
+			return;
+		}
+		double* o = stackalloc double[6];
+		o[0] = ax.Ox;
+		o[1] = ax.Oy;
+		o[2] = ax.Oz;
+		o[3] = ax.Vx;
+		o[4] = ax.Vy;
+		o[5] = ax.Vz;
+		if (ax.Linear)
+		{
+			ax.Axis = Module1.LiViLinearAxisCreate(session, solid, o + 3, -1e9, 1e9, ax.GetPos());
+		}
+		else
+		{
+			ax.Axis = Module1.LiViRotaryAxisCreate(session, solid, o, o + 3, 0, -1e9, 1e9, ax.GetPos());
+		}
+	}
 	public bool IsStock
 	{
 		[return: MarshalAs(UnmanagedType.U1)]

@@ -404,6 +404,96 @@ public class MachineConfiguration : IDisposable
 		result = flag;
 		return result;
 	}
+	/// <summary>
+	/// Reads the OFSX+/OFSY+/OFSZ+ offsets when plus is set and the plain OFSX/OFSY/OFSZ ones when
+	/// plain is set, adding both. As for the rotations, a value is assigned only when one of its keys
+	/// exists, and the result is true if any value is nonzero.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool GetOffsetValues(ref double ofsx, ref double ofsy, ref double ofsz, [MarshalAs(UnmanagedType.U1)] bool plus, [MarshalAs(UnmanagedType.U1)] bool plain)
+	{
+		bool flag = this.GetOffsetValue("X", ref ofsx, plus, plain);
+		flag |= this.GetOffsetValue("Y", ref ofsy, plus, plain);
+		flag |= this.GetOffsetValue("Z", ref ofsz, plus, plain);
+		return flag;
+	}
+	private bool GetOffsetValue(string axis, ref double value, bool plus, bool plain)
+	{
+		bool found = false;
+		double sum = 0.0;
+		if (plus && this.ContainsKey("OFS" + axis + "+"))
+		{
+			sum += this.TryGetDoubleValue("OFS" + axis + "+");
+			found = true;
+		}
+		if (plain && this.ContainsKey("OFS" + axis))
+		{
+			sum += this.TryGetDoubleValue("OFS" + axis);
+			found = true;
+		}
+		if (found)
+		{
+			value = sum;
+		}
+		return sum != 0.0;
+	}
+	/// <summary>
+	/// Turns the axis vectors (VECTORX/Y/Z, the unit axes when missing) by the additional plus the
+	/// fixed rotations, about X, then Y, then Z, as RotateSolidUsingAddAndFixRotations turns the
+	/// solid, and stores them for AddAxisFromString. Without rotations nothing is written.
+	/// </summary>
+	public unsafe void CalculateVectorsFromRotations()
+	{
+		double* r = stackalloc double[6];
+		if (!this.GetAddAndFixRotations(r))
+		{
+			return;
+		}
+		double* v = stackalloc double[3];
+		double* a = stackalloc double[3];
+		string s = "";
+		for (int i = 0; i < 3; i++)
+		{
+			string key = "VECTOR" + "XYZ"[i];
+			v[0] = v[1] = v[2] = 0.0;
+			v[i] = 1.0;
+			if (this.TryGetValue(key, ref s))
+			{
+				this.SplitVectorValues(s, ref v[0], ref v[1], ref v[2]);
+			}
+			for (int k = 0; k < 3; k++)
+			{
+				a[0] = a[1] = a[2] = 0.0;
+				a[k] = 1.0;
+				CommonFunctions.RotateVectorAroundAxis(v, a, r[k]);
+			}
+			this.AddOrSetValue(key, Convert.ToString(v[0], NumberFormatInfo.InvariantInfo) + "/" + Convert.ToString(v[1], NumberFormatInfo.InvariantInfo) + "/" + Convert.ToString(v[2], NumberFormatInfo.InvariantInfo));
+		}
+	}
+	public unsafe void RotateSolidUsingAddAndFixRotations(_prim* prim)
+	{
+		double* r = stackalloc double[6];
+		if (this.GetAddAndFixRotations(r))
+		{
+			CommonFunctions.RotateSolid(prim, r[0], r[1], r[2]);
+		}
+	}
+	/// <summary>
+	/// r[0..2] = ADD_ROT + FIX_ROT per axis (r needs room for six values); true if any is nonzero.
+	/// </summary>
+	private unsafe bool GetAddAndFixRotations(double* r)
+	{
+		for (int i = 0; i < 6; i++)
+		{
+			r[i] = 0.0;
+		}
+		this.GetAdditionalRotations(ref r[0], ref r[1], ref r[2]);
+		this.GetFixedRotations(ref r[3], ref r[4], ref r[5]);
+		r[0] += r[3];
+		r[1] += r[4];
+		r[2] += r[5];
+		return r[0] != 0.0 || r[1] != 0.0 || r[2] != 0.0;
+	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool SplitVectorValues(string data, ref double x, ref double y, ref double z)
 	{

@@ -876,6 +876,15 @@ public unsafe class LinkedObject
     public void* OriginalParentAssembly;
     public void* NewParentAssembly;
     public MemoryAddress memAddress;
+    /// <summary>
+    /// Linked, the assembly moves under NewParentAssembly and follows it; released, it goes back
+    /// under OriginalParentAssembly.
+    /// </summary>
+    public void SetLink(bool link)
+    {
+        if (Assembly != null)
+            Module1.LiViAssemblySetParent(Assembly, link ? NewParentAssembly : OriginalParentAssembly);
+    }
 }
 namespace MachineTree
 {

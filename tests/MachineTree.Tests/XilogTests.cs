@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using XSimGph;
+using Xunit;
+
+public unsafe class XilogTests
+{
+    const string Machine =
+        "Machine\n  Spindle\n    Holder\n      Tool,TOOL,PLC_ID=W0\n      NoCut\n  Changer\n    Place,HOLDER_ID=11\n" +
+        "  Table1,STOCK_HOLDER=1\n  Table2,STOCK_HOLDER=2\n  Piece,STOCK,PLC_ID=W2,STOCK_AREA=1\n" +
+        "  Slide,VAR_R=\"L1\"/PX,CREATE_DUMMY\n  Fixture,DEVICE_HOLDER=1\n";
+
+    static string File(string text)
+    {
+        string name = Path.GetTempFileName();
+        System.IO.File.WriteAllText(name, text);
+        return name;
+    }
+
+    static T Field<T>(object o, string name)
+    {
+        return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+    }
+
+    static MWEngine Load()
+    {
+        var e = new MWEngine(IntPtr.Zero);
+        e.DefineDefaultColours();
+        e.LoadMachineTreeFromCfg(File(Machine));
+        e.CheckUnassignedAxes();
+        e.CreateMachineAxes();
+        e.XilogEnabled = true;
+        e.MemoryManager.ReadMemory = new byte[8];
+        return e;
+    }
+
+    static MCHTreeNode Node(MWEngine e, string name)
+    {
+        return Field<MachineTree.MCHTree>(e, "mchTree").GetNodeWithName(name);
+    }
+
+    static IdObject Id(MWEngine e, string node)
+    {
+        return Field<List<IdObject>>(e, "IdObjects").Find(o => o.Node.CompleteName == node);
+    }
+
+    [Fact]
+    public void A_PLC_ID_value_builds_its_tool_or_head_and_0_releases_it()
+    {
+        using (var e = Load())
+        {
+            e.RequestXilogToolsDatabaseUpdate = File("TOOL,ID=5,CYL=20/80,HOLDER=40/60,NO_CUT=20/30\nHEAD,ID=9,DX=50,DY=50,DZ=100\n");
+            e.MemoryManager.ReadMemory[0] = 5;
+            e.DoSimulation();
+            e.DoSimulation();
+            IdObject id = Id(e, "Machine_Spindle_Holder_Tool");
+            Assert.Equal(10, id.Tools[0].Radius);
+            Assert.True(Module1.LiViSolidGetAssembly(id.Tools[0].SessionSolid) == id.Node.Assembly);
+            Assert.True(Module1.LiViSolidGetAssembly(id.ToolHolders[0].SessionSolid) == id.HolderNode.Assembly);
+            Assert.True(Module1.LiViSolidGetAssembly(id.NoCutTools[0].SessionSolid) == id.NoCutNode.Assembly);
+
+            e.MemoryManager.ReadMemory[0] = 9;
+            e.DoSimulation();
+            Assert.Empty(id.Tools);
+            Assert.Equal(100, id.Head.Dz);
+
+            e.MemoryManager.ReadMemory[0] = 0;
+            e.DoSimulation();
+            Assert.Null(id.Head);
+            Assert.Empty(Field<List<Tool>>(e, "Tools"));
+            Assert.Empty(Field<List<RuntimeObject>>(e, "RuntimeObjects"));
+        }
+    }
+
+    [Fact]
+    public void A_fixed_HOLDER_ID_builds_once()
+    {
+        using (var e = Load())
+        {
+            e.RequestXilogToolsDatabaseUpdate = File("TOOL,ID=6,HOLDER_ID=11,CYL=10/50\n");
+            e.DoSimulation();
+            IdObject id = Id(e, "Machine_Changer_Place");
+            Tool t = id.Tools[0];
+            e.DoSimulation();
+            Assert.Same(t, Assert.Single(id.Tools));
+            Assert.Equal(50, t.Length);
+        }
+    }
+
+    [Fact]
+    public void A_device_is_copied_from_the_library_with_its_offset_and_variables()
+    {
+        using (var e = Load())
+        {
+            e.LoadLibraryTreeFromCfg(File("Clamp,CYL=\"D\"/\"L\"\n"));
+            e.LibraryLoaded = true;
+            e.RequestXilogDevicesDatabaseUpdate = File("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,D=20\n");
+            e.DoSimulation();
+            MCHTreeNode n = Node(e, "Machine_Fixture_Clamp");
+            Assert.Equal("20/0", n.Cfg.GetValue("CYL"));
+            Assert.Equal("300", n.Cfg.GetValue("OFSX+"));
+        }
+    }
+
+    [Fact]
+    public void Workpiece_states_create_swap_and_delete_a_stock_and_build_a_shaped_one()
+    {
+        using (var e = Load())
+        {
+            e.RequestXilogWorkpiecesDatabaseUpdates.Add(File("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18\n" +
+                "SWAP,STATE=2,ID=1,HOLDER_ID=2\nSWAP,STATE=3,ID=1,HOLDER_ID=0\n" +
+                "PIECE,STATE=4,ID=2,HOLDER_ID=1,DX=100,DY=50,DZ=10,PX=500,SHAPE=-100/0/0/0/0/50/-100/50\n"));
+            e.DoSimulation();
+            var stocks = Field<List<Stock>>(e, "Stocks");
+            for (byte state = 1; state <= 4; state++)
+            {
+                e.MemoryManager.ReadMemory[2] = state;
+                e.DoSimulation();
+                e.DoSimulation();
+                if (state < 3)
+                    Assert.True(Module1.LiViSolidGetAssembly(Assert.Single(stocks).SessionSolid) == Node(e, "Machine_Table" + state).Assembly);
+            }
+            Stock st = Assert.Single(stocks);
+            Assert.Equal(2, st.ID);
+            double* b = stackalloc double[6];
+            _data d = default(_data);
+            d.type = 3;
+            d.p = b;
+            Module1.LiPrimitiveGetSolidProperty(Module1.LiPrimitiveSolidExtract(st.SessionSolid), 1, &d);
+            Assert.Equal(new double[] { 400, 0, 0, 500, 50, 10 }, new double[] { b[0], b[1], b[2], b[3], b[4], b[5] });
+        }
+    }
+
+    [Fact]
+    public void A_VAR_R_axis_moves_only_when_its_variable_changes()
+    {
+        using (var e = Load())
+        {
+            _LtSessionPrim* s = Module1.LiViAssemblyGetFirstSolid(Node(e, "Machine_Slide").Assembly);
+            double* p = stackalloc double[3];
+            int[] values = { 50, 50, 70 }, idle = { 0, 1, 0 };
+            for (int n = 0; n < 3; n++)
+            {
+                e.RequestXilogVariablesDatabaseUpdate = File("VAR,L1=" + values[n] + "\n");
+                e.DoSimulation();
+                Assert.Equal(idle[n], e.SimIdle);
+                Module1.LiViSolidGetPosition(s, p);
+                Assert.Equal(values[n], p[0], 6);
+            }
+        }
+    }
+}
