@@ -15,7 +15,7 @@ typedef struct Prof { int n, cap, closed; double *xy; } Prof;
 typedef struct Sess Sess;
 typedef struct Asm { Sess *s; struct Asm *next, *parent; struct SP *first; } Asm;
 typedef struct SP {
-	Sess *s; struct SP *next, *anext, *split; Asm *a; Prim *prim; void *user; Mat *mat;
+	Sess *s; struct SP *next, *anext, *split; Asm *a; Prim *prim; void *user; Mat *mat, *cutmat;
 	int passive, enabled, edges, visible, tool; double tol, facet; float edge[3]; uint it[5];
 	double pos[3], x[3], z[3];
 } SP;
@@ -657,6 +657,7 @@ uint LiSessionPrimSetProperty(SP *p, uint id, const Data *d)
 	switch (id) {
 	case GK_SP_USERDATA: p->user = d->u.p; return 0;
 	case GK_SP_MATERIAL: p->mat = d->u.p; return 0;
+	case GK_SP_CUTMATERIAL: p->cutmat = d->u.p; return 0;
 	case GK_SP_PASSIVE: p->passive = d->type == GK_DOUBLE ? d->u.d != 0 : d->u.i != 0; return 0;
 	case GK_SP_CLASHTOL: p->tol = d->type == GK_INT ? d->u.i : d->u.d; return 0;
 	}
@@ -668,6 +669,7 @@ uint LiSessionPrimGetProperty(SP *p, uint id, Data *d)
 	switch (id) {
 	case GK_SP_USERDATA: d->type = GK_POINTER; d->u.p = p->user; return 0;
 	case GK_SP_MATERIAL: d->type = GK_MATERIAL; d->u.p = p->mat; return 0;
+	case GK_SP_CUTMATERIAL: d->type = GK_MATERIAL; d->u.p = p->cutmat; return 0;
 	case GK_SP_PASSIVE: d->type = GK_INT; d->u.i = p->passive; return 0;
 	case GK_SP_CLASHTOL: d->type = GK_DOUBLE; d->u.d = p->tol; return 0;
 	case GK_SP_PRIM: d->type = GK_POINTER; d->u.p = p->prim; return 0;
@@ -931,7 +933,7 @@ uint LiClashGetProperty(Clash *c, uint id, Data *d)
 	return 0;
 }
 uint LiViSolidGetNumParts(SP *p) { return p ? (uint)parts(p->prim, NULL) : 0; }
-/* out[0] = p keeping the largest part (by world box volume), out[1..] new session prims with the others */
+/* out[0] = p keeping the largest part (by box volume), out[1..] new session prims with the others */
 uint LiViSolidSplit(SP *p, SP **out)
 {
 	if (!p || !out) return 1;
@@ -939,13 +941,12 @@ uint LiViSolidSplit(SP *p, SP **out)
 	int *lab = malloc((src->n + 1) * sizeof(int)), n = parts(src, lab);
 	if (n <= 1) { out[0] = p; free(lab); return 0; }
 	Prim **pp = malloc(n * sizeof(Prim *));
-	double *vol = malloc(n * sizeof(double)), m[16], b[6];
+	double *vol = malloc(n * sizeof(double)), b[6];
 	int *ord = malloc(n * sizeof(int));
-	spworld(p, m);
 	for (int k = 0; k < n; k++) { pp[k] = pnew(); pp[k]->mat = src->mat; }
 	for (int i = 0; i < src->n; i++) addtri(pp[lab[i]], src->t + 9 * i, src->t + 9 * i + 3, src->t + 9 * i + 6);
 	for (int k = 0; k < n; k++) {
-		pbox(pp[k], m, b);
+		pbox(pp[k], NULL, b);
 		vol[k] = (b[3] - b[0]) * (b[4] - b[1]) * (b[5] - b[2]);
 		int j = k;
 		for (; j > 0 && vol[ord[j - 1]] < vol[k]; j--) ord[j] = ord[j - 1];

@@ -15,7 +15,8 @@
 #define GK_SP_PASSIVE 3
 #define GK_SP_CLASHTOL 4
 #define GK_SP_PRIM 5
-#define GK_SP_EDGECOLOUR 6
+#define GK_SP_CUTMATERIAL 6
+#define GK_SP_EDGECOLOUR 6 /* visual properties */
 #define GK_SP_EDGES 7
 
 /* prim, material, viewport and clash properties */

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Text;
 using XSimGph;
 using Xunit;
@@ -22,7 +23,13 @@ public unsafe class EngineTests
 
     static void* Ptr(MWEngine e, string name)
     {
-        return Pointer.Unbox(Field<object>(e, name));
+        // Mono's reflection boxes a pointer field as null, so the field is read by IL.
+        var m = new DynamicMethod("", typeof(IntPtr), new[] { typeof(MWEngine) }, typeof(MWEngine));
+        ILGenerator il = m.GetILGenerator();
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Ldfld, typeof(MWEngine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance));
+        il.Emit(OpCodes.Ret);
+        return ((Func<MWEngine, IntPtr>)m.CreateDelegate(typeof(Func<MWEngine, IntPtr>)))(e).ToPointer();
     }
 
     /// <summary>The 12 facets of the box v = x0 y0 z0 x1 y1 z1; bit i of a corner picks the max on axis i.</summary>
