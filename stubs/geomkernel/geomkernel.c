@@ -407,18 +407,6 @@ uint MwTransformRotateAxisByDegrees(double *m, const double *o, const double *d,
 	mul(m, r, m);
 	return 0;
 }
-uint MwTransformDoublePoint(const double *in, double *out, const double *m)
-{
-	if (!in || !out || !m) return 1;
-	xpt(m, in, out);
-	return 0;
-}
-uint MwTransformDoubleVector(const double *in, double *out, const double *m)
-{
-	if (!in || !out || !m) return 1;
-	xvec(m, in, out);
-	return 0;
-}
 
 /* ---- primitives ---- */
 Prim *LiPrimitiveCreateTriangleSolid(uint kind) { (void)kind; return pnew(); }
@@ -445,6 +433,7 @@ Prim *LiPrimitiveCreateBoxSolid(const double *b, uint kind)
 	for (int i = 0; i < 6; i++) addquad(p, v[f[i][0]], v[f[i][1]], v[f[i][2]], v[f[i][3]]);
 	return p;
 }
+/* tools as the engine calls them: (length, radius[, corner radius]), tip at the origin, along +Z */
 Prim *LiPrimitiveCreateFlatEndTool(double len, double r) { return toolshape(len, r, 0); }
 Prim *LiPrimitiveCreateBallEndTool(double len, double r) { return toolshape(len, r, r); }
 Prim *LiPrimitiveCreateBullNoseTool(double len, double r, double cr) { return toolshape(len, r, cr); }
@@ -464,23 +453,6 @@ uint LiProfileAddLine(Prof *p, const double *xy, int flag)
 	(void)flag;
 	if (!p || !xy) return 1;
 	profadd(p, xy[0], xy[1]);
-	return 0;
-}
-/* arc from the last point to xy: counter-clockwise when ccw != 0; a negative radius takes the long way */
-uint LiProfileAddArc(Prof *p, const double *xy, double radius, int ccw)
-{
-	if (!p || !xy) return 1;
-	double sx = p->xy[2 * p->n - 2], sy = p->xy[2 * p->n - 1], dx = xy[0] - sx, dy = xy[1] - sy;
-	double l = sqrt(dx * dx + dy * dy), r = fabs(radius);
-	if (l < 1e-12) return 1;
-	if (r < l / 2) r = l / 2;
-	double h = sqrt(r * r - l * l / 4), side = (ccw ? 1 : -1) * (radius < 0 ? -1 : 1);
-	double cx = sx + dx / 2 - dy / l * h * side, cy = sy + dy / 2 + dx / l * h * side;
-	double a0 = atan2(sy - cy, sx - cx), sw = atan2(xy[1] - cy, xy[0] - cx) - a0;
-	if (ccw) { while (sw <= 0) sw += 2 * M_PI; }
-	else while (sw >= 0) sw -= 2 * M_PI;
-	arcpts(p, cx, cy, r, a0, sw);
-	p->xy[2 * p->n - 2] = xy[0]; p->xy[2 * p->n - 1] = xy[1];
 	return 0;
 }
 uint LiProfileClose(Prof *p, uint flag)
@@ -736,19 +708,6 @@ uint LiViSolidGetAxes(SP *p, double *x, double *z)
 	if (z) xvec(a, p->z, z);
 	return 0;
 }
-uint LiViSolidTranslate(SP *p, const double *v)
-{
-	if (!p || !v) return 1;
-	for (int i = 0; i < 3; i++) p->pos[i] += v[i];
-	return 0;
-}
-uint LiViToolSetPosition(SP *p, const double *v) { return LiViSolidSetPosition(p, v); }
-uint LiViToolSetAxis(SP *p, const double *z)
-{
-	if (!p || !z) return 1;
-	setaxes(p, p->x, z);
-	return 0;
-}
 uint LiMWViewportSetSessPrimProperty(Viewport *vp, SP *p, uint id, const Data *d)
 {
 	if (!vp || !p || !d || id != GK_VP_VISIBLE) return 1;
@@ -869,13 +828,13 @@ Axis *LiViRotaryAxisCreate(Sess *s, SP *p, const double *o, const double *d, int
 	(void)flag; (void)min; (void)max;
 	return o && d ? axisnew(s, p, o, d, 0, start) : NULL;
 }
-uint LiViMachineAxisSetValue(Axis *x, double v)
+uint LiViMachineAxisMove(Axis *x, double v, int flag)
 {
+	(void)flag;
 	if (!x) return 1;
 	x->v = v;
 	return 0;
 }
-uint LiViMachineAxisMove(Axis *x, double v, int flag) { (void)flag; return LiViMachineAxisSetValue(x, v); }
 uint LiViMachineAxisDestroy(Axis *x)
 {
 	if (!x) return 1;
@@ -1087,14 +1046,6 @@ uint MwViewGetPinhole(View *v, float *eye, float *tgt, float *up, uint *persp, d
 	if (fov) *fov = v->fov;
 	return 0;
 }
-uint MwViewGetResolution(View *v, uint *w, uint *h, double *aspect)
-{
-	if (!v) return 1;
-	if (w) *w = v->w;
-	if (h) *h = v->h;
-	if (aspect) *aspect = (double)v->w / v->h;
-	return 0;
-}
 Viewport *LiMWViewportCreate(Sess *s, View *v)
 {
 	Viewport *p = calloc(1, sizeof(Viewport));
@@ -1112,11 +1063,6 @@ uint LiDrawableDestroy(Drawable *d) { free(d); return 0; }
 uint LiDrawableRender(Drawable *d, Viewport *vp, uint mode)
 {
 	(void)vp; (void)mode;
-	return d ? 0 : 1;
-}
-uint LiDrawableSetProperty(Drawable *d, uint id, const Data *data)
-{
-	(void)id; (void)data;
 	return d ? 0 : 1;
 }
 Image *LiImageCreateFromDrawable(Drawable *d)
