@@ -821,6 +821,12 @@ public class ClickObject : IDisposable
 
     void removeFromMemory()
     {
+        // The click object owns the copy of its node's material that a click recolours.
+        if (Material != null)
+        {
+            Material.Dispose();
+            Material = null;
+        }
     }
 
     public void ChangeStatus()
@@ -869,6 +875,10 @@ public class ClickObject : IDisposable
 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
+        if (disposing)
+        {
+            removeFromMemory();
+        }
     }
     public void Dispose()
     {
