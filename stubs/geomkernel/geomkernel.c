@@ -578,13 +578,11 @@ Prim *LiMWUSolidCreateFromSTLFile(FILE *f, int binary, uint u, int flag, double 
 }
 uint LiSessionPrimSave(SP *sp, FILE *f)
 {
-	double m[16], v[3];
 	if (!sp || !f) return 1;
-	spworld(sp, m);
 	fprintf(f, "GKSOLID %d\n", sp->prim->n);
 	for (int i = 0; i < sp->prim->n; i++) {
 		for (int j = 0; j < 3; j++) {
-			xpt(m, sp->prim->t + 9 * i + 3 * j, v);
+			const double *v = sp->prim->t + 9 * i + 3 * j;
 			fprintf(f, "%.17g %.17g %.17g%c", v[0], v[1], v[2], j == 2 ? '\n' : ' ');
 		}
 	}

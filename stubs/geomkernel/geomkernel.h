@@ -1,4 +1,4 @@
-/* Numbers of the kernel contract (kernel_contract.md) shared by the C# code and the stand-in. */
+/* The numbers the C# code passes to the kernel (as literals, with a comment naming them) and the stand-in reads. */
 #ifndef GEOMKERNEL_H
 #define GEOMKERNEL_H
 

@@ -327,14 +327,14 @@ public unsafe class EngineTests
         string cwd = Environment.CurrentDirectory;
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Directory.CreateDirectory(dir);
-        using (var e = Load("Part,STOCK,PLC_SX=20,PLC_SY=20,PLC_SZ=10\nHolder\n"))
+        using (var e = Load("Part,STOCK,PLC_SX=20,PLC_SY=20,PLC_SZ=10,OFSX+=100\nHolder\n"))
         {
             e.DoSimulation();
             Stock st = Field<List<Stock>>(e, "Stocks")[0];
             string mw = Path.Combine(dir, "part.mw");
             e.OutputStocksAsMW(mw);
             e.LoadStocksFromMW(mw);
-            Assert.Equal(new double[] { 0, 0, 0, 20, 20, 10 }, Bounds(st.SessionSolid));
+            Assert.Equal(new double[] { 100, 0, 0, 120, 20, 10 }, Bounds(st.SessionSolid));
             e.CreateMachineModel(mw);
             e.FinishMachineModel(false, "Holder");
             Assert.Equal(new double[] { 0, 0, 0, 20, 20, 10 }, Bounds(Solid(e, "Holder")));
@@ -348,7 +348,7 @@ public unsafe class EngineTests
             {
                 Environment.CurrentDirectory = cwd;
             }
-            Assert.Equal(new double[] { 0, 0, 0, 5, 5, 5 }, Bounds(st.SessionSolid));
+            Assert.Equal(new double[] { 100, 0, 0, 105, 5, 5 }, Bounds(st.SessionSolid));
         }
         Directory.Delete(dir, true);
     }

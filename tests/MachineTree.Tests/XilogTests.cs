@@ -94,13 +94,16 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            e.LoadLibraryTreeFromCfg(File("Clamp,CYL=\"D\"/\"L\"\n"));
+            e.LoadLibraryTreeFromCfg(File("Clamp,CYL=\"D\"/\"L\"\n  Jaw,PLC_R=W4/PX\n"));
             e.LibraryLoaded = true;
-            e.RequestXilogDevicesDatabaseUpdate = File("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,D=20\n");
+            e.RequestXilogDevicesDatabaseUpdate = File("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,RZ=90,D=20\n");
             e.DoSimulation();
             MCHTreeNode n = Node(e, "Machine_Fixture_Clamp");
             Assert.Equal("20/0", n.Cfg.GetValue("CYL"));
             Assert.Equal("300", n.Cfg.GetValue("OFSX+"));
+            // The jaw's axis turns with the device.
+            MCHAxis jaw = Node(e, "Machine_Fixture_Clamp_Jaw").MchAxis;
+            Assert.Equal(new[] { 0.0, 1, 0 }, new[] { Math.Round(jaw.Vx, 9), Math.Round(jaw.Vy, 9), Math.Round(jaw.Vz, 9) });
         }
     }
 

@@ -176,6 +176,9 @@ public unsafe partial class Tool
         }
         if (Assembly != null && Module1.LiViSolidGetAssembly(s) == null)
             Module1.LiViAssemblyAddSolid(Assembly, s);
+        // SetVisible(false) freed the tool's data; a shown tool clashes again.
+        if (Module1.gv(s) == null)
+            SetInteractType();
         Module1.LiViToolSelect(s, 1);
         return true;
     }

@@ -4221,12 +4221,12 @@ namespace XSimGph
                                 n.Cfg.SetOffset(dev.Px, dev.Py, dev.Pz);
                                 n.Cfg.SetAdditionalRotation(dev.Rx, dev.Ry, dev.Rz);
                                 ReplaceDevicesVariablesOfNode(n, dev);
-                                CalculateDevicesVectorsOfNode(n);
                                 CreateGraphicAssemblies(n);
                                 // The base address and collision flags must reach the children
                                 // before CreateLibraryCommands reads them.
                                 TransmitLibraryFlags(holder);
                                 CreateDevicesOfNode(n, holder.CompleteName.Length);
+                                CalculateDevicesVectorsOfNode(n);
                                 CheckUnassignedAxes(n);
                                 DoAfterLoadCommands(n);
                                 CreateLibraryCommands(holder);
