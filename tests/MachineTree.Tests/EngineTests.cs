@@ -354,6 +354,16 @@ public unsafe class EngineTests
     }
 
     [Fact]
+    public void A_rotary_axis_takes_the_rotation_about_itself_as_its_zero_position()
+    {
+        using (var e = Load("Turntable,PLC_R=W0/RZ,ROTZ=90\n", "Turntable:0 -1 0 10 1 1"))
+        {
+            e.DoSimulation();
+            Assert.Equal(new double[] { 4, -5, 0, 6, 5, 1 }, Array.ConvertAll(Bounds(Solid(e, "Turntable")), v => Math.Round(v, 9)));
+        }
+    }
+
+    [Fact]
     public void A_two_body_stock_splits_with_CHECK_SPLIT_and_loses_its_chip_with_REMOVE_CHIP()
     {
         string cwd = Environment.CurrentDirectory;

@@ -47,6 +47,16 @@ public unsafe class ObjectTests
         return b;
     }
 
+    static double[] WorldBox(_LtSessionPrim* s)
+    {
+        var b = new double[6];
+        _prim* p = Module1.LiPrimitiveSolidExtract(s);
+        fixed (double* d = b)
+            CommonFunctions.GetSolidBounds(p, d);
+        Module1.MwPrimitiveDestroy(p);
+        return b;
+    }
+
     static bool Visible(XSimGph.MWEngine e, _LtSessionPrim* s)
     {
         _data d = default(_data);
@@ -102,7 +112,8 @@ public unsafe class ObjectTests
     public void Runtime_boxes_and_cylinders_are_built_centred_and_stay_hidden_through_a_rebuild()
     {
         var mem = new byte[16];
-        var e = Load(mem, "BOXO,BOX,PLC_SX=10,PLC_SY=20,PLC_SZ=30,PLC_V=B10,UPDATE=B12", "CYLO,CYL=40/50,PLC_V=B11");
+        var e = Load(mem, "BOXO,BOX,PLC_SX=10,PLC_SY=20,PLC_SZ=30,PLC_V=B10,UPDATE=B12", "CYLO,CYL=40/50,PLC_V=B11",
+            "FIXO,PLC_SX=10,PLC_SY=20,PLC_SZ=30,FIX_ROTZ=90,PLC_V=B13");
         mem[10] = mem[11] = 1;
         e.DoSimulation();
         var ros = Field<List<RuntimeObject>>(e, "RuntimeObjects");
@@ -110,6 +121,9 @@ public unsafe class ObjectTests
         var cyl = Box(ros[1].SessionSolid);
         Assert.Equal(new double[] { -20, -20, 0, 20, 20, 50 }, cyl, new Near(1e-9));
         Assert.True(Visible(e, ros[0].SessionSolid));
+        // A fixed rotation alone turns the object; an address that reads 0 hides it from the start.
+        Assert.Equal(new double[] { -20, 0, 0, 0, 10, 30 }, WorldBox(ros[2].SessionSolid), new Near(1e-9));
+        Assert.False(Visible(e, ros[2].SessionSolid));
 
         mem[10] = 0;
         e.DoSimulation();

@@ -9,7 +9,7 @@ public unsafe class XilogTests
 {
     const string Machine =
         "Machine\n  Spindle\n    Holder\n      Tool,TOOL,PLC_ID=W0\n      NoCut\n  Changer\n    Place,HOLDER_ID=11\n" +
-        "  Table1,STOCK_HOLDER=1\n  Table2,STOCK_HOLDER=2\n  Piece,STOCK,PLC_ID=W2,STOCK_AREA=1\n" +
+        "  Table1,STOCK_HOLDER=1,PLC_R=W4/PX\n  Table2,STOCK_HOLDER=2\n  Piece,STOCK,PLC_ID=W2,STOCK_AREA=1\n" +
         "  Slide,VAR_R=\"L1\"/PX,CREATE_DUMMY\n  Fixture,DEVICE_HOLDER=1\n";
 
     static string File(string text)
@@ -112,7 +112,9 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            e.RequestXilogWorkpiecesDatabaseUpdates.Add(File("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18\n" +
+            // The first holder stands at X 50.
+            e.MemoryManager.ReadMemory[4] = 50;
+            e.RequestXilogWorkpiecesDatabaseUpdates.Add(File("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18,PX=100\n" +
                 "SWAP,STATE=2,ID=1,HOLDER_ID=2\nSWAP,STATE=3,ID=1,HOLDER_ID=0\n" +
                 "PIECE,STATE=4,ID=2,HOLDER_ID=1,DX=100,DY=50,DZ=10,PX=500,SHAPE=-100/0/0/0/0/50/-100/50\n"));
             e.DoSimulation();
@@ -132,7 +134,7 @@ public unsafe class XilogTests
             d.type = 3;
             d.p = b;
             Module1.LiPrimitiveGetSolidProperty(Module1.LiPrimitiveSolidExtract(st.SessionSolid), 1, &d);
-            Assert.Equal(new double[] { 400, 0, 0, 500, 50, 10 }, new double[] { b[0], b[1], b[2], b[3], b[4], b[5] });
+            Assert.Equal(new double[] { 450, 0, 0, 550, 50, 10 }, new double[] { b[0], b[1], b[2], b[3], b[4], b[5] });
         }
     }
 

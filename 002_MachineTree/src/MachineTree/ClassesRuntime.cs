@@ -36,8 +36,7 @@ internal static unsafe class RuntimeSolid
         CommonFunctions.MoveDoublePointOnDoubleVector(pos, vx, o.Px + o.Ox);
         CommonFunctions.MoveDoublePointOnDoubleVector(pos, vy, o.Py + o.Oy);
         CommonFunctions.MoveDoublePointOnDoubleVector(pos, vz, o.Pz + o.Oz);
-        if (o.UseAdditionalRotations)
-            RotateFrame(vx, vy, vz, o.Rx, o.Ry, o.Rz);
+        RotateFrame(vx, vy, vz, o.Rx, o.Ry, o.Rz);
         pos[0] += o.NoRotOx;
         pos[1] += o.NoRotOy;
         pos[2] += o.NoRotOz;
@@ -48,11 +47,12 @@ internal static unsafe class RuntimeSolid
         CommonFunctions.SetSessionSolidWorldAxesAndPosition(s, o.Assembly, vx, vz, pos);
     }
     /// <summary>
-    /// The dummy solid's world frame, or the frame of the object's assembly when there is no dummy.
+    /// The dummy solid's world frame, or the frame of the object's assembly when there is no dummy
+    /// in it (a stock swapped to another holder leaves its dummy behind).
     /// </summary>
     public static void GetReferenceFrame(RuntimeBaseObject o, double* pos, double* vx, double* vy, double* vz)
     {
-        if (!CommonFunctions.GetSessionSolidAxesAndPosition(o.DummySolid, vx, vy, vz, pos))
+        if (Module1.LiViSolidGetAssembly(o.DummySolid) != o.Assembly || !CommonFunctions.GetSessionSolidAxesAndPosition(o.DummySolid, vx, vy, vz, pos))
             CommonFunctions.GetAssemblyAxesAndPosition(o.SessionSolid, o.Assembly, vx, vy, vz, pos);
     }
     /// <summary>

@@ -48,6 +48,8 @@ namespace XSimGph
             SelectedPoints = new Double3dPoint[10];
             CollisionImagesPath = "";
             CollisionIndex.Clear();
+            // The first cycle shows or hides every PLC_V object as its address reads.
+            ForceVisibleObjectsRefresh = true;
             RequestXilogToolsDatabaseUpdate = "";
             RequestXilogDevicesDatabaseUpdate = "";
             RequestXilogVariablesDatabaseUpdate = "";
@@ -286,7 +288,12 @@ namespace XSimGph
         {
             double px = 0, py = 0, pz = 0;
             node.Cfg.GetOffsetValues(ref px, ref py, ref pz, !(node.IsTool || node.IsStock || node.IsRuntimeObject), true);
-            TransformMachineSolids(node, px, py, pz, node.Cfg.TryGetDoubleValue("ROTX"), node.Cfg.TryGetDoubleValue("ROTY"), node.Cfg.TryGetDoubleValue("ROTZ"));
+            double[] rot = { node.Cfg.TryGetDoubleValue("ROTX"), node.Cfg.TryGetDoubleValue("ROTY"), node.Cfg.TryGetDoubleValue("ROTZ") };
+            // A rotary axis took the rotation about its own kind (RX, RY, RZ) as its zero position.
+            string s = null;
+            if (node.MchAxis != null && !node.MchAxis.Linear && (node.Cfg.TryGetValue("PLC_R", ref s) || node.Cfg.TryGetValue("VAR_R", ref s)) && s.Split('/').Length > 1)
+                rot["XYZ".IndexOf(s.Split('/')[1][1])] = 0;
+            TransformMachineSolids(node, px, py, pz, rot[0], rot[1], rot[2]);
             node.Cfg.RemoveIfNotVariable("OFSX");
             node.Cfg.RemoveIfNotVariable("OFSY");
             node.Cfg.RemoveIfNotVariable("OFSZ");

@@ -150,9 +150,9 @@ namespace XSimGph
             stock.RuntimeSizes.Y.NegPrefix = (q == 3 || q == 4);
             double sx = stock.RuntimeSizes.X.NegPrefix ? stock.Dx : 0;
             double sy = stock.RuntimeSizes.Y.NegPrefix ? stock.Dy : 0;
-            stock.Ox += Convert.ToDouble(piece.Px, NumberFormatInfo.InvariantInfo);
-            stock.Oy += Convert.ToDouble(piece.Py, NumberFormatInfo.InvariantInfo);
-            stock.Oz += Convert.ToDouble(piece.Pz, NumberFormatInfo.InvariantInfo);
+            stock.Ox = Convert.ToDouble(piece.Px, NumberFormatInfo.InvariantInfo);
+            stock.Oy = Convert.ToDouble(piece.Py, NumberFormatInfo.InvariantInfo);
+            stock.Oz = Convert.ToDouble(piece.Pz, NumberFormatInfo.InvariantInfo);
             void* profile = CreateXilogProfile(piece.Shape, sx, sy);
             if (profile != null)
             {
