@@ -168,13 +168,10 @@ namespace XSimGph
         {
             if (assembly == null)
                 return;
-            _data d = default(_data);
-            d.type = 1;
-            d.i = visible ? 1 : 0;
             lock (ViewLock)
             {
                 for (_LtSessionPrim* sp = Module1.LiViAssemblyGetFirstSolid(assembly); sp != null; sp = Module1.LiViSolidGetNextInAssembly(sp))
-                    Module1.LiMWViewportSetSessPrimProperty(Viewport, sp, 1, &d);
+                    RuntimeSolid.SetVisible(Viewport, sp, visible);
                 for (void* a = Module1.LiViAssemblyGetFirstChild(assembly); a != null; a = Module1.LiViAssemblyGetNextChild(a))
                     SetAssemblyVisible(a, visible);
             }
@@ -502,8 +499,9 @@ namespace XSimGph
         {
             if (d == null || (d->group1 == 0 && d->group2 == 0))
                 return false;
-            _data v = default(_data);
-            return !d->hidden || Module1.LiMWViewportGetSessPrimProperty(Viewport, d->prim, 1, &v) != 0 || v.i != 0;
+            bool visible = true;
+            RuntimeSolid.GetVisible(Viewport, d->prim, ref visible);
+            return !d->hidden || visible;
         }
 
 

@@ -62,6 +62,19 @@ namespace XSimXlg
         }
 
         /// <summary>
+        /// The offset PX, PY, PZ and the rotation RX, RY, RZ of a record, "0" when missing.
+        /// </summary>
+        private static void Placement(MachineConfiguration cfg, out string px, out string py, out string pz, out string rx, out string ry, out string rz)
+        {
+            px = Text(cfg, "PX", "0");
+            py = Text(cfg, "PY", "0");
+            pz = Text(cfg, "PZ", "0");
+            rx = Text(cfg, "RX", "0");
+            ry = Text(cfg, "RY", "0");
+            rz = Text(cfg, "RZ", "0");
+        }
+
+        /// <summary>
         /// "a/b" gives a and b, e.g. "20/80" gives 20 and 80; a missing key gives 0 and 0.
         /// </summary>
         private static void Pair(MachineConfiguration cfg, string key, ref double a, ref double b)
@@ -110,12 +123,7 @@ namespace XSimXlg
                 Pair(cfg, "CYL", ref t.Diameter, ref t.Length);
                 t.Shape = Shape(cfg);
                 t.Stl = Text(cfg, "STL", "");
-                t.Px = Text(cfg, "PX", "0");
-                t.Py = Text(cfg, "PY", "0");
-                t.Pz = Text(cfg, "PZ", "0");
-                t.Rx = Text(cfg, "RX", "0");
-                t.Ry = Text(cfg, "RY", "0");
-                t.Rz = Text(cfg, "RZ", "0");
+                Placement(cfg, out t.Px, out t.Py, out t.Pz, out t.Rx, out t.Ry, out t.Rz);
                 Pair(cfg, "HOLDER", ref t.HolderDiameter, ref t.HolderLength);
                 t.HolderStl = Text(cfg, "HOLDER_STL", "");
                 Pair(cfg, "NO_CUT", ref t.NoCutDiameter, ref t.NoCutLength);
@@ -131,12 +139,7 @@ namespace XSimXlg
                 h.Dy = Number(cfg, "DY");
                 h.Dz = Number(cfg, "DZ");
                 h.Stl = Text(cfg, "STL", "");
-                h.Px = Text(cfg, "PX", "0");
-                h.Py = Text(cfg, "PY", "0");
-                h.Pz = Text(cfg, "PZ", "0");
-                h.Rx = Text(cfg, "RX", "0");
-                h.Ry = Text(cfg, "RY", "0");
-                h.Rz = Text(cfg, "RZ", "0");
+                Placement(cfg, out h.Px, out h.Py, out h.Pz, out h.Rx, out h.Ry, out h.Rz);
                 Heads.Add(h);
             }
         }
@@ -210,12 +213,7 @@ namespace XSimXlg
                 d.Cfg = cfg;
                 d.ID = Text(cfg, "ID", "");
                 d.HolderID = Integer(cfg, "HOLDER_ID");
-                d.Px = Text(cfg, "PX", "0");
-                d.Py = Text(cfg, "PY", "0");
-                d.Pz = Text(cfg, "PZ", "0");
-                d.Rx = Text(cfg, "RX", "0");
-                d.Ry = Text(cfg, "RY", "0");
-                d.Rz = Text(cfg, "RZ", "0");
+                Placement(cfg, out d.Px, out d.Py, out d.Pz, out d.Rx, out d.Ry, out d.Rz);
                 Devices.Add(d);
             }
         }
@@ -261,12 +259,7 @@ namespace XSimXlg
                     p.Dx = Text(cfg, "DX", "0");
                     p.Dy = Text(cfg, "DY", "0");
                     p.Dz = Text(cfg, "DZ", "0");
-                    p.Px = Text(cfg, "PX", "0");
-                    p.Py = Text(cfg, "PY", "0");
-                    p.Pz = Text(cfg, "PZ", "0");
-                    p.Rx = Text(cfg, "RX", "0");
-                    p.Ry = Text(cfg, "RY", "0");
-                    p.Rz = Text(cfg, "RZ", "0");
+                    Placement(cfg, out p.Px, out p.Py, out p.Pz, out p.Rx, out p.Ry, out p.Rz);
                     p.Shape = Shape(cfg);
                     op = p;
                 }
