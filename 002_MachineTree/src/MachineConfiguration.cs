@@ -450,7 +450,6 @@ public class MachineConfiguration : IDisposable
 			return;
 		}
 		double* v = stackalloc double[3];
-		double* a = stackalloc double[3];
 		string s = "";
 		for (int i = 0; i < 3; i++)
 		{
@@ -461,13 +460,41 @@ public class MachineConfiguration : IDisposable
 			{
 				this.SplitVectorValues(s, ref v[0], ref v[1], ref v[2]);
 			}
-			for (int k = 0; k < 3; k++)
-			{
-				a[0] = a[1] = a[2] = 0.0;
-				a[k] = 1.0;
-				CommonFunctions.RotateVectorAroundAxis(v, a, r[k]);
-			}
+			MachineConfiguration.RotateVector(v, r);
 			this.AddOrSetValue(key, Convert.ToString(v[0], NumberFormatInfo.InvariantInfo) + "/" + Convert.ToString(v[1], NumberFormatInfo.InvariantInfo) + "/" + Convert.ToString(v[2], NumberFormatInfo.InvariantInfo));
+		}
+	}
+	/// <summary>
+	/// Turns the plain offsets (OFSX/Y/Z) as CalculateVectorsFromRotations turns the vectors. A
+	/// device's resolved offset then goes along the device's own axes, as a literal one in the
+	/// library went before the copy was turned.
+	/// </summary>
+	public unsafe void TurnOffsetsUsingAddAndFixRotations()
+	{
+		double* r = stackalloc double[6];
+		double* v = stackalloc double[3];
+		v[0] = v[1] = v[2] = 0.0;
+		if (!this.GetAddAndFixRotations(r) || !this.GetOffsetValues(ref v[0], ref v[1], ref v[2], false, true))
+		{
+			return;
+		}
+		MachineConfiguration.RotateVector(v, r);
+		for (int i = 0; i < 3; i++)
+		{
+			this.AddOrSetValue("OFS" + "XYZ"[i], Convert.ToString(v[i], NumberFormatInfo.InvariantInfo));
+		}
+	}
+	/// <summary>
+	/// Turns v by r[0], r[1] and r[2] degrees about X, then Y, then Z.
+	/// </summary>
+	private static unsafe void RotateVector(double* v, double* r)
+	{
+		double* a = stackalloc double[3];
+		for (int k = 0; k < 3; k++)
+		{
+			a[0] = a[1] = a[2] = 0.0;
+			a[k] = 1.0;
+			CommonFunctions.RotateVectorAroundAxis(v, a, r[k]);
 		}
 	}
 	public unsafe void RotateSolidUsingAddAndFixRotations(_prim* prim)

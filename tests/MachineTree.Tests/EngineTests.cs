@@ -33,7 +33,7 @@ public unsafe class EngineTests
     }
 
     /// <summary>The 12 facets of the box v = x0 y0 z0 x1 y1 z1; bit i of a corner picks the max on axis i.</summary>
-    static IEnumerable<double[]> Faces(int[] v)
+    internal static IEnumerable<double[]> Faces(int[] v)
     {
         int[] f = { 0, 1, 3, 0, 3, 2, 4, 7, 6, 4, 5, 7, 0, 5, 4, 0, 1, 5, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 };
         for (int t = 0; t < 36; t += 3)
@@ -106,7 +106,7 @@ public unsafe class EngineTests
         return c;
     }
 
-    static double[] Bounds(_LtSessionPrim* sp)
+    internal static double[] Bounds(_LtSessionPrim* sp)
     {
         double* b = stackalloc double[6];
         _data d = default(_data);
@@ -188,17 +188,21 @@ public unsafe class EngineTests
     }
 
     [Fact]
-    public void A_tool_touching_a_stock_is_a_collision_only_while_its_rapid_address_reads_1()
+    public void A_tool_moved_by_its_position_touching_a_stock_is_a_collision_only_while_its_rapid_address_reads_1()
     {
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        using (var e = Load("Head,PLC_R=W0/PZ\n  Cutter,TOOL,CYL=10/20,COLLISION=1\nPart,STOCK,PLC_SX=40,PLC_SY=40,PLC_SZ=10,COLLISION=1,RAPID_COLLISION=B4\n"))
+        using (var e = Load("Head,PLC_R=W0/PZ\n  Cutter,TOOL,CYL=10/20,PLC_R=W6/PX,COLLISION=1\nPart,STOCK,PLC_SX=40,PLC_SY=40,PLC_SZ=10,COLLISION=1,RAPID_COLLISION=B4\n"))
         {
             e.SetCollisionsData(dir, 0, "", false);
             byte[] mem = e.MemoryManager.ReadMemory;
+            mem[6] = 30;
             e.DoSimulation();
             mem[0] = 1;
             e.DoSimulation();
             Assert.Equal(0, e.GetCollisionIndex());
+            // The tool keeps its fixed diameter as it moves.
+            double[] b = Bounds(Field<List<Tool>>(e, "Tools")[0].SessionSolid);
+            Assert.Equal(new double[] { 25, 35 }, new[] { b[0], b[3] });
             mem[0] = 2;
             mem[4] = 1;
             e.DoSimulation();
@@ -322,44 +326,36 @@ public unsafe class EngineTests
     }
 
     [Fact]
-    public void Stocks_come_back_from_MW_files_and_from_stock1_stl_and_a_saved_file_is_a_model()
+    public void Stocks_come_back_from_numbered_MW_and_STL_files_and_a_saved_file_is_a_model()
     {
-        string cwd = Environment.CurrentDirectory;
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        Directory.CreateDirectory(dir);
-        using (var e = Load("Part,STOCK,PLC_SX=20,PLC_SY=20,PLC_SZ=10,OFSX+=100\nHolder\n"))
+        Directory.CreateDirectory(Path.Combine(dir, "in.stl.d"));
+        using (var e = Load("Part,STOCK,PLC_SX=20,PLC_SY=20,PLC_SZ=10,OFSX+=100\nBar,STOCK,PLC_SX=5,PLC_SY=5,PLC_SZ=5\nHolder\n"))
         {
             e.DoSimulation();
-            Stock st = Field<List<Stock>>(e, "Stocks")[0];
-            string mw = Path.Combine(dir, "part.mw");
+            var stocks = Field<List<Stock>>(e, "Stocks");
+            // A number goes before the final extension only, and a name may have none.
+            string mw = Path.Combine(dir, "part");
             e.OutputStocksAsMW(mw);
+            Stl(Path.Combine(dir, "in.stl.d", "two_1.stl"), new[] { 0, 0, 0, 5, 5, 5 });
+            e.LoadStocksFromSTL(false, Path.Combine(dir, "in.stl.d", "two.stl"));
+            Assert.Equal(new double[] { 100, 0, 0, 105, 5, 5 }, Bounds(stocks[0].SessionSolid));
             e.LoadStocksFromMW(mw);
-            Assert.Equal(new double[] { 100, 0, 0, 120, 20, 10 }, Bounds(st.SessionSolid));
-            e.CreateMachineModel(mw);
+            Assert.Equal(new double[] { 100, 0, 0, 120, 20, 10 }, Bounds(stocks[0].SessionSolid));
+            e.CreateMachineModel(mw + "_1");
             e.FinishMachineModel(false, "Holder");
             Assert.Equal(new double[] { 0, 0, 0, 20, 20, 10 }, Bounds(Solid(e, "Holder")));
-            try
-            {
-                Environment.CurrentDirectory = dir;
-                Stl("stock1.stl", new[] { 0, 0, 0, 5, 5, 5 });
-                e.LoadStocksFromSTL(false, "");
-            }
-            finally
-            {
-                Environment.CurrentDirectory = cwd;
-            }
-            Assert.Equal(new double[] { 100, 0, 0, 105, 5, 5 }, Bounds(st.SessionSolid));
         }
         Directory.Delete(dir, true);
     }
 
     [Fact]
-    public void A_rotary_axis_takes_the_rotation_about_itself_as_its_zero_position()
+    public void A_rotary_axis_turns_about_its_model_and_takes_the_rotation_about_itself_as_its_zero_position()
     {
-        using (var e = Load("Turntable,PLC_R=W0/RZ,ROTZ=90\n", "Turntable:0 -1 0 10 1 1"))
+        using (var e = Load("Turntable,PLC_R=W0/RZ,ROTZ=90,CREATE_DUMMY\n", "Turntable:80 -1 0 100 1 1"))
         {
             e.DoSimulation();
-            Assert.Equal(new double[] { 4, -5, 0, 6, 5, 1 }, Array.ConvertAll(Bounds(Solid(e, "Turntable")), v => Math.Round(v, 9)));
+            Assert.Equal(new double[] { 89, -10, 0, 91, 10, 1 }, Array.ConvertAll(Bounds(Solid(e, "Turntable")), v => Math.Round(v, 9)));
         }
     }
 

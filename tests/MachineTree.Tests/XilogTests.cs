@@ -46,17 +46,46 @@ public unsafe class XilogTests
         return Field<List<IdObject>>(e, "IdObjects").Find(o => o.Node.CompleteName == node);
     }
 
+    static void Model(MWEngine e, string node, params int[] box)
+    {
+        e.CreateMachineModel();
+        foreach (double[] c in EngineTests.Faces(box))
+            e.AddMachineModelFace(c);
+        e.FinishMachineModel(true, node);
+    }
+
+    static string BinaryStl(params int[] box)
+    {
+        string name = Path.GetTempFileName();
+        using (var w = new BinaryWriter(System.IO.File.Create(name)))
+        {
+            w.Write(new byte[80]);
+            w.Write(12);
+            foreach (double[] c in EngineTests.Faces(box))
+            {
+                w.Write(new byte[12]);
+                foreach (double v in c)
+                    w.Write((float)v);
+                w.Write((short)0);
+            }
+        }
+        return name;
+    }
+
     [Fact]
     public void A_PLC_ID_value_builds_its_tool_or_head_and_0_releases_it()
     {
         using (var e = Load())
         {
-            e.RequestXilogToolsDatabaseUpdate = File("TOOL,ID=5,CYL=20/80,HOLDER=40/60,NO_CUT=20/30\nHEAD,ID=9,DX=50,DY=50,DZ=100\n");
+            e.RequestXilogToolsDatabaseUpdate = File("TOOL,ID=5,CYL=20/80,HOLDER=40/60,NO_CUT=20/30,PX=5,PZ=-20,RX=90\nHEAD,ID=9,DX=50,DY=50,DZ=100\n" +
+                "TOOL,ID=8,STL=" + BinaryStl(-4, -4, 0, 4, 4, 50) + ",PX=100\n");
             e.MemoryManager.ReadMemory[0] = 5;
             e.DoSimulation();
             e.DoSimulation();
             IdObject id = Id(e, "Machine_Spindle_Holder_Tool");
             Assert.Equal(10, id.Tools[0].Radius);
+            // The record's offset goes along the ID node's axes, and its rotation turns the tool.
+            Assert.Equal(new double[] { -5, -80, -30, 15, 0, -10 }, Array.ConvertAll(EngineTests.Bounds(id.Tools[0].SessionSolid), v => Math.Round(v, 9)));
             Assert.True(Module1.LiViSolidGetAssembly(id.Tools[0].SessionSolid) == id.Node.Assembly);
             Assert.True(Module1.LiViSolidGetAssembly(id.ToolHolders[0].SessionSolid) == id.HolderNode.Assembly);
             Assert.True(Module1.LiViSolidGetAssembly(id.NoCutTools[0].SessionSolid) == id.NoCutNode.Assembly);
@@ -65,6 +94,11 @@ public unsafe class XilogTests
             e.DoSimulation();
             Assert.Empty(id.Tools);
             Assert.Equal(100, id.Head.Dz);
+
+            e.MemoryManager.ReadMemory[0] = 8;
+            e.DoSimulation();
+            e.DoSimulation();
+            Assert.Equal(new double[] { 96, -4, 0, 104, 4, 50 }, EngineTests.Bounds(id.Tools[0].SessionSolid));
 
             e.MemoryManager.ReadMemory[0] = 0;
             e.DoSimulation();
@@ -94,16 +128,20 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            e.LoadLibraryTreeFromCfg(File("Clamp,CYL=\"D\"/\"L\"\n  Jaw,PLC_R=W4/PX\n"));
+            e.LoadLibraryTreeFromCfg(File("Clamp\n  Body,CYL=\"D\"/\"L\"\n  Jaw,OFSX=\"W\",PLC_R=W4/PX\n"));
+            e.CreateLibraryModel();
+            foreach (double[] c in EngineTests.Faces(new[] { 0, 0, 20, 20, 60, 40 }))
+                e.AddLibraryModelFace(c);
+            e.FinishLibraryModel(true, "Clamp_Jaw");
             e.LibraryLoaded = true;
-            e.RequestXilogDevicesDatabaseUpdate = File("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,RZ=90,D=20\n");
+            e.RequestXilogDevicesDatabaseUpdate = File("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,RZ=90,D=20,W=70\n");
             e.DoSimulation();
-            MCHTreeNode n = Node(e, "Machine_Fixture_Clamp");
-            Assert.Equal("20/0", n.Cfg.GetValue("CYL"));
-            Assert.Equal("300", n.Cfg.GetValue("OFSX+"));
-            // The jaw's axis turns with the device.
-            MCHAxis jaw = Node(e, "Machine_Fixture_Clamp_Jaw").MchAxis;
-            Assert.Equal(new[] { 0.0, 1, 0 }, new[] { Math.Round(jaw.Vx, 9), Math.Round(jaw.Vy, 9), Math.Round(jaw.Vz, 9) });
+            Assert.Equal("20/0", Node(e, "Machine_Fixture_Clamp_Body").Cfg.GetValue("CYL"));
+            Assert.Equal("300", Node(e, "Machine_Fixture_Clamp").Cfg.GetValue("OFSX+"));
+            // The jaw's axis and its quoted offset turn with the device.
+            MCHTreeNode n = Node(e, "Machine_Fixture_Clamp_Jaw");
+            Assert.Equal(new[] { 0.0, 1, 0 }, new[] { Math.Round(n.MchAxis.Vx, 9), Math.Round(n.MchAxis.Vy, 9), Math.Round(n.MchAxis.Vz, 9) });
+            Assert.Equal(new double[] { 240, 70, 20, 300, 90, 40 }, Array.ConvertAll(EngineTests.Bounds(Module1.LiViAssemblyGetFirstSolid(n.Assembly)), v => Math.Round(v, 9)));
         }
     }
 
@@ -112,8 +150,9 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            // The first holder stands at X 50.
+            // The first holder stands at X 50 and has a model of its own.
             e.MemoryManager.ReadMemory[4] = 50;
+            Model(e, "Machine_Table1", 0, 0, -1, 1, 1, 0);
             e.RequestXilogWorkpiecesDatabaseUpdates.Add(File("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18,PX=100\n" +
                 "SWAP,STATE=2,ID=1,HOLDER_ID=2\nSWAP,STATE=3,ID=1,HOLDER_ID=0\n" +
                 "PIECE,STATE=4,ID=2,HOLDER_ID=1,DX=100,DY=50,DZ=10,PX=500,SHAPE=-100/0/0/0/0/50/-100/50\n"));
@@ -126,15 +165,14 @@ public unsafe class XilogTests
                 e.DoSimulation();
                 if (state < 3)
                     Assert.True(Module1.LiViSolidGetAssembly(Assert.Single(stocks).SessionSolid) == Node(e, "Machine_Table" + state).Assembly);
+                if (state == 1)
+                    Assert.Equal(new double[] { 150, 0, 0, 210, 40, 18 }, EngineTests.Bounds(stocks[0].SessionSolid));
             }
             Stock st = Assert.Single(stocks);
             Assert.Equal(2, st.ID);
-            double* b = stackalloc double[6];
-            _data d = default(_data);
-            d.type = 3;
-            d.p = b;
-            Module1.LiPrimitiveGetSolidProperty(Module1.LiPrimitiveSolidExtract(st.SessionSolid), 1, &d);
-            Assert.Equal(new double[] { 450, 0, 0, 550, 50, 10 }, new double[] { b[0], b[1], b[2], b[3], b[4], b[5] });
+            Assert.Equal(new double[] { 450, 0, 0, 550, 50, 10 }, EngineTests.Bounds(st.SessionSolid));
+            // The holder keeps its model.
+            Assert.Equal(new double[] { 50, 0, -1, 51, 1, 0 }, EngineTests.Bounds(CommonFunctions.GetFixtureSolidFromAssembly(Node(e, "Machine_Table1").Assembly)));
         }
     }
 

@@ -349,7 +349,7 @@ public unsafe partial class Tool : RuntimeBaseObject
     public void Update(void* viewport, void* session)
     {
         DestroyTool();
-        double x = 0, y = 0;
+        double x = Radius * 2, y = 0;
         RuntimeSizes.GetValues(ref x, ref y, ref Length);
         Radius = x * 0.5;
         Create(viewport, session);

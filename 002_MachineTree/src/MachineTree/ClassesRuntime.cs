@@ -59,7 +59,7 @@ internal static unsafe class RuntimeSolid
     /// Turns the frame by rx, ry and rz degrees about its own first X, Y and Z axes, in that order,
     /// as RotateSolid turns a solid about the axes of its coordinates.
     /// </summary>
-    private static void RotateFrame(double* vx, double* vy, double* vz, double rx, double ry, double rz)
+    public static void RotateFrame(double* vx, double* vy, double* vz, double rx, double ry, double rz)
     {
         double* a = stackalloc double[9];
         for (int i = 0; i < 3; i++)
@@ -142,8 +142,9 @@ public unsafe partial class Tool
         RuntimeSolid.Place(this, PerformPositionAlignment);
     }
     /// <summary>
-    /// Takes the dummy's position and/or direction (Z reverted on request), then attaches the tool
-    /// to its assembly again and selects it. False when there is no tool solid.
+    /// Takes the dummy's position and/or direction (Z reverted on request), with Ox..Oz along its
+    /// axes and turned by Rx..Rz as RuntimeSolid.Place does, then attaches the tool to its
+    /// assembly again and selects it. False when there is no tool solid.
     /// </summary>
     public bool RestorePositionAndDirectionFromDummy(bool position, bool direction, bool revert_z)
     {
@@ -160,6 +161,10 @@ public unsafe partial class Tool
             Module1.LiViSolidGetPosition(s, cur);
             Module1.LiViSolidGetAxes(s, cur + 3, cur + 6);
             RuntimeSolid.GetReferenceFrame(this, pos, vx, vy, vz);
+            CommonFunctions.MoveDoublePointOnDoubleVector(pos, vx, Ox);
+            CommonFunctions.MoveDoublePointOnDoubleVector(pos, vy, Oy);
+            CommonFunctions.MoveDoublePointOnDoubleVector(pos, vz, Oz);
+            RuntimeSolid.RotateFrame(vx, vy, vz, Rx, Ry, Rz);
             for (int i = 0; i < 3; i++)
             {
                 if (revert_z)
@@ -183,7 +188,8 @@ public unsafe partial class Tool
         return true;
     }
     /// <summary>
-    /// Takes over a solid already in the tool's assembly (a loaded model) as the tool, in place.
+    /// Takes over a solid already in the tool's assembly (a loaded model) as the tool, in place, or
+    /// placed on its dummy as a tool built there when ParentDirAndPos.
     /// </summary>
     public bool CreateFromSolid(void* session)
     {
@@ -193,8 +199,7 @@ public unsafe partial class Tool
         SessionSolid = s;
         Solid = CommonFunctions.GetPrimFromSessionSolid(s);
         UpdateNewToolProperties(false);
-        Module1.LiViToolSelect(s, 1);
-        return true;
+        return RestorePositionAndDirectionFromDummy(ParentDirAndPos, ParentDirAndPos, false);
     }
 }
 

@@ -2287,15 +2287,17 @@ namespace XSimGph
                         // reload has already forced the update.
                         force_upd = MemoryManager.GetValues(ref st.RuntimeSizes) || force_upd;
                         tmp_2 = MemoryManager.GetValues(ref st.RuntimePosition);
-                        // A forced update rebuilds the stock. A stock with no solid is created.
-                        // Otherwise only the position is refreshed, and only when it changed.
+                        // A forced update rebuilds the stock. A stock with no solid is created;
+                        // a workpiece (a stock with an ID) builds its own, as its assembly is its
+                        // holder's. Otherwise only the position is refreshed, and only when it
+                        // changed.
                         if (force_upd)
                         {
                             st.Update(Viewport, Session);
                         }
                         else if ((st.Solid == null && !st.IsRuntimeDefined()))
                         {
-                            if (!st.CreateFromSolid(Viewport, Session))
+                            if (st.ID != 0 || !st.CreateFromSolid(Viewport, Session))
                             {
                                 st.Create(Viewport, Session);
                             }
@@ -2900,7 +2902,7 @@ namespace XSimGph
                             array[num] = '9';
                             num=num+1;
                             array[num] = '_';
-                            filename=string.Format(fileName.Replace(str, "").TrimEnd(array) + "_{0}" + str, cnt);
+                            filename=string.Format(fileName.Substring(0, fileName.Length - str.Length).TrimEnd(array) + "_{0}" + str, cnt);
                         }
                         cnt=cnt+1;
                     }
@@ -2967,7 +2969,7 @@ namespace XSimGph
                             array[num] = '9';
                             num=num+1;
                             array[num] = '_';
-                            filename=string.Format(fileName.Replace(str, "").TrimEnd(array) + "_{0}" + str, cnt);
+                            filename=string.Format(fileName.Substring(0, fileName.Length - str.Length).TrimEnd(array) + "_{0}" + str, cnt);
                         }
                         cnt=cnt+1;
                     }
@@ -4100,6 +4102,7 @@ namespace XSimGph
         private void CalculateDevicesVectorsOfNode(MCHTreeNode node)
         {
             node.Cfg.CalculateVectorsFromRotations();
+            node.Cfg.TurnOffsetsUsingAddAndFixRotations();
             List<MCHTreeNode>.Enumerator n = node.Nodes.GetEnumerator();
             if (n.MoveNext())
             {
@@ -4290,8 +4293,8 @@ namespace XSimGph
             array[pre] = '9';
             pre=pre+1;
             array[pre] = '_';
-            // Replace removes every occurrence of the extension text, not only the final one.
-            name = name.Replace(ext, "").TrimEnd(array);
+            // Only the final extension is taken off the end of the name.
+            name = name.Substring(0, name.Length - ext.Length).TrimEnd(array);
             return string.Format(name + "_{0}" + ext, nr);
         }
 

@@ -299,13 +299,45 @@ namespace XSimGph
             node.Cfg.RemoveIfNotVariable("ROTZ");
             foreach (MCHTreeNode n in node.Nodes)
                 DoAfterLoadCommands(n);
-            // The kernel gives min x, y, z then max x, y, z; BoxExtents reads min and max per axis.
+            bool any = false;
+            if (node.Assembly != null)
+                AddModelBounds(node.Assembly, ref node.BoundingBox, ref any);
+        }
+
+
+
+        /// <summary>
+        /// Adds the world bounds of the assembly's solids and of those below it to box, the first
+        /// one setting it; dummies are left out, so the box is that of the models.
+        /// </summary>
+        private static unsafe void AddModelBounds(void* assembly, ref BoxExtents box, ref bool any)
+        {
             double* b = stackalloc double[6];
-            if (node.Assembly != null && Module1.LiViAssemblyGetBounds(node.Assembly, b, 1) == 0)
+            double* e = stackalloc double[6];
+            for (_LtSessionPrim* sp = Module1.LiViAssemblyGetFirstSolid(assembly); sp != null; sp = Module1.LiViSolidGetNextInAssembly(sp))
             {
-                double* e = stackalloc double[] { b[0], b[3], b[1], b[4], b[2], b[5] };
-                node.BoundingBox.Set(e);
+                if (Module1.gv(sp) != null && Module1.gv(sp)->dummy != 0)
+                    continue;
+                _prim* p = Module1.LiPrimitiveSolidExtract(sp);
+                // The kernel gives min x, y, z then max x, y, z; BoxExtents reads min and max per axis.
+                if (CommonFunctions.GetSolidBounds(p, b))
+                {
+                    for (int i = 0; i < 3; i++)
+                    {
+                        e[2 * i] = b[i];
+                        e[2 * i + 1] = b[i + 3];
+                    }
+                    if (any)
+                        box.Union(e);
+                    else
+                        box.Set(e);
+                    box.CalculateCenter();
+                    any = true;
+                }
+                Module1.MwPrimitiveDestroy(p);
             }
+            for (void* a = Module1.LiViAssemblyGetFirstChild(assembly); a != null; a = Module1.LiViAssemblyGetNextChild(a))
+                AddModelBounds(a, ref box, ref any);
         }
 
 
