@@ -106,6 +106,7 @@ public unsafe class EngineTests
         return c;
     }
 
+    /// <summary>The world box of the solid, to 9 decimals.</summary>
     internal static double[] Bounds(_LtSessionPrim* sp)
     {
         double* b = stackalloc double[6];
@@ -115,7 +116,7 @@ public unsafe class EngineTests
         _prim* p = Module1.LiPrimitiveSolidExtract(sp);
         Module1.LiPrimitiveGetSolidProperty(p, 1, &d);
         Module1.MwPrimitiveDestroy(p);
-        return new[] { b[0], b[1], b[2], b[3], b[4], b[5] };
+        return Array.ConvertAll(new[] { b[0], b[1], b[2], b[3], b[4], b[5] }, v => Math.Round(v, 9));
     }
 
     static float[] EyeAndTarget(MWEngine e, out uint perspective)
@@ -350,12 +351,13 @@ public unsafe class EngineTests
     }
 
     [Fact]
-    public void A_rotary_axis_turns_about_its_model_and_takes_the_rotation_about_itself_as_its_zero_position()
+    public void A_rotary_axis_turns_about_its_placed_model_and_takes_the_rotation_about_itself_as_its_zero_position()
     {
-        using (var e = Load("Turntable,PLC_R=W0/RZ,ROTZ=90,CREATE_DUMMY\n", "Turntable:80 -1 0 100 1 1"))
+        // The model is moved by the sum of OFSX+ and OFSX before its centre is taken.
+        using (var e = Load("Turntable,PLC_R=W0/RZ,ROTZ=90,CREATE_DUMMY,OFSX+=50,OFSX=30\n", "Turntable:0 -1 0 20 1 1"))
         {
             e.DoSimulation();
-            Assert.Equal(new double[] { 89, -10, 0, 91, 10, 1 }, Array.ConvertAll(Bounds(Solid(e, "Turntable")), v => Math.Round(v, 9)));
+            Assert.Equal(new double[] { 89, -10, 0, 91, 10, 1 }, Bounds(Solid(e, "Turntable")));
         }
     }
 

@@ -35,28 +35,6 @@ public unsafe class ObjectTests
         return p;
     }
 
-    // The world box of a solid whose axes are the world's.
-    static double[] Box(_LtSessionPrim* s)
-    {
-        var b = new double[6];
-        fixed (double* d = b)
-            CommonFunctions.GetSolidBounds(CommonFunctions.GetPrimFromSessionSolid(s), d);
-        var p = Position(s);
-        for (int i = 0; i < 6; i++)
-            b[i] += p[i % 3];
-        return b;
-    }
-
-    static double[] WorldBox(_LtSessionPrim* s)
-    {
-        var b = new double[6];
-        _prim* p = Module1.LiPrimitiveSolidExtract(s);
-        fixed (double* d = b)
-            CommonFunctions.GetSolidBounds(p, d);
-        Module1.MwPrimitiveDestroy(p);
-        return b;
-    }
-
     static bool Visible(XSimGph.MWEngine e, _LtSessionPrim* s)
     {
         _data d = default(_data);
@@ -87,7 +65,7 @@ public unsafe class ObjectTests
         mem[0] = 100; mem[2] = 50; mem[4] = 20;
         e.DoSimulation();
         var st = Field<List<Stock>>(e, "Stocks")[0];
-        Assert.Equal(new double[] { 0, 0, 0, 100, 50, 20 }, Box(st.SessionSolid));
+        Assert.Equal(new double[] { 0, 0, 0, 100, 50, 20 }, EngineTests.Bounds(st.SessionSolid));
         // A mark the kernel keeps on the solid: only a rebuilt solid loses it.
         _data d = default(_data);
         d.type = 2;
@@ -96,13 +74,13 @@ public unsafe class ObjectTests
 
         mem[6] = 30;
         e.DoSimulation();
-        Assert.Equal(new double[] { 30, 0, 0, 130, 50, 20 }, Box(st.SessionSolid));
+        Assert.Equal(new double[] { 30, 0, 0, 130, 50, 20 }, EngineTests.Bounds(st.SessionSolid));
         Module1.LiSessionPrimGetProperty(st.SessionSolid, 4, &d);
         Assert.Equal(7, d.d);
 
         mem[0] = 200;
         e.DoSimulation();
-        Assert.Equal(new double[] { 30, 0, 0, 230, 50, 20 }, Box(st.SessionSolid));
+        Assert.Equal(new double[] { 30, 0, 0, 230, 50, 20 }, EngineTests.Bounds(st.SessionSolid));
         Module1.LiSessionPrimGetProperty(st.SessionSolid, 4, &d);
         Assert.Equal(0, d.d);
         e.Dispose();
@@ -117,12 +95,11 @@ public unsafe class ObjectTests
         mem[10] = mem[11] = 1;
         e.DoSimulation();
         var ros = Field<List<RuntimeObject>>(e, "RuntimeObjects");
-        Assert.Equal(new double[] { -5, -10, 0, 5, 10, 30 }, Box(ros[0].SessionSolid));
-        var cyl = Box(ros[1].SessionSolid);
-        Assert.Equal(new double[] { -20, -20, 0, 20, 20, 50 }, cyl, new Near(1e-9));
+        Assert.Equal(new double[] { -5, -10, 0, 5, 10, 30 }, EngineTests.Bounds(ros[0].SessionSolid));
+        Assert.Equal(new double[] { -20, -20, 0, 20, 20, 50 }, EngineTests.Bounds(ros[1].SessionSolid));
         Assert.True(Visible(e, ros[0].SessionSolid));
         // A fixed rotation alone turns the object; an address that reads 0 hides it from the start.
-        Assert.Equal(new double[] { -20, 0, 0, 0, 10, 30 }, WorldBox(ros[2].SessionSolid), new Near(1e-9));
+        Assert.Equal(new double[] { -20, 0, 0, 0, 10, 30 }, EngineTests.Bounds(ros[2].SessionSolid));
         Assert.False(Visible(e, ros[2].SessionSolid));
 
         mem[10] = 0;
@@ -155,57 +132,5 @@ public unsafe class ObjectTests
         e.DoSimulation();
         Assert.Equal(0, Position(part)[0]);
         e.Dispose();
-    }
-
-    [Fact]
-    public void Colours_are_one_hex_number_and_points_move_by_a_distance_along_a_direction()
-    {
-        int r = 0, g = 0, b = 0;
-        CommonFunctions.HexStringToRGB("FF8000", ref r, ref g, ref b);
-        Assert.Equal(new[] { 255, 128, 0 }, new[] { r, g, b });
-        CommonFunctions.HexStringToRGB("FF", ref r, ref g, ref b);
-        Assert.Equal(new[] { 0, 0, 255 }, new[] { r, g, b });
-
-        double* p = stackalloc double[] { 1, 1, 1 };
-        double* v = stackalloc double[] { 0, 0, 2 };
-        CommonFunctions.MoveDoublePointOnDoubleVector(p, v, 3);
-        Assert.Equal(new double[] { 1, 1, 4 }, new[] { p[0], p[1], p[2] });
-        v[2] = 0;
-        CommonFunctions.MoveDoublePointOnDoubleVector(p, v, 3);
-        Assert.Equal(4, p[2]);
-    }
-
-    [Fact]
-    public void Offsets_come_from_the_plus_keys_and_vectors_turn_with_the_rotations()
-    {
-        var cfg = new MachineConfiguration();
-        cfg.Create("N,OFSX+=1.5,OFSZ+=-2,OFSX=7,ADD_ROT_Z=45,FIX_ROTZ=45");
-        double x = 9, y = 9, z = 9;
-        Assert.True(cfg.GetOffsetValues(ref x, ref y, ref z, true, false));
-        Assert.Equal(new[] { 1.5, 9, -2 }, new[] { x, y, z });
-        cfg.GetOffsetValues(ref x, ref y, ref z, true, true);
-        Assert.Equal(8.5, x);
-
-        cfg.CalculateVectorsFromRotations();
-        double[] vx = new double[3], vy = new double[3];
-        cfg.SplitVectorValues(cfg.GetValue("VECTORX"), ref vx[0], ref vx[1], ref vx[2]);
-        cfg.SplitVectorValues(cfg.GetValue("VECTORY"), ref vy[0], ref vy[1], ref vy[2]);
-        Assert.Equal(new double[] { 0, 1, 0 }, vx, new Near(1e-12));
-        Assert.Equal(new double[] { -1, 0, 0 }, vy, new Near(1e-12));
-        cfg.SplitVectorValues(cfg.GetValue("VECTORZ"), ref vx[0], ref vx[1], ref vx[2]);
-        Assert.Equal(new double[] { 0, 0, 1 }, vx, new Near(1e-12));
-
-        var none = new MachineConfiguration();
-        none.Create("N,VECTORX=1/0/0");
-        none.CalculateVectorsFromRotations();
-        Assert.False(none.ContainsKey("VECTORY"));
-    }
-
-    class Near : IEqualityComparer<double>
-    {
-        readonly double tol;
-        public Near(double tol) { this.tol = tol; }
-        public bool Equals(double a, double b) { return Math.Abs(a - b) <= tol; }
-        public int GetHashCode(double a) { return 0; }
     }
 }

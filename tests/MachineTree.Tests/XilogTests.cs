@@ -85,7 +85,7 @@ public unsafe class XilogTests
             IdObject id = Id(e, "Machine_Spindle_Holder_Tool");
             Assert.Equal(10, id.Tools[0].Radius);
             // The record's offset goes along the ID node's axes, and its rotation turns the tool.
-            Assert.Equal(new double[] { -5, -80, -30, 15, 0, -10 }, Array.ConvertAll(EngineTests.Bounds(id.Tools[0].SessionSolid), v => Math.Round(v, 9)));
+            Assert.Equal(new double[] { -5, -80, -30, 15, 0, -10 }, EngineTests.Bounds(id.Tools[0].SessionSolid));
             Assert.True(Module1.LiViSolidGetAssembly(id.Tools[0].SessionSolid) == id.Node.Assembly);
             Assert.True(Module1.LiViSolidGetAssembly(id.ToolHolders[0].SessionSolid) == id.HolderNode.Assembly);
             Assert.True(Module1.LiViSolidGetAssembly(id.NoCutTools[0].SessionSolid) == id.NoCutNode.Assembly);
@@ -141,7 +141,7 @@ public unsafe class XilogTests
             // The jaw's axis and its quoted offset turn with the device.
             MCHTreeNode n = Node(e, "Machine_Fixture_Clamp_Jaw");
             Assert.Equal(new[] { 0.0, 1, 0 }, new[] { Math.Round(n.MchAxis.Vx, 9), Math.Round(n.MchAxis.Vy, 9), Math.Round(n.MchAxis.Vz, 9) });
-            Assert.Equal(new double[] { 240, 70, 20, 300, 90, 40 }, Array.ConvertAll(EngineTests.Bounds(Module1.LiViAssemblyGetFirstSolid(n.Assembly)), v => Math.Round(v, 9)));
+            Assert.Equal(new double[] { 240, 70, 20, 300, 90, 40 }, EngineTests.Bounds(Module1.LiViAssemblyGetFirstSolid(n.Assembly)));
         }
     }
 

@@ -4195,8 +4195,9 @@ namespace XSimGph
 
         /// <summary>
         /// For each device: the holder's old subtree and axes are removed, the library node is
-        /// copied in, placed, has its variables and vectors resolved, and gets geometry, axes and
-        /// commands in that order. Only the first copied child is placed.
+        /// copied in, placed and has its variables resolved, then gets its geometry, its vectors
+        /// and quoted offsets turned with it, its dummies, its solids moved, its commands and its
+        /// axes, in that order. Only the first copied child is placed.
         /// </summary>
         private void CreateDevices()
         {

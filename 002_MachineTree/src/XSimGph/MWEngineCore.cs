@@ -3,6 +3,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace XSimGph
 {
@@ -143,7 +144,8 @@ namespace XSimGph
             if (sp != null)
                 return sp;
             double* box = stackalloc double[] { -0.0005, -0.0005, -0.0005, 0.001, 0.001, 0.001 };
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 _prim* prim = Module1.LiPrimitiveCreateBoxSolid(box, 0);
                 if (material != null)
@@ -155,6 +157,10 @@ namespace XSimGph
                 data->dummy = 1;
                 if (material != null)
                     Module1.SetMaterial(data, material.Material);
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
             return sp;
         }
@@ -168,12 +174,17 @@ namespace XSimGph
         {
             if (assembly == null)
                 return;
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 for (_LtSessionPrim* sp = Module1.LiViAssemblyGetFirstSolid(assembly); sp != null; sp = Module1.LiViSolidGetNextInAssembly(sp))
                     RuntimeSolid.SetVisible(Viewport, sp, visible);
                 for (void* a = Module1.LiViAssemblyGetFirstChild(assembly); a != null; a = Module1.LiViAssemblyGetNextChild(a))
                     SetAssemblyVisible(a, visible);
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
         }
 
@@ -214,7 +225,8 @@ namespace XSimGph
                 CheckAndCleanSolid(CreateModel);
             int g1 = GetCollisionGroup(node.Cfg, "COLLISION");
             int g2 = GetCollisionGroup(node.Cfg, "SECOND_COLLISION");
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 _LtSessionPrim* sp = Module1.LiSessionAddPrim(Session, CreateModel);
                 Module1.LiViAssemblyAddSolid(node.Assembly, sp);
@@ -227,6 +239,10 @@ namespace XSimGph
                 data->group1 = g1;
                 data->group2 = g2;
                 data->hidden = (g1 != 0 || g2 != 0) && node.Cfg.ContainsKey("HIDDEN_NO_COLLISION");
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
             return true;
         }
@@ -397,7 +413,8 @@ namespace XSimGph
         {
             double* b = stackalloc double[6];
             float* f = stackalloc float[6];
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 if (mchTree.Root.Assembly != null && Module1.LiViAssemblyGetBounds(mchTree.Root.Assembly, b, 1) == 0)
                 {
@@ -405,6 +422,10 @@ namespace XSimGph
                         f[i] = (float)b[i];
                     Module1.MwViewFit(View, f);
                 }
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
         }
 
@@ -419,9 +440,14 @@ namespace XSimGph
             float* eye = stackalloc float[] { 1000, -1000, 1000 };
             float* target = stackalloc float[] { 0, 0, 0 };
             float* up = stackalloc float[] { 0, 0, 1 };
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 Module1.MwViewSetPinhole(View, eye, target, up, OrthographicView ? 0u : 1u, 45);
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
         }
 
@@ -445,12 +471,17 @@ namespace XSimGph
         /// </summary>
         public unsafe void ViewMouseMove(int dx, int dy)
         {
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 if (ViewPanning)
                     Module1.MwViewTrack(View, dx, -dy, 0);
                 else if (ViewRotating)
                     Module1.MwViewOrbit(View, dx, dy);
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
         }
 
@@ -467,7 +498,8 @@ namespace XSimGph
             double* px = stackalloc double[] { x, y };
             double* hit = stackalloc double[3];
             float* col = stackalloc float[3];
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 _LtSessionPrim* sp = (_LtSessionPrim*)Module1.LiViSolidPick(Viewport, px, hit, 0, 0, 0, 0);
                 if (sp == null)
@@ -489,6 +521,10 @@ namespace XSimGph
                     }
                 }
             }
+            finally
+            {
+                Monitor.Exit(ViewLock);
+            }
             return true;
         }
 
@@ -505,7 +541,8 @@ namespace XSimGph
             bool res = false;
             _data a = default(_data);
             _data b = default(_data);
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 void* list = Module1.LiClashListGet(Session);
                 for (void* c = list != null ? Module1.LiClashListGetFirstClash(list) : null; c != null; c = Module1.LiClashGetNextClash(c))
@@ -521,6 +558,10 @@ namespace XSimGph
                         res = true;
                     }
                 }
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
             return res;
         }
@@ -607,7 +648,8 @@ namespace XSimGph
                 Directory.CreateDirectory(dir);
             IntPtr fn = Marshal.StringToHGlobalAnsi(Path.Combine(dir, CollisionImageNumber + ".bmp"));
             IntPtr format = Marshal.StringToHGlobalAnsi("bmp");
-            lock (ViewLock)
+            Monitor.Enter(ViewLock);
+            try
             {
                 _image* img = Module1.LiImageCreateFromDrawable(Drawable);
                 _iobuf* f = Module1.MwFileOpen((sbyte*)fn.ToPointer(), 2);
@@ -617,6 +659,10 @@ namespace XSimGph
                     Module1.MwFileClose(f);
                 if (img != null)
                     Module1.MwImageDestroy(img);
+            }
+            finally
+            {
+                Monitor.Exit(ViewLock);
             }
             Marshal.FreeHGlobal(fn);
             Marshal.FreeHGlobal(format);

@@ -149,16 +149,38 @@ namespace XSimXlg
         /// </summary>
         public bool GetToolOrHeadWithID(int id, ref XilogTool tool, ref XilogHead head)
         {
-            tool = Tools.Find(t => t.ID == id);
-            head = tool == null ? Heads.Find(h => h.ID == id) : null;
-            return tool != null || head != null;
+            return GetToolOrHead(id, false, ref tool, ref head);
         }
 
         public bool GetToolOrHeadWithHolderID(int holder_id, ref XilogTool tool, ref XilogHead head)
         {
-            tool = Tools.Find(t => t.HolderID == holder_id);
-            head = tool == null ? Heads.Find(h => h.HolderID == holder_id) : null;
-            return tool != null || head != null;
+            return GetToolOrHead(holder_id, true, ref tool, ref head);
+        }
+
+        /// <summary>
+        /// The first tool, else the first head, whose ID (its HolderID when holder) is id.
+        /// </summary>
+        private bool GetToolOrHead(int id, bool holder, ref XilogTool tool, ref XilogHead head)
+        {
+            tool = null;
+            head = null;
+            foreach (XilogTool t in Tools)
+            {
+                if ((holder ? t.HolderID : t.ID) == id)
+                {
+                    tool = t;
+                    return true;
+                }
+            }
+            foreach (XilogHead h in Heads)
+            {
+                if ((holder ? h.HolderID : h.ID) == id)
+                {
+                    head = h;
+                    return true;
+                }
+            }
+            return false;
         }
 
         public void GetListOfStlModels(List<string> lst)
@@ -173,7 +195,12 @@ namespace XSimXlg
             {
                 lst.Add(h.Stl);
             }
-            lst.RemoveAll(s => s == "");
+            int n = lst.IndexOf("");
+            while (n >= 0)
+            {
+                lst.RemoveAt(n);
+                n = lst.IndexOf("");
+            }
         }
 
         public void ClearVariables()

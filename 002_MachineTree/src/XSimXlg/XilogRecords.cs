@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 namespace XSimGph
 {
@@ -62,11 +61,20 @@ namespace XSimGph
         /// </summary>
         public string GetVariableValue(string name)
         {
-            return Regex.Replace(name, "\"([^\"]*)\"", m =>
+            string s = null;
+            int n = name.IndexOf("\"");
+            int e = n < 0 ? -1 : name.IndexOf("\"", n + 1);
+            while (e >= 0)
             {
-                string s = null;
-                return Cfg.TryGetValue(m.Groups[1].Value, ref s) ? s : "0";
-            });
+                if (!Cfg.TryGetValue(name.Substring(n + 1, e - n - 1), ref s))
+                {
+                    s = "0";
+                }
+                name = name.Remove(n, e - n + 1).Insert(n, s);
+                n = name.IndexOf("\"", n + s.Length);
+                e = n < 0 ? -1 : name.IndexOf("\"", n + 1);
+            }
+            return name;
         }
     }
 
