@@ -64,16 +64,22 @@ public unsafe class EngineTests
         foreach (string b in boxes)
         {
             string[] s = b.Split(':');
-            e.CreateMachineModel();
-            foreach (double[] c in Faces(Array.ConvertAll(s[1].Split(' '), int.Parse)))
-                e.AddMachineModelFace(c);
-            e.FinishMachineModel(true, s[0]);
+            Model(e, s[0], Array.ConvertAll(s[1].Split(' '), int.Parse));
         }
         e.CheckUnassignedAxes();
         e.ProcessAfterLoadCommands();
         e.CreateMachineAxes();
         e.MemoryManager.ReadMemory = new byte[32];
         return e;
+    }
+
+    /// <summary>A box model for the node, as a host adds a model's faces.</summary>
+    internal static void Model(MWEngine e, string node, params int[] box)
+    {
+        e.CreateMachineModel();
+        foreach (double[] c in Faces(box))
+            e.AddMachineModelFace(c);
+        e.FinishMachineModel(true, node);
     }
 
     static MachineTree.MCHTree Tree(MWEngine e)

@@ -46,14 +46,6 @@ public unsafe class XilogTests
         return Field<List<IdObject>>(e, "IdObjects").Find(o => o.Node.CompleteName == node);
     }
 
-    static void Model(MWEngine e, string node, params int[] box)
-    {
-        e.CreateMachineModel();
-        foreach (double[] c in EngineTests.Faces(box))
-            e.AddMachineModelFace(c);
-        e.FinishMachineModel(true, node);
-    }
-
     static string BinaryStl(params int[] box)
     {
         string name = Path.GetTempFileName();
@@ -152,7 +144,7 @@ public unsafe class XilogTests
         {
             // The first holder stands at X 50 and has a model of its own.
             e.MemoryManager.ReadMemory[4] = 50;
-            Model(e, "Machine_Table1", 0, 0, -1, 1, 1, 0);
+            EngineTests.Model(e, "Machine_Table1", 0, 0, -1, 1, 1, 0);
             e.RequestXilogWorkpiecesDatabaseUpdates.Add(File("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18,PX=100\n" +
                 "SWAP,STATE=2,ID=1,HOLDER_ID=2\nSWAP,STATE=3,ID=1,HOLDER_ID=0\n" +
                 "PIECE,STATE=4,ID=2,HOLDER_ID=1,DX=100,DY=50,DZ=10,PX=500,SHAPE=-100/0/0/0/0/50/-100/50\n"));

@@ -33,10 +33,7 @@ internal static unsafe class RuntimeSolid
             if (ps != null)
                 CommonFunctions.GetSessionSolidCenter(ps, pos);
         }
-        CommonFunctions.MoveDoublePointOnDoubleVector(pos, vx, o.Px + o.Ox);
-        CommonFunctions.MoveDoublePointOnDoubleVector(pos, vy, o.Py + o.Oy);
-        CommonFunctions.MoveDoublePointOnDoubleVector(pos, vz, o.Pz + o.Oz);
-        RotateFrame(vx, vy, vz, o.Rx, o.Ry, o.Rz);
+        MoveAndTurn(o, pos, vx, vy, vz, o.Px + o.Ox, o.Py + o.Oy, o.Pz + o.Oz);
         pos[0] += o.NoRotOx;
         pos[1] += o.NoRotOy;
         pos[2] += o.NoRotOz;
@@ -56,10 +53,21 @@ internal static unsafe class RuntimeSolid
             CommonFunctions.GetAssemblyAxesAndPosition(o.SessionSolid, o.Assembly, vx, vy, vz, pos);
     }
     /// <summary>
+    /// Moves pos by x, y and z along the frame's axes, then turns the frame by the object's
+    /// Rx..Rz.
+    /// </summary>
+    public static void MoveAndTurn(RuntimeBaseObject o, double* pos, double* vx, double* vy, double* vz, double x, double y, double z)
+    {
+        CommonFunctions.MoveDoublePointOnDoubleVector(pos, vx, x);
+        CommonFunctions.MoveDoublePointOnDoubleVector(pos, vy, y);
+        CommonFunctions.MoveDoublePointOnDoubleVector(pos, vz, z);
+        RotateFrame(vx, vy, vz, o.Rx, o.Ry, o.Rz);
+    }
+    /// <summary>
     /// Turns the frame by rx, ry and rz degrees about its own first X, Y and Z axes, in that order,
     /// as RotateSolid turns a solid about the axes of its coordinates.
     /// </summary>
-    public static void RotateFrame(double* vx, double* vy, double* vz, double rx, double ry, double rz)
+    private static void RotateFrame(double* vx, double* vy, double* vz, double rx, double ry, double rz)
     {
         double* a = stackalloc double[9];
         for (int i = 0; i < 3; i++)
@@ -75,6 +83,24 @@ internal static unsafe class RuntimeSolid
             CommonFunctions.RotateVectorAroundAxis(vy, a + k * 3, r);
             CommonFunctions.RotateVectorAroundAxis(vz, a + k * 3, r);
         }
+    }
+    /// <summary>
+    /// Adds the object's Solid to the session in the object's material, sets the new solid's
+    /// properties, attaches it to the object's assembly, places it, and hides it when the object
+    /// is hidden.
+    /// </summary>
+    public static void AddToSession(RuntimeBaseObject o, void* viewport, void* session, Action set_properties, Action place)
+    {
+        var m = o.Material;
+        if (m != null)
+            m.SetSolidMaterial(o.Solid);
+        o.SessionSolid = Module1.LiSessionAddPrim(session, o.Solid);
+        set_properties();
+        if (o.Assembly != null)
+            Module1.LiViAssemblyAddSolid(o.Assembly, o.SessionSolid);
+        place();
+        if (!o.Visible)
+            SetVisible(viewport, o.SessionSolid, false);
     }
     /// <summary>
     /// A box from the origin to (dx, dy, dz), or a cylinder of diameter dx and height dz standing on
@@ -161,10 +187,7 @@ public unsafe partial class Tool
             Module1.LiViSolidGetPosition(s, cur);
             Module1.LiViSolidGetAxes(s, cur + 3, cur + 6);
             RuntimeSolid.GetReferenceFrame(this, pos, vx, vy, vz);
-            CommonFunctions.MoveDoublePointOnDoubleVector(pos, vx, Ox);
-            CommonFunctions.MoveDoublePointOnDoubleVector(pos, vy, Oy);
-            CommonFunctions.MoveDoublePointOnDoubleVector(pos, vz, Oz);
-            RuntimeSolid.RotateFrame(vx, vy, vz, Rx, Ry, Rz);
+            RuntimeSolid.MoveAndTurn(this, pos, vx, vy, vz, Ox, Oy, Oz);
             for (int i = 0; i < 3; i++)
             {
                 if (revert_z)
@@ -223,16 +246,7 @@ public unsafe partial class Stock
         Solid = RuntimeSolid.CreateBoxOrCylinder(Dx, Dy, Dz, IsCylinder);
         if (Solid == null)
             return;
-        var m = Material;
-        if (m != null)
-            m.SetSolidMaterial(Solid);
-        SessionSolid = Module1.LiSessionAddPrim(session, Solid);
-        UpdateNewSolidProperties();
-        if (Assembly != null)
-            Module1.LiViAssemblyAddSolid(Assembly, SessionSolid);
-        SetPosition();
-        if (!Visible)
-            RuntimeSolid.SetVisible(viewport, SessionSolid, false);
+        RuntimeSolid.AddToSession(this, viewport, session, UpdateNewSolidProperties, SetPosition);
     }
     /// <summary>
     /// Takes over a solid already in the stock's assembly (as LoadStocksFromSTL leaves one) as the
@@ -269,19 +283,17 @@ public unsafe partial class Stock
             return;
         RuntimeSolid.GetVisible(viewport, parent_solid, ref Visible);
         Solid = prim;
-        var m = Material;
-        if (m != null)
-            m.SetSolidMaterial(prim);
-        SessionSolid = Module1.LiSessionAddPrim(session, prim);
-        UpdateNewSolidProperties();
-        if (Assembly != null)
-            Module1.LiViAssemblyAddSolid(Assembly, SessionSolid);
+        RuntimeSolid.AddToSession(this, viewport, session, UpdateNewSolidProperties, SetWorldFrame);
+    }
+    /// <summary>
+    /// Gives the solid the world's axes and origin.
+    /// </summary>
+    private void SetWorldFrame()
+    {
         double* f = stackalloc double[9];
         for (int i = 0; i < 9; i++)
             f[i] = (i == 3 || i == 8) ? 1.0 : 0.0;
         CommonFunctions.SetSessionSolidWorldAxesAndPosition(SessionSolid, Assembly, f + 3, f + 6, f);
-        if (!Visible)
-            RuntimeSolid.SetVisible(viewport, SessionSolid, false);
     }
     public void GetVisibility(void* viewport)
     {
@@ -315,16 +327,7 @@ public unsafe partial class RuntimeObject
             return;
         CommonFunctions.RotateSolid(Solid, MRotX, MRotY, MRotZ);
         CommonFunctions.MoveSolid(Solid, MPosX, MPosY, MPosZ);
-        var m = Material;
-        if (m != null)
-            m.SetSolidMaterial(Solid);
-        SessionSolid = Module1.LiSessionAddPrim(session, Solid);
-        UpdateNewSolidProperties();
-        if (Assembly != null)
-            Module1.LiViAssemblyAddSolid(Assembly, SessionSolid);
-        SetPosition();
-        if (!Visible)
-            RuntimeSolid.SetVisible(viewport, SessionSolid, false);
+        RuntimeSolid.AddToSession(this, viewport, session, UpdateNewSolidProperties, SetPosition);
     }
     public void GetVisibility(void* viewport)
     {

@@ -318,13 +318,15 @@ namespace XSimGph
             bool any = false;
             if (node.Assembly != null)
                 AddModelBounds(node.Assembly, ref node.BoundingBox, ref any);
+            node.BoundingBox.CalculateCenter();
         }
 
 
 
         /// <summary>
         /// Adds the world bounds of the assembly's solids and of those below it to box, the first
-        /// one setting it; dummies are left out, so the box is that of the models.
+        /// one setting it; dummies are left out, so the box is that of the models. The centre is
+        /// left to the caller.
         /// </summary>
         private static unsafe void AddModelBounds(void* assembly, ref BoxExtents box, ref bool any)
         {
@@ -347,7 +349,6 @@ namespace XSimGph
                         box.Union(e);
                     else
                         box.Set(e);
-                    box.CalculateCenter();
                     any = true;
                 }
                 Module1.MwPrimitiveDestroy(p);
