@@ -188,6 +188,18 @@ public class MachineConfiguration : IDisposable
 		}
 	}
 	/// <summary>
+	/// OFSX, OFSY, OFSZ, ROTX, ROTY and ROTZ go, each unless it is a variable.
+	/// </summary>
+	public void RemoveOffsetsAndRotationsIfNotVariable()
+	{
+		this.RemoveIfNotVariable("OFSX");
+		this.RemoveIfNotVariable("OFSY");
+		this.RemoveIfNotVariable("OFSZ");
+		this.RemoveIfNotVariable("ROTX");
+		this.RemoveIfNotVariable("ROTY");
+		this.RemoveIfNotVariable("ROTZ");
+	}
+	/// <summary>
 	/// Does nothing when the key is absent. Use AddOrSetValue to insert.
 	/// </summary>
 	public void SetValue(string command, string value)

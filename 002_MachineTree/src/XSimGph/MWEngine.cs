@@ -1630,12 +1630,7 @@ namespace XSimGph
             // The move comes before the rotation, so rotations act on the already moved solids.
             MoveLibrarySolids(node, res, res_2, res_3);
             RotateLibrarySolids(node, res_4,res_5, res_6);
-            node.Cfg.RemoveIfNotVariable("OFSX");
-            node.Cfg.RemoveIfNotVariable("OFSY");
-            node.Cfg.RemoveIfNotVariable("OFSZ");
-            node.Cfg.RemoveIfNotVariable("ROTX");
-            node.Cfg.RemoveIfNotVariable("ROTY");
-            node.Cfg.RemoveIfNotVariable("ROTZ");
+            node.Cfg.RemoveOffsetsAndRotationsIfNotVariable();
             List<MCHTreeNode>.Enumerator n = node.Nodes.GetEnumerator();
             if (n.MoveNext())
             {
@@ -2850,9 +2845,6 @@ namespace XSimGph
             int cnt;
             int res;
             String filename;
-            int res_2;
-            string str;
-            int num;
             cnt = 1;
             List<Stock>.Enumerator n = Stocks.GetEnumerator();
             if (n.MoveNext())
@@ -2869,41 +2861,9 @@ namespace XSimGph
                     }
                     else
                     {
-                        res_2 = Stocks.Count;
                         // A single stock uses the given name unchanged. Otherwise trailing digits
                         // and underscores are trimmed and "_n" is appended.
-                        if (cnt == 1 && res_2 == 1)
-                        {
-                            filename = fileName;
-                        }
-                        else
-                        {
-                            str = System.IO.Path.GetExtension(fileName);
-                            char[] array = new char[11];
-                            num = 0;
-                            array[num] = '0';
-                            num=num+1;
-                            array[num] = '1';
-                            num=num+1;
-                            array[num] = '2';
-                            num=num+1;
-                            array[num] = '3';
-                            num=num+1;
-                            array[num] = '4';
-                            num=num+1;
-                            array[num] = '5';
-                            num=num+1;
-                            array[num] = '6';
-                            num=num+1;
-                            array[num] = '7';
-                            num=num+1;
-                            array[num] = '8';
-                            num=num+1;
-                            array[num] = '9';
-                            num=num+1;
-                            array[num] = '_';
-                            filename=string.Format(fileName.Substring(0, fileName.Length - str.Length).TrimEnd(array) + "_{0}" + str, cnt);
-                        }
+                        filename = PrepareStockFileName(fileName, cnt, Stocks.Count);
                         cnt=cnt+1;
                     }
                     st.SaveToMWFile(filename);
@@ -2919,9 +2879,6 @@ namespace XSimGph
             int cnt;
             int res;
             String filename;
-            int res_2;
-            string str;
-            int num;
             cnt = 1;
             List<Stock>.Enumerator n = Stocks.GetEnumerator();
             if (n.MoveNext())
@@ -2938,39 +2895,7 @@ namespace XSimGph
                     }
                     else
                     {
-                        res_2 = Stocks.Count;
-                        if (cnt == 1 && res_2 == 1)
-                        {
-                            filename = fileName;
-                        }
-                        else
-                        {
-                            str = System.IO.Path.GetExtension(fileName);
-                            char[] array = new char[11];
-                            num = 0;
-                            array[num] = '0';
-                            num=num+1;
-                            array[num] = '1';
-                            num=num+1;
-                            array[num] = '2';
-                            num=num+1;
-                            array[num] = '3';
-                            num=num+1;
-                            array[num] = '4';
-                            num=num+1;
-                            array[num] = '5';
-                            num=num+1;
-                            array[num] = '6';
-                            num=num+1;
-                            array[num] = '7';
-                            num=num+1;
-                            array[num] = '8';
-                            num=num+1;
-                            array[num] = '9';
-                            num=num+1;
-                            array[num] = '_';
-                            filename=string.Format(fileName.Substring(0, fileName.Length - str.Length).TrimEnd(array) + "_{0}" + str, cnt);
-                        }
+                        filename = PrepareStockFileName(fileName, cnt, Stocks.Count);
                         cnt=cnt+1;
                     }
                     st.LoadFromMWFile(filename, Session, ViewLock);

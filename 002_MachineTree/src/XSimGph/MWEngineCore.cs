@@ -197,13 +197,8 @@ namespace XSimGph
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool CheckAndCleanSolid(_prim* prim)
         {
-            if (prim == null)
-                return false;
             double* b = stackalloc double[6];
-            _data d = default(_data);
-            d.type = 3;
-            d.p = b;
-            return Module1.LiPrimitiveGetSolidProperty(prim, 1, &d) == 0 && (b[3] > b[0] || b[4] > b[1] || b[5] > b[2]);
+            return CommonFunctions.GetSolidBounds(prim, b) && (b[3] > b[0] || b[4] > b[1] || b[5] > b[2]);
         }
 
 
@@ -269,10 +264,7 @@ namespace XSimGph
         /// </summary>
         public unsafe void AddMachineModelFace(double[] corners)
         {
-            TriangleFace f;
-            for (int i = 0; i < 9; i++)
-                f.Points[i] = corners[i];
-            Module1.LiTriangleSolidAddFace(CreateModel, &f);
+            AddModelFace(CreateModel, corners);
         }
 
 
@@ -282,10 +274,17 @@ namespace XSimGph
         /// </summary>
         public unsafe void AddLibraryModelFace(double[] corners)
         {
+            AddModelFace(LibraryCreateModel, corners);
+        }
+
+
+
+        private static unsafe void AddModelFace(_prim* model, double[] corners)
+        {
             TriangleFace f;
             for (int i = 0; i < 9; i++)
                 f.Points[i] = corners[i];
-            Module1.LiTriangleSolidAddFace(LibraryCreateModel, &f);
+            Module1.LiTriangleSolidAddFace(model, &f);
         }
 
 
@@ -307,12 +306,7 @@ namespace XSimGph
             if (node.MchAxis != null && !node.MchAxis.Linear && (node.Cfg.TryGetValue("PLC_R", ref s) || node.Cfg.TryGetValue("VAR_R", ref s)) && s.Split('/').Length > 1)
                 rot["XYZ".IndexOf(s.Split('/')[1][1])] = 0;
             TransformMachineSolids(node, px, py, pz, rot[0], rot[1], rot[2]);
-            node.Cfg.RemoveIfNotVariable("OFSX");
-            node.Cfg.RemoveIfNotVariable("OFSY");
-            node.Cfg.RemoveIfNotVariable("OFSZ");
-            node.Cfg.RemoveIfNotVariable("ROTX");
-            node.Cfg.RemoveIfNotVariable("ROTY");
-            node.Cfg.RemoveIfNotVariable("ROTZ");
+            node.Cfg.RemoveOffsetsAndRotationsIfNotVariable();
             foreach (MCHTreeNode n in node.Nodes)
                 DoAfterLoadCommands(n);
             bool any = false;
