@@ -9,14 +9,14 @@ using Xunit;
 
 public unsafe class EngineTests
 {
-    static string Temp(string text)
+    internal static string Temp(string text)
     {
         string name = Path.GetTempFileName();
         File.WriteAllText(name, text);
         return name;
     }
 
-    static T Field<T>(object o, string name)
+    internal static T Field<T>(object o, string name)
     {
         return (T)typeof(MWEngine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
     }
@@ -55,7 +55,7 @@ public unsafe class EngineTests
     }
 
     /// <summary>As a host loads a machine: colours, the tree, one box model per "Node:x0 y0 z0 x1 y1 z1", axes.</summary>
-    static MWEngine Load(string cfg, params string[] boxes)
+    internal static MWEngine Load(string cfg, params string[] boxes)
     {
         var e = new MWEngine(IntPtr.Zero);
         e.DefineDefaultColours();
@@ -116,11 +116,8 @@ public unsafe class EngineTests
     internal static double[] Bounds(_LtSessionPrim* sp)
     {
         double* b = stackalloc double[6];
-        _data d = default(_data);
-        d.type = 3;
-        d.p = b;
         _prim* p = Module1.LiPrimitiveSolidExtract(sp);
-        Module1.LiPrimitiveGetSolidProperty(p, 1, &d);
+        CommonFunctions.GetSolidBounds(p, b);
         Module1.MwPrimitiveDestroy(p);
         return Array.ConvertAll(new[] { b[0], b[1], b[2], b[3], b[4], b[5] }, v => Math.Round(v, 9));
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using XSimGph;
 using Xunit;
 
@@ -12,23 +11,11 @@ public unsafe class XilogTests
         "  Table1,STOCK_HOLDER=1,PLC_R=W4/PX\n  Table2,STOCK_HOLDER=2\n  Piece,STOCK,PLC_ID=W2,STOCK_AREA=1\n" +
         "  Slide,VAR_R=\"L1\"/PX,CREATE_DUMMY\n  Fixture,DEVICE_HOLDER=1\n";
 
-    static string File(string text)
-    {
-        string name = Path.GetTempFileName();
-        System.IO.File.WriteAllText(name, text);
-        return name;
-    }
-
-    static T Field<T>(object o, string name)
-    {
-        return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-    }
-
     static MWEngine Load()
     {
         var e = new MWEngine(IntPtr.Zero);
         e.DefineDefaultColours();
-        e.LoadMachineTreeFromCfg(File(Machine));
+        e.LoadMachineTreeFromCfg(EngineTests.Temp(Machine));
         e.CheckUnassignedAxes();
         e.CreateMachineAxes();
         e.XilogEnabled = true;
@@ -38,12 +25,12 @@ public unsafe class XilogTests
 
     static MCHTreeNode Node(MWEngine e, string name)
     {
-        return Field<MachineTree.MCHTree>(e, "mchTree").GetNodeWithName(name);
+        return EngineTests.Field<MachineTree.MCHTree>(e, "mchTree").GetNodeWithName(name);
     }
 
     static IdObject Id(MWEngine e, string node)
     {
-        return Field<List<IdObject>>(e, "IdObjects").Find(o => o.Node.CompleteName == node);
+        return EngineTests.Field<List<IdObject>>(e, "IdObjects").Find(o => o.Node.CompleteName == node);
     }
 
     static string BinaryStl(params int[] box)
@@ -69,7 +56,7 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            e.RequestXilogToolsDatabaseUpdate = File("TOOL,ID=5,CYL=20/80,HOLDER=40/60,NO_CUT=20/30,PX=5,PZ=-20,RX=90\nHEAD,ID=9,DX=50,DY=50,DZ=100\n" +
+            e.RequestXilogToolsDatabaseUpdate = EngineTests.Temp("TOOL,ID=5,CYL=20/80,HOLDER=40/60,NO_CUT=20/30,PX=5,PZ=-20,RX=90\nHEAD,ID=9,DX=50,DY=50,DZ=100\n" +
                 "TOOL,ID=8,STL=" + BinaryStl(-4, -4, 0, 4, 4, 50) + ",PX=100\n");
             e.MemoryManager.ReadMemory[0] = 5;
             e.DoSimulation();
@@ -95,8 +82,8 @@ public unsafe class XilogTests
             e.MemoryManager.ReadMemory[0] = 0;
             e.DoSimulation();
             Assert.Null(id.Head);
-            Assert.Empty(Field<List<Tool>>(e, "Tools"));
-            Assert.Empty(Field<List<RuntimeObject>>(e, "RuntimeObjects"));
+            Assert.Empty(EngineTests.Field<List<Tool>>(e, "Tools"));
+            Assert.Empty(EngineTests.Field<List<RuntimeObject>>(e, "RuntimeObjects"));
         }
     }
 
@@ -105,7 +92,7 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            e.RequestXilogToolsDatabaseUpdate = File("TOOL,ID=6,HOLDER_ID=11,CYL=10/50\n");
+            e.RequestXilogToolsDatabaseUpdate = EngineTests.Temp("TOOL,ID=6,HOLDER_ID=11,CYL=10/50\n");
             e.DoSimulation();
             IdObject id = Id(e, "Machine_Changer_Place");
             Tool t = id.Tools[0];
@@ -120,13 +107,13 @@ public unsafe class XilogTests
     {
         using (var e = Load())
         {
-            e.LoadLibraryTreeFromCfg(File("Clamp\n  Body,CYL=\"D\"/\"L\"\n  Jaw,OFSX=\"W\",PLC_R=W4/PX\n"));
+            e.LoadLibraryTreeFromCfg(EngineTests.Temp("Clamp\n  Body,CYL=\"D\"/\"L\"\n  Jaw,OFSX=\"W\",PLC_R=W4/PX\n"));
             e.CreateLibraryModel();
             foreach (double[] c in EngineTests.Faces(new[] { 0, 0, 20, 20, 60, 40 }))
                 e.AddLibraryModelFace(c);
             e.FinishLibraryModel(true, "Clamp_Jaw");
             e.LibraryLoaded = true;
-            e.RequestXilogDevicesDatabaseUpdate = File("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,RZ=90,D=20,W=70\n");
+            e.RequestXilogDevicesDatabaseUpdate = EngineTests.Temp("DEVICE,ID=Clamp,HOLDER_ID=1,PX=300,RZ=90,D=20,W=70\n");
             e.DoSimulation();
             Assert.Equal("20/0", Node(e, "Machine_Fixture_Clamp_Body").Cfg.GetValue("CYL"));
             Assert.Equal("300", Node(e, "Machine_Fixture_Clamp").Cfg.GetValue("OFSX+"));
@@ -145,11 +132,11 @@ public unsafe class XilogTests
             // The first holder stands at X 50 and has a model of its own.
             e.MemoryManager.ReadMemory[4] = 50;
             EngineTests.Model(e, "Machine_Table1", 0, 0, -1, 1, 1, 0);
-            e.RequestXilogWorkpiecesDatabaseUpdates.Add(File("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18,PX=100\n" +
+            e.RequestXilogWorkpiecesDatabaseUpdates.Add(EngineTests.Temp("AREA,ID=1\nPIECE,STATE=1,ID=1,HOLDER_ID=1,DX=60,DY=40,DZ=18,PX=100\n" +
                 "SWAP,STATE=2,ID=1,HOLDER_ID=2\nSWAP,STATE=3,ID=1,HOLDER_ID=0\n" +
                 "PIECE,STATE=4,ID=2,HOLDER_ID=1,DX=100,DY=50,DZ=10,PX=500,SHAPE=-100/0/0/0/0/50/-100/50\n"));
             e.DoSimulation();
-            var stocks = Field<List<Stock>>(e, "Stocks");
+            var stocks = EngineTests.Field<List<Stock>>(e, "Stocks");
             for (byte state = 1; state <= 4; state++)
             {
                 e.MemoryManager.ReadMemory[2] = state;
@@ -178,7 +165,7 @@ public unsafe class XilogTests
             int[] values = { 50, 50, 70 }, idle = { 0, 1, 0 };
             for (int n = 0; n < 3; n++)
             {
-                e.RequestXilogVariablesDatabaseUpdate = File("VAR,L1=" + values[n] + "\n");
+                e.RequestXilogVariablesDatabaseUpdate = EngineTests.Temp("VAR,L1=" + values[n] + "\n");
                 e.DoSimulation();
                 Assert.Equal(idle[n], e.SimIdle);
                 Module1.LiViSolidGetPosition(s, p);
