@@ -45,7 +45,7 @@ public unsafe class EngineTests
         }
     }
 
-    static void Stl(string name, params int[][] boxes)
+    internal static void Stl(string name, params int[][] boxes)
     {
         var sb = new StringBuilder("solid s\n");
         foreach (int[] b in boxes)
@@ -195,18 +195,23 @@ public unsafe class EngineTests
     public void A_tool_moved_by_its_position_touching_a_stock_is_a_collision_only_while_its_rapid_address_reads_1()
     {
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        using (var e = Load("Head,PLC_R=W0/PZ\n  Cutter,TOOL,CYL=10/20,PLC_R=W6/PX,COLLISION=1\nPart,STOCK,PLC_SX=40,PLC_SY=40,PLC_SZ=10,COLLISION=1,RAPID_COLLISION=B4\n"))
+        using (var e = Load("Head,PLC_R=W0/PZ\n  Cutter,TOOL,PLC_SX=10,PLC_SZ=W8,PLC_R=W6/PX,COLLISION=1\nPart,STOCK,PLC_SX=40,PLC_SY=40,PLC_SZ=10,COLLISION=1,RAPID_COLLISION=B4\n"))
         {
             e.SetCollisionsData(dir, 0, "", false);
             byte[] mem = e.MemoryManager.ReadMemory;
             mem[6] = 30;
+            mem[8] = 20;
             e.DoSimulation();
             mem[0] = 1;
             e.DoSimulation();
             Assert.Equal(0, e.GetCollisionIndex());
-            // The tool keeps its fixed diameter as it moves.
-            double[] b = Bounds(Field<List<Tool>>(e, "Tools")[0].SessionSolid);
+            // The tool keeps its fixed diameter as it moves, and when it is hidden and shown again.
+            Tool t = Field<List<Tool>>(e, "Tools")[0];
+            double[] b = Bounds(t.SessionSolid);
             Assert.Equal(new double[] { 25, 35 }, new[] { b[0], b[3] });
+            t.SetVisible(Ptr(e, "Viewport"), Ptr(e, "Session"), false);
+            t.SetVisible(Ptr(e, "Viewport"), Ptr(e, "Session"), true);
+            Assert.Equal(b, Bounds(t.SessionSolid));
             mem[0] = 2;
             mem[4] = 1;
             e.DoSimulation();

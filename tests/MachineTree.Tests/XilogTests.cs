@@ -145,7 +145,14 @@ public unsafe class XilogTests
                 if (state < 3)
                     Assert.True(Module1.LiViSolidGetAssembly(Assert.Single(stocks).SessionSolid) == Node(e, "Machine_Table" + state).Assembly);
                 if (state == 1)
+                {
                     Assert.Equal(new double[] { 150, 0, 0, 210, 40, 18 }, EngineTests.Bounds(stocks[0].SessionSolid));
+                    // Reloaded from a file, the piece takes the file's solid at its own position.
+                    string stl = Path.GetTempFileName();
+                    EngineTests.Stl(stl, new[] { 0, 0, 0, 10, 20, 5 });
+                    e.LoadStocksFromSTL(false, stl);
+                    Assert.Equal(new double[] { 150, 0, 0, 160, 20, 5 }, EngineTests.Bounds(stocks[0].SessionSolid));
+                }
             }
             Stock st = Assert.Single(stocks);
             Assert.Equal(2, st.ID);

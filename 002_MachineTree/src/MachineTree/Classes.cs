@@ -333,7 +333,7 @@ public unsafe partial class Tool : RuntimeBaseObject
     }
     public void GetDynamicSize()
     {
-        double x = 0, y = 0;
+        double x = Radius * 2, y = 0;
         RuntimeSizes.GetValues(ref x, ref y, ref Length);
         // The runtime X size is the tool diameter, so X = 10 gives Radius 5. Y is read but
         // ignored, and Z becomes the tool length.

@@ -249,12 +249,12 @@ public unsafe partial class Stock
         RuntimeSolid.AddToSession(this, viewport, session, UpdateNewSolidProperties, SetPosition);
     }
     /// <summary>
-    /// Takes over a solid already in the stock's assembly (as LoadStocksFromSTL leaves one) as the
-    /// stock, in its material. False when there is none.
+    /// Takes over the given solid (the one LoadStocksFromSTL has just added), else the first one
+    /// already in the stock's assembly, as the stock, in its material. False when there is none.
     /// </summary>
-    public bool CreateFromSolid(void* viewport, void* session)
+    public bool CreateFromSolid(void* viewport, void* session, _LtSessionPrim* solid = null)
     {
-        var s = CommonFunctions.GetFixtureSolidFromAssembly(Assembly);
+        var s = solid != null ? solid : CommonFunctions.GetFixtureSolidFromAssembly(Assembly);
         if (s == null)
             return false;
         SessionSolid = s;

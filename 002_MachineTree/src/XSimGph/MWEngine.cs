@@ -2817,7 +2817,7 @@ namespace XSimGph
                                             session_prim = (Module1.LiSessionAddPrim((Session), prim_pr));
                                             Module1.LiViSolidSetEnabled(session_prim, 1);
                                             Module1.LiViAssemblyAddSolid((st.Assembly), session_prim);
-                                            st.CreateFromSolid(Viewport, Session);
+                                            st.CreateFromSolid(Viewport, Session, session_prim);
                                             st.UpdatePosition();
                                         }
                                         finally
