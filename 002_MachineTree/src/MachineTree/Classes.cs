@@ -349,9 +349,7 @@ public unsafe partial class Tool : RuntimeBaseObject
     public void Update(void* viewport, void* session)
     {
         DestroyTool();
-        double x = Radius * 2, y = 0;
-        RuntimeSizes.GetValues(ref x, ref y, ref Length);
-        Radius = x * 0.5;
+        GetDynamicSize();
         Create(viewport, session);
     }
     /// <summary>
