@@ -78,7 +78,7 @@ public class CommonFunctions
     unsafe public static bool IsEmptyOrDummyOnlyAssembly(void* assembly)
     {
         // A null assembly, or one with no solids, counts as empty. The method returns false at the
-        // first solid whose dummy flag is 0.
+        // first solid that has no data or whose dummy flag is 0.
         if (assembly != null)
         {
             _LtSessionPrim* solid = Module1.LiViAssemblyGetFirstSolid(assembly);
@@ -86,7 +86,7 @@ public class CommonFunctions
             {
                 do
                 {
-                    if ((Module1.gv(solid)->dummy == 0))
+                    if (Module1.gv(solid) == null || Module1.gv(solid)->dummy == 0)
                     {
                         return false;
                     }
@@ -328,13 +328,13 @@ public class CommonFunctions
         //pos assoluta_solido
         if (GetSessionSolidAxes(solid, vx, vy, vz))
         {
-            // The position is written only when a solid exists, otherwise pos is left untouched.
+            // The position is read from the solid when one exists, otherwise pos is the origin.
             Module1.LiViSolidGetPosition(solid, pos);
             return true;
         }
         else
         {
-            vx[0] = 0.0; vx[1] = 0.0; vx[2] = 0.0;
+            pos[0] = 0.0; pos[1] = 0.0; pos[2] = 0.0;
             return false;
         }
     }

@@ -161,9 +161,7 @@ public class MCHTreeNode : IDisposable
 				}
 				if (num >= 0)
 				{
-					int num3 = this.Nodes[num2].CompleteName.IndexOf(value);
-					// The check uses the first occurrence of the suffix, so a suffix that also
-					// appears earlier in the name does not match.
+					int num3 = this.Nodes[num2].CompleteName.LastIndexOf(value);
 					if (num3 >= 0 && value.Length + num3 == this.Nodes[num2].CompleteName.Length)
 					{
 						result = this.Nodes[num2];

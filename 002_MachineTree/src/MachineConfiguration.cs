@@ -292,9 +292,7 @@ public class MachineConfiguration : IDisposable
 		int result;
 		if (this.GetValueWithLastIndex(command, ref str))
 		{
-			// Parsed as a 16-bit integer, so values outside -32768..32767 throw OverflowException
-			// even though the result is an int.
-			result = (int)Convert.ToInt16(str, NumberFormatInfo.InvariantInfo);
+			result = Convert.ToInt32(str, NumberFormatInfo.InvariantInfo);
 		}
 		else
 		{
@@ -733,7 +731,7 @@ public class MachineConfiguration : IDisposable
 	public bool FindFirstVariableValue(ref string var_name)
 	{
 		// Leaves LastIndex on the match, so SetActualVariableValue replaces that value.
-		// FindNextVariableValue must then step past it itself.
+		// FindNextVariableValue then steps past it itself.
 		this.LastIndex = 0;
 		while (this.LastIndex < this.Values.Count)
 		{
@@ -750,8 +748,8 @@ public class MachineConfiguration : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool FindNextVariableValue(ref string var_name)
 	{
-		// No increment before scanning. Called straight after a hit, it returns the same entry
-		// again.
+		// Steps past the current hit before scanning, whether or not its value was replaced.
+		this.LastIndex++;
 		while (this.LastIndex < this.Values.Count)
 		{
 			if (this.Values[this.LastIndex].IndexOf("\"") >= 0)

@@ -46,9 +46,8 @@ public class SpecialFunctionObject
 		{
 		switch (Type)
 			{
-			// Unlike the other cases, stock is not checked for null here, so a null stock fails
-			// before the clash count runs.
-			case SpecialFunctionType.STOCKS_TOUCH:	PerformStocksTouch(stock.SessionSolid);
+			// A null stock counts no clash, as a stock without a solid does.
+			case SpecialFunctionType.STOCKS_TOUCH:	PerformStocksTouch((stock != null) ? stock.SessionSolid : null);
 													break;
 			case SpecialFunctionType.COLLISION_ENABLE:
 													PerformCollisionEnable();
@@ -127,16 +126,20 @@ public class SpecialFunctionObject
 							if (this.CollisionGroupMemory1 != 0 || this.CollisionGroupMemory2 != 0)
 								{
 								solid_data->collGrp[0] = this.CollisionGroupMemory1;
-								// Clearing the memory after restoring makes further enables do
-								// nothing until another disable has parked groups.
-								this.CollisionGroupMemory1 = 0;
 								solid_data->collGrp[1] = this.CollisionGroupMemory2;
-								this.CollisionGroupMemory2 = 0;
 								}
 							}
 						}
 				solid = (_LtSessionPrim*)Module1.LiViSolidGetNextInAssembly(solid);
 				} while (solid != null);
+
+		// Clearing the memory once every solid is restored makes further enables do nothing until
+		// another disable has parked groups.
+		if (this.rAddress.ActVal == 1)
+			{
+			this.CollisionGroupMemory1 = 0;
+			this.CollisionGroupMemory2 = 0;
+			}
 		}
 	}
 

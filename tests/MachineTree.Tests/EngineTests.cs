@@ -354,6 +354,9 @@ public unsafe class EngineTests
             e.CreateMachineModel(mw + "_1");
             e.FinishMachineModel(false, "Holder");
             Assert.Equal(new double[] { 0, 0, 0, 20, 20, 10 }, Bounds(Solid(e, "Holder")));
+            // A file that cannot be written, or that holds no solid, is a failure.
+            Assert.False(stocks[1].SaveToMWFile(Path.Combine(dir, "none", "bar")));
+            Assert.False(stocks[1].LoadFromMWFile(Temp("no solid"), Ptr(e, "Session"), Field<object>(e, "ViewLock")));
         }
         Directory.Delete(dir, true);
     }
@@ -403,9 +406,10 @@ public unsafe class EngineTests
     public void STOCKS_TOUCH_counts_the_touched_stocks_and_COLLISION_ENABLE_parks_and_restores_the_groups()
     {
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        // Only the slide's second solid reaches the guard.
         using (var e = Load("Part,STOCK,PLC_SX=20,PLC_SY=20,PLC_SZ=10,COLLISION=1\nProbe,PLC_F=STOCKS_TOUCH/RB16/WB17\n" +
             "Guard,COLLISION=1\nSlide,PLC_R=W0/PX,COLLISION=2,PLC_F=COLLISION_ENABLE/RB18\n",
-            "Probe:5 5 5 6 6 6", "Guard:0 30 0 10 40 10", "Slide:-30 30 0 -20 40 10"))
+            "Probe:5 5 5 6 6 6", "Guard:0 30 0 10 40 10", "Slide:-30 60 0 -20 70 10", "Slide:-30 30 0 -20 40 10"))
         {
             e.SetCollisionsData(dir, 0, "", false);
             byte[] mem = e.MemoryManager.ReadMemory;
@@ -413,6 +417,7 @@ public unsafe class EngineTests
             mem[18] = 1;
             e.DoSimulation();
             Assert.Equal(1, mem[17]);
+            Field<List<SpecialFunctionObject>>(e, "SpecialFunctionObjects")[0].PerformAction(null, null, null, null);
 
             mem[18] = 0;
             mem[0] = 25;

@@ -54,4 +54,21 @@ public unsafe class Module1Tests
             Module1.LiSessionDestroy(session);
         }
     }
+
+    [Fact]
+    public void A_missing_solid_reads_as_the_identity_frame_at_the_origin_and_a_solid_without_data_is_no_dummy()
+    {
+        double* v = stackalloc double[12];
+        v[9] = v[10] = v[11] = 7;
+        Assert.False(CommonFunctions.GetSessionSolidAxesAndPosition(null, v, v + 3, v + 6, v + 9));
+        Assert.Equal(new double[] { 1, 0, 0, 0, 0, 0 }, new[] { v[0], v[1], v[2], v[9], v[10], v[11] });
+
+        void* session = Module1.LiSessionCreate(0);
+        void* assembly = Module1.LiViAssemblyCreate(session);
+        double* box = stackalloc double[6];
+        box[3] = box[4] = box[5] = 1;
+        Module1.LiViAssemblyAddSolid(assembly, Module1.LiSessionAddPrim(session, Module1.LiPrimitiveCreateBoxSolid(box, 0)));
+        Assert.False(CommonFunctions.IsEmptyOrDummyOnlyAssembly(assembly));
+        Module1.LiSessionDestroy(session);
+    }
 }

@@ -122,6 +122,14 @@ public unsafe class XilogTests
             Assert.Equal(new[] { 0.0, 1, 0 }, new[] { Math.Round(n.MchAxis.Vx, 9), Math.Round(n.MchAxis.Vy, 9), Math.Round(n.MchAxis.Vz, 9) });
             Assert.Equal(new double[] { 240, 70, 20, 300, 90, 40 }, EngineTests.Bounds(Module1.LiViAssemblyGetFirstSolid(n.Assembly)));
         }
+        // The quoted names are found one after the other, whether or not each is replaced.
+        var cfg = new MachineConfiguration();
+        cfg.Create("Jaw,OFSX=\"W\",OFSY=\"D\"");
+        string name = "";
+        Assert.True(cfg.FindFirstVariableValue(ref name));
+        Assert.True(cfg.FindNextVariableValue(ref name));
+        Assert.Equal("\"D\"", name);
+        Assert.False(cfg.FindNextVariableValue(ref name));
     }
 
     [Fact]

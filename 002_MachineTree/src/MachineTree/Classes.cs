@@ -359,7 +359,6 @@ public unsafe partial class Tool : RuntimeBaseObject
     {
         if (Visible == true && visible == false)
         {
-            Visible = false;
             var s = SessionSolid;
             if (s != null)
                 Module1.gr(Module1.gv(s));
@@ -380,6 +379,8 @@ public unsafe partial class Tool : RuntimeBaseObject
                     Module1.LiViToolSelect(SessionSolid, 0);
                 }
             }
+            // Set only now, so DestroyTool above still takes the solid out of its assembly.
+            Visible = false;
         }
         else if (Visible == false && visible == true)
         {
@@ -584,7 +585,7 @@ public unsafe partial class Stock : RuntimeBaseObject
             }
             Marshal.FreeHGlobal(file);
             Locked = false;
-            return true;
+            return mw != null;
         }
         return false;
     }
@@ -610,16 +611,16 @@ public unsafe partial class Stock : RuntimeBaseObject
             {
                 System.Threading.Monitor.Exit(view_lock);
             }
-            // The old solid is already released when the file is missing, so a failed load leaves
-            // the stock empty.
+            // The old solid is already released when the file is missing, unreadable or holds no
+            // solid, so a failed load leaves the stock empty and returns false.
             if (File.Exists(filename) == true)
             {
                 IntPtr file = Marshal.StringToHGlobalAnsi(filename);
                 _iobuf* mw;
+                _prim* slid = null;
                 mw = Module1.MwFileOpen((sbyte*)file, 1);
                 if (mw != null)
                 {
-                    _prim* slid;
                     slid = Module1.LiPrimitiveSolidRestore(mw);
                     if (slid != null)
                     {
@@ -638,7 +639,7 @@ public unsafe partial class Stock : RuntimeBaseObject
                 }
                 Marshal.FreeHGlobal(file);
                 Locked = false;
-                return true;
+                return slid != null;
             }
             else
                 Locked = false;

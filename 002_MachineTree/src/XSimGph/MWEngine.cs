@@ -3088,10 +3088,10 @@ namespace XSimGph
                 {
                     int res;
                     res = CommandButtons[tag].wMinVal;
-                    // The written value is (max minus min) times value divided by 100, in integer
-                    // arithmetic, and min is not added back. Example with min 20, max 220 and
-                    // value 50: (220 - 20) * 50 / 100 = 100.
-                    CommandButtons[tag].wAddressLeft.ActVal = (CommandButtons[tag].wMaxVal - res) * value / 100;
+                    // The written value is min plus (max minus min) times value divided by 100, in
+                    // integer arithmetic. Example with min 20, max 220 and value 50:
+                    // 20 + (220 - 20) * 50 / 100 = 120.
+                    CommandButtons[tag].wAddressLeft.ActVal = res + (CommandButtons[tag].wMaxVal - res) * value / 100;
                     MemoryManager.SetValue(ref CommandButtons[tag].wAddressLeft);
                 }
                 return true;
@@ -3435,7 +3435,7 @@ namespace XSimGph
                             res_5 = 0;
                             s = ((_LtSessionPrim**)(Module1.MwAllocate(nr_of_splits * (uint)sizeof(_LtSessionPrim*))));
                             Module1.LiViSolidSplit(st.SessionSolid, s);
-                            if (st.RemoveChip)
+                            if (st.RemoveChip || st.CheckSplit)
                             {
                                 ls=new double[nr_of_splits];
                                 // The bounds volume of part 0 seeds the search. res_5 keeps the
@@ -3461,7 +3461,7 @@ namespace XSimGph
                                 {
                                     do
                                     {
-                                        if (res_2 != res_5)
+                                        if (st.RemoveChip && res_2 != res_5)
                                         {
                                             // A part is removed when the limit is zero, or when
                                             // its volume is at most that percentage of the largest
