@@ -86,7 +86,7 @@ public class CommonFunctions
             {
                 do
                 {
-                    if (Module1.gv(solid) == null || Module1.gv(solid)->dummy == 0)
+                    if (Module1.GetSessionPrimData(solid) == null || Module1.GetSessionPrimData(solid)->dummy == 0)
                     {
                         return false;
                     }
@@ -351,7 +351,7 @@ public class CommonFunctions
             {
                 do
                 {
-                    data = Module1.gv(solid);
+                    data = Module1.GetSessionPrimData(solid);
                     // Returns the first solid flagged as dummy. A solid without data is skipped.
                     if (data != null && data->dummy != 0)
                     {
@@ -376,7 +376,7 @@ public class CommonFunctions
             {
                 do
                 {
-                    data = Module1.gv(solid);
+                    data = Module1.GetSessionPrimData(solid);
                     // Returns the first solid that is not a dummy, fixture or clamp. A solid with
                     // no data is accepted as such.
                     if (data == null || (data->dummy == 0 && data->fixture == 0 && data->clamp == 0))

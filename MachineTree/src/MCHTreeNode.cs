@@ -81,10 +81,10 @@ public class MCHTreeNode : IDisposable
 					// removes that solid from the assembly.
 					while (solid != null)
 					{
-						SessionPrimData* data = Module1.gv(solid);
+						SessionPrimData* data = Module1.GetSessionPrimData(solid);
 						if (data != null)
 						{
-							Module1.gr(data);
+							Module1.DeleteSessionPrimData(data);
 						}
 						CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref solid, assembly);
 						solid = Module1.LiViAssemblyGetFirstSolid(assembly);
@@ -186,10 +186,10 @@ public class MCHTreeNode : IDisposable
 		_LtSessionPrim* ptr = Module1.LiViAssemblyGetFirstSolid(assembly);
 		while (ptr != null)
 		{
-			SessionPrimData* ptr2 = Module1.gv(ptr);
+			SessionPrimData* ptr2 = Module1.GetSessionPrimData(ptr);
 			if (ptr2 != null)
 			{
-				Module1.gr(ptr2);
+				Module1.DeleteSessionPrimData(ptr2);
 			}
 			CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref ptr, assembly);
 			ptr = Module1.LiViAssemblyGetFirstSolid(assembly);

@@ -714,10 +714,10 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Session prim property 1 holds the user-data pointer, property 2 the material.
 	/// </summary>
-	private const uint UserDataProperty = 1;
-	private const uint MaterialProperty = 2;
+	internal const uint UserDataProperty = 1;
+	internal const uint MaterialProperty = 2;
 	/// <summary>
-	/// A new, zeroed SessionPrimData; _SessionPrimData attaches it to a session solid.
+	/// A new, zeroed SessionPrimData; AttachSessionPrimData attaches it to a session solid.
 	/// </summary>
 	internal static SessionPrimData* new_SessionPrimData()
 	{
@@ -726,11 +726,11 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Attaches the data to the solid as its user data, in place of the data it had before.
 	/// </summary>
-	internal static SessionPrimData* _SessionPrimData(SessionPrimData* data, _LtSessionPrim* solid)
+	internal static SessionPrimData* AttachSessionPrimData(SessionPrimData* data, _LtSessionPrim* solid)
 	{
-		SessionPrimData* old = gv(solid);
+		SessionPrimData* old = GetSessionPrimData(solid);
 		if (old != null)
-			gr(old);
+			DeleteSessionPrimData(old);
 		data->prim = solid;
 		_data d = default(_data);
 		d.type = 3;
@@ -745,7 +745,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// The SessionPrimData attached to a session solid, or null.
 	/// </summary>
-	internal static SessionPrimData* gv(void* solid)
+	internal static SessionPrimData* GetSessionPrimData(void* solid)
 	{
 		_data d = default(_data);
 		if (solid == null || LiSessionPrimGetProperty((_LtSessionPrim*)solid, UserDataProperty, &d) != 0)
@@ -755,7 +755,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Detaches the data from its solid and frees it; null is left alone.
 	/// </summary>
-	internal static void gr(SessionPrimData* data)
+	internal static void DeleteSessionPrimData(SessionPrimData* data)
 	{
 		if (data == null)
 			return;
@@ -768,7 +768,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Gives the solid its own material back (the tagged value at 8) after a clash coloured it.
 	/// </summary>
-	internal static void gt(SessionPrimData* data)
+	internal static void RestoreMaterial(SessionPrimData* data)
 	{
 		if (data->prim != null)
 			LiSessionPrimSetProperty(data->prim, MaterialProperty, &data->materialData);
@@ -776,7 +776,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Ends the kernel that the engine's constructor started.
 	/// </summary>
-	internal static void hj()
+	internal static void TerminateKernel()
 	{
 		MwThreadUnregister();
 		MwSystemTerminate();

@@ -100,7 +100,7 @@ public class SpecialFunctionObject
 		if (solid != null)
 			do
 				{
-				solid_data = Module1.gv((void*)solid);
+				solid_data = Module1.GetSessionPrimData((void*)solid);
 				if (solid_data != null)
 					if (solid_data->collidable == 0)
 						{

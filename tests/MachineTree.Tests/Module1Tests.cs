@@ -23,9 +23,9 @@ public unsafe class Module1Tests
             double* box = stackalloc double[6];
             box[3] = box[4] = box[5] = 1;
             _LtSessionPrim* solid = Module1.LiSessionAddPrim(session, Module1.LiPrimitiveCreateBoxSolid(box, 0));
-            Assert.True(Module1.gv(solid) == null);
-            SessionPrimData* data = Module1._SessionPrimData(Module1.new_SessionPrimData(), solid);
-            SessionPrimData* d = Module1.gv(solid);
+            Assert.True(Module1.GetSessionPrimData(solid) == null);
+            SessionPrimData* data = Module1.AttachSessionPrimData(Module1.new_SessionPrimData(), solid);
+            SessionPrimData* d = Module1.GetSessionPrimData(solid);
             Assert.True(d == data);
 
             double* p = stackalloc double[3];
@@ -49,8 +49,8 @@ public unsafe class Module1Tests
             Module1.ApplyMove(d, pos);
             Assert.Equal(new[] { 0.0, 0, 0 }, new[] { pos[0], pos[1], pos[2] });
 
-            Module1.gr(d);
-            Assert.True(Module1.gv(solid) == null);
+            Module1.DeleteSessionPrimData(d);
+            Assert.True(Module1.GetSessionPrimData(solid) == null);
             Module1.LiSessionDestroy(session);
         }
     }

@@ -21,7 +21,7 @@ public unsafe class RuntimeBaseObject : IDisposable
         try
         {
             if (creat != null)
-                r = Module1._SessionPrimData(creat, SessionSolid);
+                r = Module1.AttachSessionPrimData(creat, SessionSolid);
         }
         catch
         {
@@ -317,7 +317,7 @@ public unsafe partial class Tool : RuntimeBaseObject
         void* pm;
         var ss = SessionSolid;
         if (ss != null)
-            Module1.gr(Module1.gv(ss));
+            Module1.DeleteSessionPrimData(Module1.GetSessionPrimData(ss));
         // A hidden tool has already been detached from its assembly in SetVisible, so no assembly
         // is passed when it is released.
         if (Visible)
@@ -361,7 +361,7 @@ public unsafe partial class Tool : RuntimeBaseObject
         {
             var s = SessionSolid;
             if (s != null)
-                Module1.gr(Module1.gv(s));
+                Module1.DeleteSessionPrimData(Module1.GetSessionPrimData(s));
             // Tools sized from live data are destroyed when hidden and rebuilt from the current
             // sizes when shown again. Fixed tools keep their solid and are only detached and
             // deselected.
@@ -516,7 +516,7 @@ public unsafe partial class Stock : RuntimeBaseObject
     {
         var s = SessionSolid;
         if (s != null)
-            Module1.gr(Module1.gv(s));
+            Module1.DeleteSessionPrimData(Module1.GetSessionPrimData(s));
         CommonFunctions.ReleaseGraphicSolid(ViewLock, ref SessionSolid, ref Solid, Assembly);
     }
     public override void Destroy()
@@ -540,7 +540,7 @@ public unsafe partial class Stock : RuntimeBaseObject
     {
         if (RepositionOnUpdate == true)
         {
-            var s = Module1.gv(DummySolid);
+            var s = Module1.GetSessionPrimData(DummySolid);
             if (s != null)
                 Module1.ResetMove(s);
         }
@@ -555,7 +555,7 @@ public unsafe partial class Stock : RuntimeBaseObject
         GetVisibility(viewport);
         if (RepositionOnUpdate == true)
         {
-            var s = Module1.gv(DummySolid);
+            var s = Module1.GetSessionPrimData(DummySolid);
             if (s != null)
                 Module1.ResetMove(s);
         }
@@ -752,7 +752,7 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
     {
         var s = SessionSolid;
         if (s != null)
-            Module1.gr(Module1.gv(s));
+            Module1.DeleteSessionPrimData(Module1.GetSessionPrimData(s));
         CommonFunctions.ReleaseGraphicSolid(ViewLock, ref SessionSolid, ref Solid, Assembly);
     }
     public override void Destroy()
@@ -776,7 +776,7 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
     {
         if (RepositionOnUpdate == true)
         {
-            var s = Module1.gv(DummySolid);
+            var s = Module1.GetSessionPrimData(DummySolid);
             if (s != null)
                 Module1.ResetMove(s);
         }
@@ -787,7 +787,7 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
         GetVisibility(viewport);
         if (RepositionOnUpdate == true)
         {
-            var s = Module1.gv(DummySolid);
+            var s = Module1.GetSessionPrimData(DummySolid);
             if (s != null)
                 Module1.ResetMove(s);
         }

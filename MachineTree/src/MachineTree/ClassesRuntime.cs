@@ -38,7 +38,7 @@ internal static unsafe class RuntimeSolid
         pos[1] += o.NoRotOy;
         pos[2] += o.NoRotOz;
         align(pos, vx, vy, vz);
-        var d = Module1.gv(o.DummySolid);
+        var d = Module1.GetSessionPrimData(o.DummySolid);
         if (d != null)
             Module1.ApplyMove(d, pos);
         CommonFunctions.SetSessionSolidWorldAxesAndPosition(s, o.Assembly, vx, vz, pos);
@@ -205,7 +205,7 @@ public unsafe partial class Tool
         if (Assembly != null && Module1.LiViSolidGetAssembly(s) == null)
             Module1.LiViAssemblyAddSolid(Assembly, s);
         // SetVisible(false) freed the tool's data; a shown tool clashes again.
-        if (Module1.gv(s) == null)
+        if (Module1.GetSessionPrimData(s) == null)
             SetInteractType();
         Module1.LiViToolSelect(s, 1);
         return true;
@@ -265,8 +265,7 @@ public unsafe partial class Stock
             _data d = default(_data);
             d.type = 11;
             d.p = m.Material;
-            // Session prim property 2 is its material.
-            Module1.LiSessionPrimSetProperty(s, 2, &d);
+            Module1.LiSessionPrimSetProperty(s, Module1.MaterialProperty, &d);
         }
         UpdateNewSolidProperties();
         if (!Visible)

@@ -1065,7 +1065,7 @@ namespace XSimGph
             Module1.LiSessionDestroy((void*)Session);
             Module1.MwViewDestroy(View);
             Module1.LiDrawableDestroy(Drawable);
-            Module1.hj();
+            Module1.TerminateKernel();
             res = ViewLock as IDisposable;
             if (res != null)
             {
@@ -3549,7 +3549,7 @@ namespace XSimGph
                 do
                 {
                     IntPtr p = (DynamicCollisionList[0]);
-                    Module1.gt((SessionPrimData*)p.ToPointer());
+                    Module1.RestoreMaterial((SessionPrimData*)p.ToPointer());
                     DynamicCollisionList.RemoveAt(0);
                 }
                 while (0 < DynamicCollisionList.Count);

@@ -153,7 +153,7 @@ namespace XSimGph
                 sp = Module1.LiSessionAddPrim(Session, prim);
                 Module1.LiViAssemblyAddSolid(assembly, sp);
                 Module1.LiViSolidSetEnabled(sp, 0);
-                SessionPrimData* data = Module1._SessionPrimData(Module1.new_SessionPrimData(), sp);
+                SessionPrimData* data = Module1.AttachSessionPrimData(Module1.new_SessionPrimData(), sp);
                 data->dummy = 1;
                 if (material != null)
                     Module1.SetMaterial(data, material.Material);
@@ -225,7 +225,7 @@ namespace XSimGph
             {
                 _LtSessionPrim* sp = Module1.LiSessionAddPrim(Session, CreateModel);
                 Module1.LiViAssemblyAddSolid(node.Assembly, sp);
-                SessionPrimData* data = Module1._SessionPrimData(Module1.new_SessionPrimData(), sp);
+                SessionPrimData* data = Module1.AttachSessionPrimData(Module1.new_SessionPrimData(), sp);
                 if (nm != null)
                 {
                     Module1.SetMaterial(data, nm.Material);
@@ -328,7 +328,7 @@ namespace XSimGph
             double* e = stackalloc double[6];
             for (_LtSessionPrim* sp = Module1.LiViAssemblyGetFirstSolid(assembly); sp != null; sp = Module1.LiViSolidGetNextInAssembly(sp))
             {
-                if (Module1.gv(sp) != null && Module1.gv(sp)->dummy != 0)
+                if (Module1.GetSessionPrimData(sp) != null && Module1.GetSessionPrimData(sp)->dummy != 0)
                     continue;
                 _prim* p = Module1.LiPrimitiveSolidExtract(sp);
                 // The kernel gives min x, y, z then max x, y, z; BoxExtents reads min and max per axis.
@@ -544,8 +544,8 @@ namespace XSimGph
                 {
                     Module1.LiClashGetProperty(c, 1, &a);
                     Module1.LiClashGetProperty(c, 2, &b);
-                    SessionPrimData* da = Module1.gv(a.p);
-                    SessionPrimData* db = Module1.gv(b.p);
+                    SessionPrimData* da = Module1.GetSessionPrimData(a.p);
+                    SessionPrimData* db = Module1.GetSessionPrimData(b.p);
                     if (HasCollisionGroup(da) && HasCollisionGroup(db) && !ShareCollisionGroup(da, db))
                     {
                         SetClashColour(da);
@@ -594,7 +594,7 @@ namespace XSimGph
             _data m = default(_data);
             m.type = 11;
             m.p = mchTree.ClashMaterial.Material;
-            Module1.LiSessionPrimSetProperty(d->prim, 2, &m);
+            Module1.LiSessionPrimSetProperty(d->prim, Module1.MaterialProperty, &m);
             DynamicCollisionList.Add(p);
         }
 
@@ -619,8 +619,8 @@ namespace XSimGph
                 {
                     if (tl.SessionSolid != null && Module1.LiViSolidPairClash(tl.SessionSolid, st.SessionSolid) != 0)
                     {
-                        SetClashColour(Module1.gv(tl.SessionSolid));
-                        SetClashColour(Module1.gv(st.SessionSolid));
+                        SetClashColour(Module1.GetSessionPrimData(tl.SessionSolid));
+                        SetClashColour(Module1.GetSessionPrimData(st.SessionSolid));
                         res = true;
                     }
                 }
