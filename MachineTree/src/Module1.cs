@@ -524,7 +524,7 @@ internal static unsafe class Module1
 	/// </summary>
 	internal static float sqrt(float value)
 	{
-		return (float)Math.Sqrt((double)value);
+		return (float)Math.Sqrt(value);
 	}
 
 	/// <summary>

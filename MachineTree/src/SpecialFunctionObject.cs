@@ -75,12 +75,12 @@ public class SpecialFunctionObject
 
 		if (sprim != null)
 			{
-			solid = (_LtSessionPrim*)Module1.LiViAssemblyGetFirstSolid(Assembly);
+			solid = Module1.LiViAssemblyGetFirstSolid(Assembly);
 			if (solid != null)
 				do
 					{
 					if (Module1.LiViSolidPairClash(solid, sprim) != 0) clash_count++;
-					solid = (_LtSessionPrim*)Module1.LiViSolidGetNextInAssembly(solid);
+					solid = Module1.LiViSolidGetNextInAssembly(solid);
 					} while (solid != null);
 			}
 
@@ -94,13 +94,13 @@ public class SpecialFunctionObject
 		{
 		// Only solids with collidable equal to 0 are switched; a read value of 0 parks their
 		// groups and 1 puts them back.
-		_LtSessionPrim* solid = (_LtSessionPrim*)Module1.LiViAssemblyGetFirstSolid(Assembly);
+		_LtSessionPrim* solid = Module1.LiViAssemblyGetFirstSolid(Assembly);
 		SessionPrimData* solid_data;
 
 		if (solid != null)
 			do
 				{
-				solid_data = Module1.GetSessionPrimData((void*)solid);
+				solid_data = Module1.GetSessionPrimData(solid);
 				if (solid_data != null)
 					if (solid_data->collidable == 0)
 						{
@@ -130,7 +130,7 @@ public class SpecialFunctionObject
 								}
 							}
 						}
-				solid = (_LtSessionPrim*)Module1.LiViSolidGetNextInAssembly(solid);
+				solid = Module1.LiViSolidGetNextInAssembly(solid);
 				} while (solid != null);
 
 		// Clearing the memory once every solid is restored makes further enables do nothing until
@@ -165,7 +165,7 @@ public class StlBufferSolid : IDisposable
 		if (System.IO.File.Exists(filename))
 			{
 			_iobuf* io_buffer;
-			sbyte* filename_pointer = (sbyte*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(filename);
+			sbyte* filename_pointer = (sbyte*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(filename);
 
 			io_buffer = Module1.MwFileOpen(filename_pointer, 1);
 			if (io_buffer != null)

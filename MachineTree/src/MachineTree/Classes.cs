@@ -58,17 +58,17 @@ public unsafe class RuntimeBaseObject : IDisposable
         Material = null;
         Visible = true;
         Tollerance = 0.01;
-        Oz = (double)0;
-        Oy = (double)0;
-        Ox = (double)0;
-        Pz = (double)0;
-        Py = (double)0;
-        Px = (double)0;
+        Oz = 0;
+        Oy = 0;
+        Ox = 0;
+        Pz = 0;
+        Py = 0;
+        Px = 0;
         UseAdditionalRotations = false;
-        Rz = (double)0;
-        Ry = (double)0;
-        Rx = (double)0;
-        NoRotOz = (double)0;
+        Rz = 0;
+        Ry = 0;
+        Rx = 0;
+        NoRotOz = 0;
         UseParentCenter = false;
         ParentDirAndPos = false;
         RuntimePosition.Clear();
@@ -181,7 +181,7 @@ public unsafe partial class Tool : RuntimeBaseObject
     public bool RevertZ;
     private void SetInteractType()
     {
-        base.SetInteractType()->keepHidden = (sbyte)1;
+        base.SetInteractType()->keepHidden = 1;
         // When both collision groups are 0 a different interaction mode is chosen than when either
         // group is assigned, so the groups must be set before this runs.
         if (CollisionGroup1 == 0 && CollisionGroup2 == 0)
@@ -410,7 +410,7 @@ public unsafe partial class Stock : RuntimeBaseObject
     public double RemoveChipMaxPercent;
     private void SetInteractType()
     {
-        base.SetInteractType()->itype = (sbyte)1;
+        base.SetInteractType()->itype = 1;
         if (CollisionGroup1 == 0 && CollisionGroup2 == 0)
         {
             Module1.LiSessionPrimSetInteractType(SessionSolid, 2, 5);
@@ -459,9 +459,9 @@ public unsafe partial class Stock : RuntimeBaseObject
         try
         {
             Reload.Clear();
-            Dz = (double)0;
-            Dy = (double)0;
-            Dx = (double)0;
+            Dz = 0;
+            Dy = 0;
+            Dx = 0;
             Cz = false;
             Cy = false;
             Cx = false;
@@ -673,7 +673,7 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
         if (CollisionGroup1 == 0 && CollisionGroup2 == 0)
         {
             CommonFunctions.SetSessionPrimePassiveMode(SessionSolid, true);
-            sp->passive = (sbyte)1;
+            sp->passive = 1;
         }
         else
         {
@@ -698,18 +698,18 @@ public unsafe partial class RuntimeObject : RuntimeBaseObject
         {
             Reload.Clear();
             PositionRanges.Clear();
-            Dz = (double)0;
-            Dy = (double)0;
-            Dx = (double)0;
+            Dz = 0;
+            Dy = 0;
+            Dx = 0;
             Cz = false;
             Cy = false;
             Cx = false;
-            MPosZ = (double)0;
-            MPosY = (double)0;
-            MPosX = (double)0;
-            MRotZ = (double)0;
-            MRotY = (double)0;
-            MRotX = (double)0;
+            MPosZ = 0;
+            MPosY = 0;
+            MPosX = 0;
+            MRotZ = 0;
+            MRotY = 0;
+            MRotX = 0;
             IsCylinder = false;
             RepositionOnUpdate = true;
         }
