@@ -82,7 +82,7 @@ namespace XSimGph
             int cntr;
             MCHAxis res;
             String s;
-            String Str_NoRot=null;
+            String vector=null;
             res = new MCHAxis();
             mchAxes.Add(res);
             String[] strs = line.Split('/');
@@ -114,40 +114,40 @@ namespace XSimGph
             if (s =="PX" )
             {
                 res.SetLinearAxisX();
-                if (cfg.TryGetValue("VECTORX",ref Str_NoRot ))
-                    cfg.SplitVectorValues(Str_NoRot, ref res.Vx, ref res.Vy, ref res.Vz );
+                if (cfg.TryGetValue("VECTORX",ref vector ))
+                    cfg.SplitVectorValues(vector, ref res.Vx, ref res.Vy, ref res.Vz );
             }
             else if (s == "PY")
             {
                 res.SetLinearAxisY();
-                if (cfg.TryGetValue("VECTORY", ref Str_NoRot))
-                    cfg.SplitVectorValues(Str_NoRot, ref res.Vx, ref res.Vy, ref res.Vz);
+                if (cfg.TryGetValue("VECTORY", ref vector))
+                    cfg.SplitVectorValues(vector, ref res.Vx, ref res.Vy, ref res.Vz);
             }
             else if (s == "PZ")
             {
                 res.SetLinearAxisZ();
-                if (cfg.TryGetValue("VECTORZ", ref Str_NoRot))
-                    cfg.SplitVectorValues(Str_NoRot, ref res.Vx, ref res.Vy, ref res.Vz);
+                if (cfg.TryGetValue("VECTORZ", ref vector))
+                    cfg.SplitVectorValues(vector, ref res.Vx, ref res.Vy, ref res.Vz);
             }
             else if (s == "RX")
             {
                 res.SetRotaryAxisX();
-                 if (cfg.TryGetValue("VECTORX",ref Str_NoRot ))
-                    cfg.SplitVectorValues(Str_NoRot, ref res.Vx, ref res.Vy, ref res.Vz);
+                 if (cfg.TryGetValue("VECTORX",ref vector ))
+                    cfg.SplitVectorValues(vector, ref res.Vx, ref res.Vy, ref res.Vz);
                 res.ZeroPos = cfg.TryGetDoubleValue("ROTX");
             }
             else if (s == "RY")
             {
                 res.SetRotaryAxisY();
-                if (cfg.TryGetValue("VECTORY",ref Str_NoRot ))
-                    cfg.SplitVectorValues(Str_NoRot, ref res.Vx, ref res.Vy, ref res.Vz);
+                if (cfg.TryGetValue("VECTORY",ref vector ))
+                    cfg.SplitVectorValues(vector, ref res.Vx, ref res.Vy, ref res.Vz);
                 res.ZeroPos = cfg.TryGetDoubleValue("ROTY");
             }
             else if (s == "RZ")
             {
                 res.SetRotaryAxisZ();
-                if (cfg.TryGetValue("VECTORZ",ref Str_NoRot ))
-                    cfg.SplitVectorValues(Str_NoRot, ref res.Vx, ref res.Vy, ref res.Vz);
+                if (cfg.TryGetValue("VECTORZ",ref vector ))
+                    cfg.SplitVectorValues(vector, ref res.Vx, ref res.Vy, ref res.Vz);
                 res.ZeroPos = cfg.TryGetDoubleValue("ROTZ");
             }
             //
@@ -213,7 +213,6 @@ namespace XSimGph
         private unsafe Tool AddToolFromNode(string line, MCHTreeNode node)
         {
             Tool res;
-            bool b;
             String s = null;
             res = new Tool(ViewLock);
             Tools.Add(res);
@@ -243,15 +242,7 @@ namespace XSimGph
             {
                 res.Tollerance = Convert.ToDouble(s, System.Globalization.NumberFormatInfo.InvariantInfo);
             }
-            if (node.Cfg.ContainsKey("OFS_PCENTER") || node.Cfg.ContainsKey("POFS"))
-            {
-                b = true;
-            }
-            else
-            {
-                b = false;
-            }
-            res.UseParentCenter = b;
+            res.UseParentCenter = node.Cfg.ContainsKey("OFS_PCENTER") || node.Cfg.ContainsKey("POFS");
             res.ParentDirAndPos = node.Cfg.ContainsKey("PARENT_DIR_AND_POS");
             if (node.Cfg.TryGetValue("CYL", ref s))
             {
@@ -316,7 +307,6 @@ namespace XSimGph
             Stock res;
             String s = null;
             double x;
-            bool vtrue = true;
             res = new Stock(ViewLock);
             Stocks.Add(res);
             MemoryManager.SetAsReadAddress();
@@ -409,15 +399,7 @@ namespace XSimGph
                 res.RemoveChip = true;
                 res.RemoveChipMaxPercent = Convert.ToDouble(CommonFunctions.ExtractStringFromOptions(ref s), System.Globalization.NumberFormatInfo.InvariantInfo);
             }
-            if (node.Cfg.ContainsKey("OFS_PCENTER") || node.Cfg.ContainsKey("POFS"))
-            {            
-                vtrue = true;
-            }
-            else
-            {
-                vtrue = false;   
-            }
-            res.UseParentCenter = vtrue;
+            res.UseParentCenter = node.Cfg.ContainsKey("OFS_PCENTER") || node.Cfg.ContainsKey("POFS");
             if ( node.Cfg.ContainsKey("NO_REPOS_ON_UPDATE") || node.Cfg.ContainsKey("NO_REPOSITION_ON_UPDATE") )
             {
                 res.RepositionOnUpdate = false;
@@ -472,7 +454,6 @@ namespace XSimGph
         {
             String s=null;
             RuntimeObject res;
-            bool b;
             res = new RuntimeObject(ViewLock);
             RuntimeObjects.Add(res);
             MemoryManager.SetAsReadAddress();
@@ -549,15 +530,7 @@ namespace XSimGph
                 res.Cy = (s.IndexOf("Y") >= 0);
                 res.Cz = (s.IndexOf("Z") >= 0);
             }
-            if (node.Cfg.ContainsKey("OFS_PCENTER") || node.Cfg.ContainsKey("POFS"))
-            {
-                b = true;
-            }
-            else
-            {
-                b = false;
-            }
-            res.UseParentCenter = b;
+            res.UseParentCenter = node.Cfg.ContainsKey("OFS_PCENTER") || node.Cfg.ContainsKey("POFS");
             res.ParentDirAndPos = node.Cfg.ContainsKey("PARENT_DIR_AND_POS");
             if (node.Cfg.ContainsKey("NO_REPOS_ON_UPDATE") || node.Cfg.ContainsKey("NO_REPOSITION_ON_UPDATE") )
             {
@@ -669,8 +642,6 @@ namespace XSimGph
             IdObject obj;
             String s=null;
             MCHTreeNode cp;
-            byte b;
-            int res_2;
             obj = new IdObject();
             IdObjects.Add(obj);
             obj.Node = node;
@@ -700,21 +671,11 @@ namespace XSimGph
             obj.memAddress.ActVal = 0;
             obj.IsTool = (node.Cfg.ContainsKey("TOOL"));
             obj.IsStock = (node.Cfg.ContainsKey("STOCK"));
-            b = (byte)(node.Cfg.ContainsKey("DEVICE") ? 1 : 0);
-            obj.IsDevice = (b != 0);
+            obj.IsDevice = (node.Cfg.ContainsKey("DEVICE"));
             // A node marked as none of TOOL, STOCK or DEVICE is treated as a tool on the tool
             // changer.
-            if (!obj.IsTool  && !obj.IsStock && b==0)
-            {
-                res_2 = 1;
-            }
-            else
-            {
-                res_2 = 0;
-            }
-            b = (byte)res_2;
-            obj.IsToolOnToolChanger = (b != 0);
-            if (obj.IsTool  || b!=0)
+            obj.IsToolOnToolChanger = !obj.IsTool && !obj.IsStock && !obj.IsDevice;
+            if (obj.IsTool || obj.IsToolOnToolChanger)
             {
                 // The node's parent is the holder. The first other child of the holder becomes the
                 // no-cut node. All of them receive PARENT_DIR_AND_POS so they follow the parent's
@@ -892,7 +853,6 @@ namespace XSimGph
         {
             if (LightButtonsIndex >= 0)
             {
-                int res_2;
                 int n;
                 n = LightButtonsIndex;
                 if (n < LightButtons.Count)
@@ -901,8 +861,7 @@ namespace XSimGph
                     panel = LightButtons[LightButtonsIndex].Panel;
                     type = LightButtons[LightButtonsIndex].Type;
                     // Status is on only when the read value is exactly 1.
-                    res_2 = (LightButtons[LightButtonsIndex].rAddress.ActVal == 1 ? 1 : 0);
-                    status = (res_2 != 0);
+                    status = (LightButtons[LightButtonsIndex].rAddress.ActVal == 1);
                     // Light buttons are also stored in CommandButtons, so the tag is the button's
                     // 1-based position there. That way the same Execute methods work for light
                     // buttons. This method does not advance the index; GetNextLightButton does
@@ -921,7 +880,6 @@ namespace XSimGph
             ShowHideButton res;
             String s;
             String s2=null;
-            int res_2;
             res = new ShowHideButton();
             if (line == "")
             {
@@ -932,8 +890,7 @@ namespace XSimGph
                 s = line;
             }
             res.Name = s;
-            res_2 = (!node.Cfg.ContainsKey("HIDE") ? 1 : 0);
-            res.Visible = (res_2 != 0);
+            res.Visible = (!node.Cfg.ContainsKey("HIDE"));
             if (!MachineMode && node.Cfg.TryGetValue("PLC_W", ref s2))
             {
                 MemoryManager.SetAsWriteAddress();
@@ -1061,8 +1018,8 @@ namespace XSimGph
             {
                 res.Dispose();
             }
-            Module1.LiMWViewportDestroy((void*)Viewport);
-            Module1.LiSessionDestroy((void*)Session);
+            Module1.LiMWViewportDestroy(Viewport);
+            Module1.LiSessionDestroy(Session);
             Module1.MwViewDestroy(View);
             Module1.LiDrawableDestroy(Drawable);
             Module1.TerminateKernel();
@@ -1327,11 +1284,11 @@ namespace XSimGph
             MCHTreeNode parent;
             if (node.Assembly == null)
             {
-                node.Assembly = Module1.LiViAssemblyCreate((void*)(Session));
+                node.Assembly = Module1.LiViAssemblyCreate(Session);
                 parent = node.Parent;
                 if (parent != null)
                 {
-                    Module1.LiViAssemblySetParent((void*)(node.Assembly), parent.Assembly);
+                    Module1.LiViAssemblySetParent(node.Assembly, parent.Assembly);
                 }
             }
             List<MCHTreeNode>.Enumerator n = node.Nodes.GetEnumerator();
@@ -1354,11 +1311,11 @@ namespace XSimGph
         /// </summary>
         public unsafe void DestroyGraphicAssemblies(MCHTreeNode node)
         {
-            void* iVIAssembly;
-            iVIAssembly = (node.Assembly);
-            if (iVIAssembly != null)
+            void* assembly;
+            assembly = (node.Assembly);
+            if (assembly != null)
             {
-                node.DeleteAssemblySolids((iVIAssembly));
+                node.DeleteAssemblySolids(assembly);
                 Module1.LiViAssemblyDestroy((node.Assembly));
                 node.Assembly = null;
             }
@@ -1454,42 +1411,31 @@ namespace XSimGph
         public void CreateCommands(MCHTreeNode node)
         {
             String s = null;
-            bool flag1, flag2, flag3, isRuntimeObject;
-            int cntr;
-            byte b;
-            int res_2;
-            if (node.Cfg.TryGetValue("PLC_ID", ref s) || node.Cfg.TryGetValue("HOLDER_ID", ref s))
-            {
-                res_2 = 1;
-            }
-            else
-            {
-                res_2 = 0;
-            }
-            b = (byte)res_2;
-            flag1 = (b != 0);
-            if (flag1)
+            bool isIdObject, isTool, isStock, isRuntimeObject;
+            int holder_id;
+            isIdObject = node.Cfg.TryGetValue("PLC_ID", ref s) || node.Cfg.TryGetValue("HOLDER_ID", ref s);
+            if (isIdObject)
             {
                 AddIdObjectFromNode(s, node);
             }
-            if ((flag2 = node.Cfg.TryGetValue("TOOL", ref s)) && !flag1)
+            if ((isTool = node.Cfg.TryGetValue("TOOL", ref s)) && !isIdObject)
             {
                 AddToolFromNode(s, node);
             }
-            if ((flag3 = node.Cfg.TryGetValue("STOCK", ref s)) && !flag1)
+            if ((isStock = node.Cfg.TryGetValue("STOCK", ref s)) && !isIdObject)
             {
                 AddStockFromNode(s, node);
             }
-            if ((isRuntimeObject = node.IsRuntimeObject) && !flag1)
+            if ((isRuntimeObject = node.IsRuntimeObject) && !isIdObject)
             {
                 AddRuntimeObjectFromNode(node);
             }
-            if (node.Cfg.TryGetValue("PLC_R", ref s) && !flag3 && !isRuntimeObject && !flag1 && !flag2)
+            if (node.Cfg.TryGetValue("PLC_R", ref s) && !isStock && !isRuntimeObject && !isIdObject && !isTool)
             {
                 MemoryManager.SetAsReadAddress();
                 node.MchAxis = AddAxisFromString(s, node.Cfg, false);
             }
-            else if (node.Cfg.TryGetValue("VAR_R", ref s) && !flag3 && !isRuntimeObject && !flag1 && !flag2)
+            else if (node.Cfg.TryGetValue("VAR_R", ref s) && !isStock && !isRuntimeObject && !isIdObject && !isTool)
             {
                 node.MchAxis = AddAxisFromString(s, node.Cfg, true);
             }
@@ -1514,9 +1460,9 @@ namespace XSimGph
             {
                 AddClickObjectFromNode(s, node);
             }
-            if (node.Cfg.TryGetValue("STOCK_HOLDER", ref s) && !StocksHolders.ContainsKey(cntr = Convert.ToInt32(s)))
+            if (node.Cfg.TryGetValue("STOCK_HOLDER", ref s) && !StocksHolders.ContainsKey(holder_id = Convert.ToInt32(s)))
             {
-                StocksHolders.Add(cntr, node);
+                StocksHolders.Add(holder_id, node);
             }
             if (node.Cfg.TryGetValue("DEVICE_HOLDER", ref s))
             {
@@ -1619,17 +1565,17 @@ namespace XSimGph
         /// </summary>
         public void DoAfterLibraryLoadCommands(MCHTreeNode node)
         {
-            double res, res_2, res_3, res_4, res_5, res_6;
-            res = (node.Cfg.TryGetDoubleValue("OFSX"));
-            res_2 =(node.Cfg.TryGetDoubleValue("OFSY"));
-            res_3 =(node.Cfg.TryGetDoubleValue("OFSZ"));
-            res_4 =(node.Cfg.TryGetDoubleValue("ROTX"));
-            res_5 =(node.Cfg.TryGetDoubleValue("ROTY"));
-            res_6 =(node.Cfg.TryGetDoubleValue("ROTZ"));
+            double ofsx, ofsy, ofsz, rotx, roty, rotz;
+            ofsx = node.Cfg.TryGetDoubleValue("OFSX");
+            ofsy = node.Cfg.TryGetDoubleValue("OFSY");
+            ofsz = node.Cfg.TryGetDoubleValue("OFSZ");
+            rotx = node.Cfg.TryGetDoubleValue("ROTX");
+            roty = node.Cfg.TryGetDoubleValue("ROTY");
+            rotz = node.Cfg.TryGetDoubleValue("ROTZ");
 
             // The move comes before the rotation, so rotations act on the already moved solids.
-            MoveLibrarySolids(node, res, res_2, res_3);
-            RotateLibrarySolids(node, res_4,res_5, res_6);
+            MoveLibrarySolids(node, ofsx, ofsy, ofsz);
+            RotateLibrarySolids(node, rotx, roty, rotz);
             node.Cfg.RemoveOffsetsAndRotationsIfNotVariable();
             List<MCHTreeNode>.Enumerator n = node.Nodes.GetEnumerator();
             if (n.MoveNext())
@@ -1717,7 +1663,7 @@ namespace XSimGph
                 source = mchTree.FindNodeWithName(name);
                 if (source != null)
                 {
-                    mach_ass = ((void*)(source.Assembly));
+                    mach_ass = source.Assembly;
                     if (mach_ass != null)
                     {
                         p = Module1.LiViAssemblyGetFirstSolid(mach_ass);
@@ -1768,7 +1714,7 @@ namespace XSimGph
             {
                 if (ax.Axis == null)
                 {
-                    mach_ass = ((void*)(node.Assembly));
+                    mach_ass = node.Assembly;
                     // A dummy is created only for nodes with an assembly that either has no solid
                     // or asks for CREATE_DUMMY.
                     if (mach_ass != null && (Module1.LiViAssemblyGetFirstSolid(mach_ass) == null || create_dummy))
@@ -1857,7 +1803,7 @@ namespace XSimGph
             _iobuf* iob;
             sbyte* fn;
             fn = ((sbyte*)(System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi((filename)).ToPointer()));
-            iob = ((_iobuf*)(Module1.MwFileOpen(fn, 1)));
+            iob = Module1.MwFileOpen(fn, 1);
             if (iob != null)
             {
                 CreateModel = Module1.LiPrimitiveSolidRestore(iob);
@@ -1926,17 +1872,17 @@ namespace XSimGph
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool FinishLibraryModel(MCHTreeNode node)
         {
-            _prim* primitiveCreateModel;
+            _prim* model;
             NodeMaterial nm;
             if (node != null)
             {
-                primitiveCreateModel = ((_prim*)(LibraryCreateModel));
-                if (primitiveCreateModel != null)
+                model = LibraryCreateModel;
+                if (model != null)
                 {
                     nm = (node.Material);
                     if (nm != null)
                     {
-                        nm.SetSolidMaterial(primitiveCreateModel);
+                        nm.SetSolidMaterial(model);
                     }
                     if (CleanSolidsWhileLoadingModel || node.Cfg.ContainsKey("CLEAN"))
                     {
@@ -2260,7 +2206,7 @@ namespace XSimGph
         public unsafe void UpdateStocks()
         {
             Stock st;
-            bool force_upd, tmp_2;
+            bool force_upd, position_changed;
             List<Stock>.Enumerator n = Stocks.GetEnumerator();
             if (n.MoveNext())
             {
@@ -2281,7 +2227,7 @@ namespace XSimGph
                         // GetValues is placed left of the OR so the size read still runs when a
                         // reload has already forced the update.
                         force_upd = MemoryManager.GetValues(ref st.RuntimeSizes) || force_upd;
-                        tmp_2 = MemoryManager.GetValues(ref st.RuntimePosition);
+                        position_changed = MemoryManager.GetValues(ref st.RuntimePosition);
                         // A forced update rebuilds the stock. A stock with no solid is created;
                         // a workpiece (a stock with an ID) builds its own, as its assembly is its
                         // holder's. Otherwise only the position is refreshed, and only when it
@@ -2297,7 +2243,7 @@ namespace XSimGph
                                 st.Create(Viewport, Session);
                             }
                         }
-                        else if ((tmp_2))
+                        else if (position_changed)
                         {
                             st.UpdatePosition();
                         }
@@ -2366,7 +2312,6 @@ namespace XSimGph
             VisibleObject ro;
             void* r_ass;
             bool res;
-            byte b;
             res = false;
             List<VisibleObject>.Enumerator n = VisibleObjects.GetEnumerator();
             if (n.MoveNext())
@@ -2379,8 +2324,7 @@ namespace XSimGph
                         r_ass = (ro.Assembly);
                         if (r_ass != null)
                         {
-                            b = (ro.memAddress.ActVal == 0 ? (byte)0 : (byte)1);
-                            SetAssemblyVisible(r_ass, (b != 0));
+                            SetAssemblyVisible(r_ass, ro.memAddress.ActVal != 0);
                         }
                         res = true;
                     }
@@ -2395,7 +2339,7 @@ namespace XSimGph
         public unsafe void UpdateRuntimeObjects()
         {
             RuntimeObject ro;
-            bool tmp, force_upd;
+            bool position_changed, force_upd;
             List<RuntimeObject>.Enumerator n = RuntimeObjects.GetEnumerator();
             if (n.MoveNext())
             {
@@ -2411,7 +2355,7 @@ namespace XSimGph
                     // The size read is kept left of the OR so it runs even when the reload already
                     // forced the update.
                     force_upd = MemoryManager.GetValues(ref ro.RuntimeSizes) || force_upd;
-                    tmp = MemoryManager.GetValues(ref ro.RuntimePosition);
+                    position_changed = MemoryManager.GetValues(ref ro.RuntimePosition);
                     if (force_upd)
                     {
                         ro.Update(Viewport, Session);
@@ -2420,7 +2364,7 @@ namespace XSimGph
                     {
                         ro.Create(Viewport, Session);
                     }
-                    else if (tmp)
+                    else if (position_changed)
                     {
                         ro.UpdatePosition();
                     }
@@ -2434,7 +2378,6 @@ namespace XSimGph
         {
             LinkedObject lo;
             LinkedObject loo;
-            byte ca;
             List<LinkedObject>.Enumerator n = LinkedObjects.GetEnumerator();
             if (n.MoveNext())
             {
@@ -2443,8 +2386,7 @@ namespace XSimGph
                     lo = n.Current;
                     if (MemoryManager.GetValue(ref lo.memAddress))
                     {
-                        ca = (lo.memAddress.ActVal == 1 ? (byte)1 : (byte)0);
-                        lo.SetLink((ca != 0));
+                        lo.SetLink(lo.memAddress.ActVal == 1);
                         // When a link is released, other links on the same assembly that are still
                         // active are applied again. The last active link therefore stays in
                         // effect.
@@ -2578,12 +2520,11 @@ namespace XSimGph
                     sfo = n3.Current;
                     if (MemoryManager.GetValue(ref sfo.rAddress))
                     {
-                        // The object's Type is shifted down by one before the switch, so case 0 is
-                        // the first non-zero type value. Case 0 acts on every stock. Cases 2 and 3
-                        // act only on the stock whose assembly matches this object's assembly.
-                        switch ((int)sfo.Type - 1)
+                        // STOCKS_TOUCH acts on every stock. LOAD_MW and SAVE_MW act only on the
+                        // stock whose assembly matches this object's assembly.
+                        switch (sfo.Type)
                         {
-                            case 0:
+                            case SpecialFunctionType.STOCKS_TOUCH:
                                 if (sfo.wAddress.Enabled)
                                 {
                                     sfo.wAddress.ActVal = 0;
@@ -2605,11 +2546,11 @@ namespace XSimGph
                                     MemoryManager.SetValue(ref sfo.wAddress);
                                 }
                                 break;
-                            case 1:
+                            case SpecialFunctionType.COLLISION_ENABLE:
                                 sfo.PerformAction(null, null, null, null);
                                 break;
-                            case 2:
-                            case 3:
+                            case SpecialFunctionType.LOAD_MW:
+                            case SpecialFunctionType.SAVE_MW:
                                 if (sfo.rAddress.ActVal == 1)
                                 {
                                     n2 = Stocks.GetEnumerator();
@@ -2763,8 +2704,6 @@ namespace XSimGph
             _iobuf* iob;
             sbyte* fn;
             String str;
-            int res_2;
-            int res;
             _LtSessionPrim* session_prim;
             cnt = 1;
             List<Stock>.Enumerator n = Stocks.GetEnumerator();
@@ -2787,15 +2726,13 @@ namespace XSimGph
                         }
                         if (fileName == "")
                         {
-                            res_2 = cnt;
+                            str = "stock" + cnt + ".stl";
                             cnt=cnt+1;
-                            str = "stock" + res_2 + ".stl";
                         }
                         else
                         {
-                            res = cnt;
+                            str = PrepareStockFileName(fileName, cnt, Stocks.Count);
                             cnt=cnt+1;
-                            str = PrepareStockFileName(fileName, res, Stocks.Count);
                         }
                         if (System.IO.File.Exists(str))
                         {
@@ -2843,7 +2780,6 @@ namespace XSimGph
         public unsafe void OutputStocksAsMW(string fileName)
         {
             int cnt;
-            int res;
             String filename;
             cnt = 1;
             List<Stock>.Enumerator n = Stocks.GetEnumerator();
@@ -2855,9 +2791,8 @@ namespace XSimGph
 
                     if (fileName == "")
                     {
-                        res = cnt;
+                        filename = "stock" + cnt + ".mw";
                         cnt=cnt+1;
-                        filename = "stock" + res + ".mw";
                     }
                     else
                     {
@@ -2877,7 +2812,6 @@ namespace XSimGph
         public unsafe void LoadStocksFromMW(string fileName)
         {
             int cnt;
-            int res;
             String filename;
             cnt = 1;
             List<Stock>.Enumerator n = Stocks.GetEnumerator();
@@ -2889,9 +2823,8 @@ namespace XSimGph
 
                     if (fileName == "")
                     {
-                        res = cnt;
+                        filename = "stock" + cnt + ".mw";
                         cnt=cnt+1;
-                        filename = "stock" + res + ".mw";
                     }
                     else
                     {
@@ -3052,7 +2985,7 @@ namespace XSimGph
                 // The temporary configuration is disposed even when parsing throws.
                 if (cfg != null)
                 {
-                    ((IDisposable)cfg).Dispose();
+                    cfg.Dispose();
                 }
             }
         }
@@ -3086,12 +3019,12 @@ namespace XSimGph
             {
                 if (CommandButtons[tag].wAddressLeft.Enabled)
                 {
-                    int res;
-                    res = CommandButtons[tag].wMinVal;
+                    int min;
+                    min = CommandButtons[tag].wMinVal;
                     // The written value is min plus (max minus min) times value divided by 100, in
                     // integer arithmetic. Example with min 20, max 220 and value 50:
                     // 20 + (220 - 20) * 50 / 100 = 120.
-                    CommandButtons[tag].wAddressLeft.ActVal = res + (CommandButtons[tag].wMaxVal - res) * value / 100;
+                    CommandButtons[tag].wAddressLeft.ActVal = min + (CommandButtons[tag].wMaxVal - min) * value / 100;
                     MemoryManager.SetValue(ref CommandButtons[tag].wAddressLeft);
                 }
                 return true;
@@ -3111,20 +3044,16 @@ namespace XSimGph
                 {
                     if (CommandButtons[tag].wAddressLeft.Enabled)
                     {
-                        int res;
                         // Selector and key selector buttons toggle between 0 and 1. Any non-zero
                         // value becomes 0.
-                        res = (CommandButtons[tag].wAddressLeft.ActVal == 0 ? 1 : 0);
-                        CommandButtons[tag].wAddressLeft.ActVal = res;
+                        CommandButtons[tag].wAddressLeft.ActVal = (CommandButtons[tag].wAddressLeft.ActVal == 0 ? 1 : 0);
                         MemoryManager.SetValue(ref CommandButtons[tag].wAddressLeft);
                     }
                 }
                 else if (CommandButtons[tag].Type == CommandButtonType.AxisSelector && CommandButtons[tag].wAddressLeft.Enabled)
                 {
-                    int res_2;
                     // An axis selector writes its own AxisSelector value. It does not toggle.
-                    res_2 = CommandButtons[tag].AxisSelector;
-                    CommandButtons[tag].wAddressLeft.ActVal = res_2;
+                    CommandButtons[tag].wAddressLeft.ActVal = CommandButtons[tag].AxisSelector;
                     MemoryManager.SetValue(ref CommandButtons[tag].wAddressLeft);
                 }
                 return true;
@@ -3337,18 +3266,14 @@ namespace XSimGph
         public void GetSelectedPoint(int nr, ref double x, ref double y, ref double z)
         {
             Double3dPoint[] points;
-            double res;
             if (nr > 0)
             {
                 points = (SelectedPoints);
                 if (nr < points.Length)
                 {
-                    res = points[nr].X;
-                    x = res;
-                    res = points[nr].Y;
-                    y = res;
-                    res = points[nr].Z;
-                    z = res;
+                    x = points[nr].X;
+                    y = points[nr].Y;
+                    z = points[nr].Z;
                 }
             }
         }
@@ -3375,16 +3300,13 @@ namespace XSimGph
         public void SetSelectedPointFromActual(int nr, ref double x, ref double y, ref double z)
         {
             Double3dPoint[] points;
-            Double3dPoint[] points_2;
             if (nr > 0)
             {
-                points_2 = (SelectedPoints);
-                if (nr < points_2.Length)
+                points = (SelectedPoints);
+                if (nr < points.Length)
                 {
-                    points =(SelectedPoints);
-
                     // Copies the current point in slot 0 into slot nr, then returns it.
-                    points_2[nr] = (points[0]);
+                    points[nr] = (points[0]);
                     GetSelectedPoint(nr, ref x, ref y, ref z);
                 }
             }
@@ -3413,12 +3335,11 @@ namespace XSimGph
             Stock st;
             uint nr_of_splits;
             _LtSessionPrim** s;
-            uint res;
-            uint res_2;
-            uint res_3;
+            uint part;
+            uint extracted;
             _prim** np;
             double[] ls;
-            uint res_5;
+            uint largest;
             double d;
             int cnt = 0;
             if (0 < Stocks.Count)
@@ -3432,78 +3353,78 @@ namespace XSimGph
                         nr_of_splits = (Module1.LiViSolidGetNumParts(ss));
                         if (nr_of_splits > 1)
                         {
-                            res_5 = 0;
+                            largest = 0;
                             s = ((_LtSessionPrim**)(Module1.MwAllocate(nr_of_splits * (uint)sizeof(_LtSessionPrim*))));
                             Module1.LiViSolidSplit(st.SessionSolid, s);
                             if (st.RemoveChip || st.CheckSplit)
                             {
                                 ls=new double[nr_of_splits];
-                                // The bounds volume of part 0 seeds the search. res_5 keeps the
+                                // The bounds volume of part 0 seeds the search. largest keeps the
                                 // index of the largest part found so far and d holds its volume.
                                 d = CommonFunctions.GetSessionSolidBoundsVolume(s[0]);
-                                ls[0] = (d);
-                                res = (1);
+                                ls[0] = d;
+                                part = 1;
                                 if (1 < nr_of_splits)
                                 {
                                     do
                                     {
-                                        ls[res] = CommonFunctions.GetSessionSolidBoundsVolume(s[res]);
-                                        if (ls[res] > d)
+                                        ls[part] = CommonFunctions.GetSessionSolidBoundsVolume(s[part]);
+                                        if (ls[part] > d)
                                         {
-                                            res_5 = (res);
-                                            d = ls[res];
+                                            largest = part;
+                                            d = ls[part];
                                         }
-                                        res=res+1;
-                                    } while (res < nr_of_splits);
+                                        part=part+1;
+                                    } while (part < nr_of_splits);
                                 }
-                                res_2 = (0);
+                                part = 0;
                                 if (0 < nr_of_splits)
                                 {
                                     do
                                     {
-                                        if (st.RemoveChip && res_2 != res_5)
+                                        if (st.RemoveChip && part != largest)
                                         {
                                             // A part is removed when the limit is zero, or when
                                             // its volume is at most that percentage of the largest
                                             // part. Example with volumes 1000, 30 and 200 and a
                                             // limit of 10: the 30 part is 3% and is removed, and
                                             // the 200 part is 20% and is kept.
-                                            if (st.RemoveChipMaxPercent == 0 || ls[res_2] / d * 100 <= st.RemoveChipMaxPercent)
+                                            if (st.RemoveChipMaxPercent == 0 || ls[part] / d * 100 <= st.RemoveChipMaxPercent)
                                             {
-                                                Module1.LiSessionRemovePrim(s[res_2]);
+                                                Module1.LiSessionRemovePrim(s[part]);
                                                 // Removed parts are set to null so the CheckSplit
                                                 // pass below skips them and does not extract them a
                                                 // second time.
-                                                s[res_2] = null;
+                                                s[part] = null;
                                             }
                                         }
-                                        res_2=res_2+1;
-                                    } while (res_2 < nr_of_splits);
+                                        part=part+1;
+                                    } while (part < nr_of_splits);
                                 }
                             }
-                            res_3 = (0);
+                            extracted = 0;
                             if (st.CheckSplit)
                             {
                                 np = ((_prim**)(Module1.MwAllocate(nr_of_splits * (uint)sizeof(_prim*))));
-                                res = (0);
+                                part = 0;
                                 if (0 < nr_of_splits)
                                 {
                                     do
                                     {
-                                        if (res != res_5)
+                                        if (part != largest)
                                         {
-                                            if (s[res] != null)
+                                            if (s[part] != null)
                                             {
-                                                // np is packed densely: res_3 counts only the parts
+                                                // np is packed densely: extracted counts only the parts
                                                 // actually extracted, not the original part indices.
-                                                np[res_3] = Module1.LiPrimitiveSolidExtract(s[res]);
-                                                res_3=res_3+1;
-                                                Module1.LiSessionRemovePrim(s[res]);
-                                                s[res] = null;
+                                                np[extracted] = Module1.LiPrimitiveSolidExtract(s[part]);
+                                                extracted=extracted+1;
+                                                Module1.LiSessionRemovePrim(s[part]);
+                                                s[part] = null;
                                             }
                                         }
-                                        res=res+1;
-                                    } while (res < nr_of_splits);
+                                        part=part+1;
+                                    } while (part < nr_of_splits);
                                 }
                             }
                             else
@@ -3514,23 +3435,23 @@ namespace XSimGph
                             // moved has been removed from the session. Whatever is left stays in
                             // the original stock.
                             Module1.LiViSolidUnsplit(st.SessionSolid);
-                            Module1.MwDeallocate(((void*)s));
-                            if (0 < res_3)
+                            Module1.MwDeallocate(s);
+                            if (0 < extracted)
                             {
                                 // New stocks are built in reverse order of extraction. Each one
                                 // copies the properties of the stock it came from.
                                 do
                                 {
-                                    res_3=res_3-1;
+                                    extracted=extracted-1;
                                     Stock st2 = new Stock(ViewLock);
                                     Stocks.Add(st2);
                                     st2.CopyPropsFrom(st);
-                                    st2.CreateFromPrim(Viewport, Session, np[res_3], (st.SessionSolid));
-                                } while (0 < res_3);
+                                    st2.CreateFromPrim(Viewport, Session, np[extracted], (st.SessionSolid));
+                                } while (0 < extracted);
                             }
                             if (np != null)
                             {
-                                Module1.MwDeallocate(((void*)np));
+                                Module1.MwDeallocate(np);
                             }
                         }
                     }
@@ -3558,22 +3479,22 @@ namespace XSimGph
 
         private unsafe void CreateIdObject(IdObject obj)
         {
-            XilogHead res_5;
-            int res;
-            int res_2;
-            XilogTool res_3;
-            XilogWorkPieceBase res_8;
-            XilogWorkPieceSwap tmp_8;
+            XilogHead head;
+            int id;
+            int holder_id;
+            XilogTool tool;
+            XilogWorkPieceBase operation;
+            XilogWorkPieceSwap swap;
             // Without a database manager nothing is built, and the pending fixed ID stays set.
             if (xilogManager != null)
             {
-                res_5 = null;
-                res_3 = null;
-                res = 0;
-                res_2 = 0;
+                head = null;
+                tool = null;
+                id = 0;
+                holder_id = 0;
                 if (obj.memAddress.Enabled)
                 {
-                    res = obj.memAddress.ActVal;
+                    id = obj.memAddress.ActVal;
                 }
                 else
                 {
@@ -3581,11 +3502,11 @@ namespace XSimGph
                     {
                         if (obj.FixToolNr > 0)
                         {
-                            res = obj.FixToolNr;
+                            id = obj.FixToolNr;
                         }
                         else if (obj.FixHolderNr > 0)
                         {
-                            res_2 = obj.FixHolderNr;
+                            holder_id = obj.FixHolderNr;
                         }
                     }
                 }
@@ -3595,38 +3516,38 @@ namespace XSimGph
                 {
                     if (obj.IsStock)
                     {
-                        res_8 = xilogManager.GetFirstWorkPieceOperation(obj.StockArea, res);
-                        if (res_8 != null)
+                        operation = xilogManager.GetFirstWorkPieceOperation(obj.StockArea, id);
+                        if (operation != null)
                         {
                             do
                             {
-                                if ((object)res_8.GetType() == typeof(XilogWorkPiece))
+                                if (operation.GetType() == typeof(XilogWorkPiece))
                                 {
-                                    CreateStockIdObject(obj, (object)res_8 as XilogWorkPiece);
+                                    CreateStockIdObject(obj, operation as XilogWorkPiece);
                                 }
-                                else if ((object)res_8.GetType() == typeof(XilogWorkPieceSwap))
+                                else if (operation.GetType() == typeof(XilogWorkPieceSwap))
                                 {
-                                    tmp_8 = (object)res_8 as XilogWorkPieceSwap;
-                                    SwapStockIdObject(obj, tmp_8.ID, tmp_8.HolderID);
+                                    swap = operation as XilogWorkPieceSwap;
+                                    SwapStockIdObject(obj, swap.ID, swap.HolderID);
                                 }
-                                else if ((object)res_8.GetType() == typeof(XilogWorkPieceSplit))
+                                else if (operation.GetType() == typeof(XilogWorkPieceSplit))
                                 {
-                                    SplitStockIdObject(obj, (object)res_8 as XilogWorkPieceSplit);
+                                    SplitStockIdObject(obj, operation as XilogWorkPieceSplit);
                                 }
-                                res_8 = xilogManager.GetNextWorkPieceOperation();
-                            } while (res_8 != null);
+                                operation = xilogManager.GetNextWorkPieceOperation();
+                            } while (operation != null);
                         }
                     }
                 }
-                else if (res > 0 && xilogManager.GetToolOrHeadWithID(res, ref res_3, ref res_5) || res_2 > 0 && xilogManager.GetToolOrHeadWithHolderID(res_2, ref res_3, ref res_5))
+                else if (id > 0 && xilogManager.GetToolOrHeadWithID(id, ref tool, ref head) || holder_id > 0 && xilogManager.GetToolOrHeadWithHolderID(holder_id, ref tool, ref head))
                 {
-                    if (res_3 != null)
+                    if (tool != null)
                     {
-                        CreateToolIdObject(obj, res_3);
+                        CreateToolIdObject(obj, tool);
                     }
-                    else if (res_5 != null)
+                    else if (head != null)
                     {
-                        CreateHeadIdObject(obj, res_5);
+                        CreateHeadIdObject(obj, head);
                     }
                 }
                 // The pending fixed ID is cleared once an attempt has been made, whether or not
@@ -3777,16 +3698,7 @@ namespace XSimGph
                 } while (n.MoveNext());
                 if ((left))
                 {
-                    int res;
-                    if ((down))
-                    {
-                        res = 3;
-                    }
-                    else
-                    {
-                        res = 2;
-                    }
-                    return res;
+                    return down ? 3 : 2;
                 }
                 else if ((down))
                 {
@@ -3894,7 +3806,6 @@ namespace XSimGph
         private void UpdateXilogToolsDatabase(string filename)
         {
             List<string> lst;
-            int tmp;
             if (xilogManager != null)
             {
                 xilogManager.ClearHeadsAndTools();
@@ -3911,15 +3822,7 @@ namespace XSimGph
                             // Every tool ID value is reset to 0, and fixed IDs are marked for
                             // creation again, so the tools are rebuilt from the new database.
                             id.memAddress.ActVal = 0;
-                            if (id.FixToolNr > 0 || id.FixHolderNr > 0)
-                            {
-                                tmp = 1;
-                            }
-                            else
-                            {
-                                tmp = 0;
-                            }
-                            id.HasToCreateFix = (tmp != 0);
+                            id.HasToCreateFix = id.IsFix();
                         }
                     } while (n.MoveNext());
                 }
