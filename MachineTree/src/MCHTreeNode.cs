@@ -24,10 +24,9 @@ public class MCHTreeNode : IDisposable
 	{
 		this.Nodes = new List<MCHTreeNode>();
 		this.ViewLock = view_lock;
-		MachineConfiguration machineConfiguration = new MachineConfiguration();
-		this.Cfg = machineConfiguration;
+		this.Cfg = new MachineConfiguration();
 		this.Parent = owner;
-		machineConfiguration.Create(line);
+		this.Cfg.Create(line);
 		this.Name = this.Cfg.FirstParameter;
 		this.CompleteName = "";
 		this.Assembly = null;
@@ -40,9 +39,8 @@ public class MCHTreeNode : IDisposable
 		}
 		else
 		{
-			int num = owner.Level + 1;
-			this.Level = num;
-			if (num == 0)
+			this.Level = owner.Level + 1;
+			if (this.Level == 0)
 			{
 				this.CompleteName = this.Name;
 			}
@@ -71,9 +69,9 @@ public class MCHTreeNode : IDisposable
 			do
 			{
 				// Removes from the end so that the indices of the remaining nodes stay valid.
-				MCHTreeNode mCHTreeNode = this.Nodes[this.Nodes.Count - 1];
-				this.Nodes.Remove(mCHTreeNode);
-				void* assembly = mCHTreeNode.Assembly;
+				MCHTreeNode node = this.Nodes[this.Nodes.Count - 1];
+				this.Nodes.Remove(node);
+				void* assembly = node.Assembly;
 				if (assembly != null)
 				{
 					_LtSessionPrim* solid = Module1.LiViAssemblyGetFirstSolid(assembly);
@@ -89,13 +87,13 @@ public class MCHTreeNode : IDisposable
 						CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref solid, assembly);
 						solid = Module1.LiViAssemblyGetFirstSolid(assembly);
 					}
-					Module1.LiViAssemblyDestroy(mCHTreeNode.Assembly);
-					mCHTreeNode.Assembly = null;
+					Module1.LiViAssemblyDestroy(node.Assembly);
+					node.Assembly = null;
 				}
-				if (mCHTreeNode != null)
+				if (node != null)
 				{
 					// Dispose recurses through DeleteAllNodes, so the whole subtree is released.
-					mCHTreeNode.Dispose();
+					node.Dispose();
 				}
 			}
 			while (this.Nodes.Count > 0);
@@ -106,30 +104,28 @@ public class MCHTreeNode : IDisposable
 	/// </summary>
 	public MCHTreeNode GetNodeWithName(string name)
 	{
-		MCHTreeNode result;
 		if (name != "")
 		{
-			int num = 0;
+			int i = 0;
 			if (0 < this.Nodes.Count)
 			{
 				do
 				{
-					if (this.Nodes[num].CompleteName == name)
+					if (this.Nodes[i].CompleteName == name)
 					{
-						return this.Nodes[num];
+						return this.Nodes[i];
 					}
-					MCHTreeNode nodeWithName = this.Nodes[num].GetNodeWithName(name);
+					MCHTreeNode nodeWithName = this.Nodes[i].GetNodeWithName(name);
 					if (nodeWithName != null)
 					{
 						return nodeWithName;
 					}
-					num++;
+					i++;
 				}
-				while (num < this.Nodes.Count);
+				while (i < this.Nodes.Count);
 			}
 		}
-		result = null;
-		return result;
+		return null;
 	}
 	/// <summary>
 	/// A name that starts with '*' also matches any node whose CompleteName ends with the rest of
@@ -138,61 +134,56 @@ public class MCHTreeNode : IDisposable
 	/// </summary>
 	public MCHTreeNode FindNodeWithName(string name)
 	{
-		int num = name.IndexOf("*");
-		string value;
-		if (num == 0)
+		int star = name.IndexOf("*");
+		string suffix;
+		if (star == 0)
 		{
-			value = name.Remove(0, 1);
+			suffix = name.Remove(0, 1);
 		}
 		else
 		{
-			value = name;
+			suffix = name;
 		}
-		int num2 = 0;
-		MCHTreeNode result;
+		int i = 0;
 		if (0 < this.Nodes.Count)
 		{
 			do
 			{
-				if (this.Nodes[num2].CompleteName == name)
+				if (this.Nodes[i].CompleteName == name)
 				{
-					result = this.Nodes[num2];
-					return result;
+					return this.Nodes[i];
 				}
-				if (num >= 0)
+				if (star >= 0)
 				{
-					int num3 = this.Nodes[num2].CompleteName.LastIndexOf(value);
-					if (num3 >= 0 && value.Length + num3 == this.Nodes[num2].CompleteName.Length)
+					int index = this.Nodes[i].CompleteName.LastIndexOf(suffix);
+					if (index >= 0 && suffix.Length + index == this.Nodes[i].CompleteName.Length)
 					{
-						result = this.Nodes[num2];
-						return result;
+						return this.Nodes[i];
 					}
 				}
-				MCHTreeNode mCHTreeNode = this.Nodes[num2].FindNodeWithName(name);
-				if (mCHTreeNode != null)
+				MCHTreeNode node = this.Nodes[i].FindNodeWithName(name);
+				if (node != null)
 				{
-					result = mCHTreeNode;
-					return result;
+					return node;
 				}
-				num2++;
+				i++;
 			}
-			while (num2 < this.Nodes.Count);
+			while (i < this.Nodes.Count);
 		}
-		result = null;
-		return result;
+		return null;
 	}
 	public unsafe void DeleteAssemblySolids(void* assembly)
 	{
-		_LtSessionPrim* ptr = Module1.LiViAssemblyGetFirstSolid(assembly);
-		while (ptr != null)
+		_LtSessionPrim* solid = Module1.LiViAssemblyGetFirstSolid(assembly);
+		while (solid != null)
 		{
-			SessionPrimData* ptr2 = Module1.GetSessionPrimData(ptr);
-			if (ptr2 != null)
+			SessionPrimData* data = Module1.GetSessionPrimData(solid);
+			if (data != null)
 			{
-				Module1.DeleteSessionPrimData(ptr2);
+				Module1.DeleteSessionPrimData(data);
 			}
-			CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref ptr, assembly);
-			ptr = Module1.LiViAssemblyGetFirstSolid(assembly);
+			CommonFunctions.ReleaseGraphicSolid(this.ViewLock, ref solid, assembly);
+			solid = Module1.LiViAssemblyGetFirstSolid(assembly);
 		}
 	}
 	/// <summary>
