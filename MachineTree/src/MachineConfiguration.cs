@@ -24,13 +24,12 @@ public class MachineConfiguration : IDisposable
 	{
 		// Searches from LastIndex onward, so repeated calls walk through duplicate keys in order.
 		// Callers that want the first match reset LastIndex to 0 first.
-		int num = this.Commands.IndexOf(command, this.LastIndex);
-		bool flag;
-		if (num >= 0)
+		int index = this.Commands.IndexOf(command, this.LastIndex);
+		if (index >= 0)
 		{
-			this.LastIndex = num + 1;
-			value = this.Values[num];
-			flag = true;
+			this.LastIndex = index + 1;
+			value = this.Values[index];
+			return true;
 		}
 		else
 		{
@@ -38,9 +37,8 @@ public class MachineConfiguration : IDisposable
 			// is reset.
 			this.LastIndex = this.Commands.Count;
 			value = "";
-			flag = false;
+			return false;
 		}
-		return flag;
 	}
 	public MachineConfiguration()
 	{
@@ -66,69 +64,69 @@ public class MachineConfiguration : IDisposable
 	/// </summary>
 	public void Create(string line)
 	{
-		string[] array = line.Split(new char[]
+		string[] fields = line.Split(new char[]
 		{
 			','
 		});
-		if (array.Length > 0)
+		if (fields.Length > 0)
 		{
 			char[] separator = new char[]
 			{
 				'='
 			};
-			this.FirstParameter = array[0].Trim();
-			int num = 1;
-			if (1 < array.Length)
+			this.FirstParameter = fields[0].Trim();
+			int field = 1;
+			if (1 < fields.Length)
 			{
 				do
 				{
 					// Example: " OFSX+ = 1.5 " gives key "OFSX+" and value "1.5"; "STOCK" alone
 					// gives key "STOCK" with an empty value.
-					string[] array2 = array[num].Trim().Split(separator);
-					int num2 = array2.Length;
-					if (num2 == 1)
+					string[] pair = fields[field].Trim().Split(separator);
+					int count = pair.Length;
+					if (count == 1)
 					{
-						string text = array2[0].Trim();
-						string item = "";
-						this.Commands.Add(text);
-						this.Values.Add(item);
+						string key = pair[0].Trim();
+						string value = "";
+						this.Commands.Add(key);
+						this.Values.Add(value);
 					}
 					else
 					{
-						if (num2 == 2)
+						if (count == 2)
 						{
-							string text2 = array2[1].Trim();
-							string item = array2[0].Trim();
-							this.Commands.Add(item);
-							this.Values.Add(text2);
+							string value = pair[1].Trim();
+							string key = pair[0].Trim();
+							this.Commands.Add(key);
+							this.Values.Add(value);
 						}
 						else
 						{
-							if (num2 > 2)
+							if (count > 2)
 							{
 								// With more than one '=', the parts after the first are trimmed
 								// and joined with no separator, so "A=b=c" stores key "A" with
 								// value "bc".
-								string item = array2[1].Trim();
-								int num3 = 2;
-								if (2 < array2.Length)
+								string value = pair[1].Trim();
+								int part = 2;
+								if (2 < pair.Length)
 								{
 									do
 									{
-										item = item + array2[num3].Trim();
-										num3++;
+										value = value + pair[part].Trim();
+										part++;
 									}
-									while (num3 < array2.Length);
+									while (part < pair.Length);
 								}
-								string text2 = array2[0].Trim();
-								this.Commands.Add(text2);
-								this.Values.Add(item);
+								string key = pair[0].Trim();
+								this.Commands.Add(key);
+								this.Values.Add(value);
 							}
 						}
 					}
-					num++;
+					field++;
 				}
-				while (num < array.Length);
+				while (field < fields.Length);
 			}
 		}
 	}
@@ -159,31 +157,30 @@ public class MachineConfiguration : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool ContainsKey(string command)
 	{
-		// Ternary is redundant; equivalent to IndexOf(command) >= 0.
-		return (this.Commands.IndexOf(command) >= 0) ? true : false;
+		return this.Commands.IndexOf(command) >= 0;
 	}
 	/// <summary>
 	/// Removes only the first entry with this key; any duplicates after it stay.
 	/// </summary>
 	public void Remove(string command)
 	{
-		int num = this.Commands.IndexOf(command);
-		if (num >= 0)
+		int index = this.Commands.IndexOf(command);
+		if (index >= 0)
 		{
-			this.Commands.RemoveAt(num);
-			this.Values.RemoveAt(num);
+			this.Commands.RemoveAt(index);
+			this.Values.RemoveAt(index);
 		}
 	}
 	public void RemoveIfNotVariable(string command)
 	{
-		int num = this.Commands.IndexOf(command);
-		if (num >= 0)
+		int index = this.Commands.IndexOf(command);
+		if (index >= 0)
 		{
 			// A value containing a double quote is treated as a variable reference and kept.
-			if (this.Values[num].IndexOf("\"") == -1)
+			if (this.Values[index].IndexOf("\"") == -1)
 			{
-				this.Commands.RemoveAt(num);
-				this.Values.RemoveAt(num);
+				this.Commands.RemoveAt(index);
+				this.Values.RemoveAt(index);
 			}
 		}
 	}
@@ -204,19 +201,19 @@ public class MachineConfiguration : IDisposable
 	/// </summary>
 	public void SetValue(string command, string value)
 	{
-		int num = this.Commands.IndexOf(command);
-		if (num >= 0)
+		int index = this.Commands.IndexOf(command);
+		if (index >= 0)
 		{
-			this.Values[num] = value;
+			this.Values[index] = value;
 		}
 	}
 	public string GetValue(string command)
 	{
-		int num = this.Commands.IndexOf(command);
+		int index = this.Commands.IndexOf(command);
 		string result;
-		if (num >= 0)
+		if (index >= 0)
 		{
-			result = this.Values[num];
+			result = this.Values[index];
 		}
 		else
 		{
@@ -232,10 +229,10 @@ public class MachineConfiguration : IDisposable
 	{
 		if (this.Commands.IndexOf(command) >= 0)
 		{
-			int num = this.Commands.IndexOf(command);
-			if (num >= 0)
+			int index = this.Commands.IndexOf(command);
+			if (index >= 0)
 			{
-				this.Values[num] = value;
+				this.Values[index] = value;
 			}
 		}
 		else
@@ -339,7 +336,6 @@ public class MachineConfiguration : IDisposable
 		bool flag = false;
 		string value = null;
 		this.LastIndex = 0;
-		bool result;
 		if (this.GetValueWithLastIndex("ADD_ROT_X", ref value))
 		{
 			rotx = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
@@ -357,8 +353,7 @@ public class MachineConfiguration : IDisposable
 			rotz = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
 			flag |= (rotz != 0.0);
 		}
-		result = flag;
-		return result;
+		return flag;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool GetNoRotOffsets(ref double ofsx, ref double ofsy, ref double ofsz)
@@ -366,7 +361,6 @@ public class MachineConfiguration : IDisposable
 		bool flag = false;
 		string value = null;
 		this.LastIndex = 0;
-		bool result;
 		if (this.GetValueWithLastIndex("NO_ROT_OFSX", ref value))
 		{
 			ofsx = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
@@ -384,8 +378,7 @@ public class MachineConfiguration : IDisposable
 			ofsz = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
 			flag |= (ofsz != 0.0);
 		}
-		result = flag;
-		return result;
+		return flag;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool GetFixedRotations(ref double rotx, ref double roty, ref double rotz)
@@ -393,7 +386,6 @@ public class MachineConfiguration : IDisposable
 		bool flag = false;
 		string value = null;
 		this.LastIndex = 0;
-		bool result;
 		if (this.GetValueWithLastIndex("FIX_ROTX", ref value))
 		{
 			rotx = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
@@ -411,8 +403,7 @@ public class MachineConfiguration : IDisposable
 			rotz = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
 			flag |= (rotz != 0.0);
 		}
-		result = flag;
-		return result;
+		return flag;
 	}
 	/// <summary>
 	/// Reads the OFSX+/OFSY+/OFSZ+ offsets when plus is set and the plain OFSX/OFSY/OFSZ ones when
@@ -670,22 +661,22 @@ public class MachineConfiguration : IDisposable
 		cfg.LastIndex = 0;
 		if (cfg.GetValueWithLastIndex("OFSX+", ref value))
 		{
-			double value2 = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
-			this.AddOrSetValue("OFSX+", Convert.ToString(this.TryGetDoubleValue("OFSX+") + value2, NumberFormatInfo.InvariantInfo));
+			double offset = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			this.AddOrSetValue("OFSX+", Convert.ToString(this.TryGetDoubleValue("OFSX+") + offset, NumberFormatInfo.InvariantInfo));
 		}
 		value = "";
 		cfg.LastIndex = 0;
 		if (cfg.GetValueWithLastIndex("OFSY+", ref value))
 		{
-			double value2 = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
-			this.AddOrSetValue("OFSY+", Convert.ToString(this.TryGetDoubleValue("OFSY+") + value2, NumberFormatInfo.InvariantInfo));
+			double offset = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			this.AddOrSetValue("OFSY+", Convert.ToString(this.TryGetDoubleValue("OFSY+") + offset, NumberFormatInfo.InvariantInfo));
 		}
 		value = "";
 		cfg.LastIndex = 0;
 		if (cfg.GetValueWithLastIndex("OFSZ+", ref value))
 		{
-			double value2 = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
-			this.AddOrSetValue("OFSZ+", Convert.ToString(this.TryGetDoubleValue("OFSZ+") + value2, NumberFormatInfo.InvariantInfo));
+			double offset = Convert.ToDouble(value, NumberFormatInfo.InvariantInfo);
+			this.AddOrSetValue("OFSZ+", Convert.ToString(this.TryGetDoubleValue("OFSZ+") + offset, NumberFormatInfo.InvariantInfo));
 		}
 	}
 	public bool IsEmpty
@@ -693,7 +684,7 @@ public class MachineConfiguration : IDisposable
 		[return: MarshalAs(UnmanagedType.U1)]
 		get
 		{
-			return (this.Commands.Count == 0) ? true : false;
+			return this.Commands.Count == 0;
 		}
 	}
 	public int Count
@@ -706,24 +697,24 @@ public class MachineConfiguration : IDisposable
 	public string GetAsString()
 	{
 		string text = this.FirstParameter;
-		int num = 0;
+		int index = 0;
 		if (0 < this.Commands.Count)
 		{
 			do
 			{
 				// Entries with empty keys are skipped, and a key with an empty value is written
 				// without '=', so Create reproduces the same pairs.
-				if (this.Commands[num] != "")
+				if (this.Commands[index] != "")
 				{
-					text = string.Concat(text, "," + this.Commands[num]);
-					if (this.Values[num] != "")
+					text = string.Concat(text, "," + this.Commands[index]);
+					if (this.Values[index] != "")
 					{
-						text = string.Concat(text, "=" + this.Values[num]);
+						text = string.Concat(text, "=" + this.Values[index]);
 					}
 				}
-				num++;
+				index++;
 			}
-			while (num < this.Commands.Count);
+			while (index < this.Commands.Count);
 		}
 		return text;
 	}
@@ -767,10 +758,9 @@ public class MachineConfiguration : IDisposable
 		// Guards the initial -1 and the end position left by a failed scan.
 		if (this.LastIndex >= 0)
 		{
-			int lastIndex = this.LastIndex;
-			if (lastIndex < this.Values.Count)
+			if (this.LastIndex < this.Values.Count)
 			{
-				this.Values[lastIndex] = new_value;
+				this.Values[this.LastIndex] = new_value;
 			}
 		}
 	}
