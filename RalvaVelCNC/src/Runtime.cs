@@ -32,10 +32,6 @@ namespace RalvaVel.CNC
                     FANUC.ConnectionType iFanucPort = (FANUC.ConnectionType)Conversions.ToInteger(szFanucFocasPort);
 
                     cnc = new FANUC(ref iConn, ref szCncIp, ref iCncPort, ref iFanucPort);
-                    // The constructor takes its arguments by ref and may change them; the results
-                    // are copied back into the local strings only.
-                    szFanucFocasPort = Conversions.ToString((int)iFanucPort);
-                    szCncPort = Conversions.ToString(iCncPort);
 
                 NC = cnc;
 
