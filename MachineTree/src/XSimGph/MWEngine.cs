@@ -1412,7 +1412,6 @@ namespace XSimGph
         {
             String s = null;
             bool isIdObject, isTool, isStock, isRuntimeObject;
-            int holder_id;
             isIdObject = node.Cfg.TryGetValue("PLC_ID", ref s) || node.Cfg.TryGetValue("HOLDER_ID", ref s);
             if (isIdObject)
             {
@@ -1460,9 +1459,9 @@ namespace XSimGph
             {
                 AddClickObjectFromNode(s, node);
             }
-            if (node.Cfg.TryGetValue("STOCK_HOLDER", ref s) && !StocksHolders.ContainsKey(holder_id = Convert.ToInt32(s)))
+            if (node.Cfg.TryGetValue("STOCK_HOLDER", ref s))
             {
-                StocksHolders.Add(holder_id, node);
+                AddStockHolderFromNode(s, node);
             }
             if (node.Cfg.TryGetValue("DEVICE_HOLDER", ref s))
             {
