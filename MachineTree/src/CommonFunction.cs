@@ -86,7 +86,8 @@ public class CommonFunctions
             {
                 do
                 {
-                    if (Module1.GetSessionPrimData(solid) == null || Module1.GetSessionPrimData(solid)->dummy == 0)
+                    SessionPrimData* data = Module1.GetSessionPrimData(solid);
+                    if (data == null || data->dummy == 0)
                     {
                         return false;
                     }

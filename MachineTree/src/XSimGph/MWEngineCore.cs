@@ -328,7 +328,8 @@ namespace XSimGph
             double* e = stackalloc double[6];
             for (_LtSessionPrim* sp = Module1.LiViAssemblyGetFirstSolid(assembly); sp != null; sp = Module1.LiViSolidGetNextInAssembly(sp))
             {
-                if (Module1.GetSessionPrimData(sp) != null && Module1.GetSessionPrimData(sp)->dummy != 0)
+                SessionPrimData* data = Module1.GetSessionPrimData(sp);
+                if (data != null && data->dummy != 0)
                     continue;
                 _prim* p = Module1.LiPrimitiveSolidExtract(sp);
                 // The kernel gives min x, y, z then max x, y, z; BoxExtents reads min and max per axis.
